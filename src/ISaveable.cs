@@ -1,0 +1,4 @@
+using UnityEngine;
+using Newtonsoft.Json;
+
+#pragma warning disable 0162
