@@ -100,7 +100,7 @@ public class AdhocQueueGeometry
             foreach (var marker in smartObject.placeableObject.Markers())
             {
                 // WARNING: Only supports Markers.PaxOnly or Marker.Agent as a Receiver type. Equating these will cause problems if you actually want animals using this
-                if (marker.receiverType == Marker.ReceiverType.PaxOnly || marker.receiverType == Marker.ReceiverType.Agents)
+                if (marker.receiverType == Marker.ReceiverType.PaxOnly || marker.receiverType == Marker.ReceiverType.Any)
                 {
                     Vector2 point = Game.current.WorldToGameCoords(marker.worldPosition());
 

@@ -597,7 +597,7 @@ public class AircraftGate : MonoBehaviour, IAssignable, IFunctionalObject, IJson
     /// </summary>
     public CooperativeAstar.CellDirection DisallowedDirectionAfterUndock()
     {
-        if (placeable_obj.facing == PlaceableObject.Orientation.Forward)
+        if (placeable_obj.facing == PlaceableObject.Orientation.Front)
         {
             return CooperativeAstar.CellDirection.West;
         }

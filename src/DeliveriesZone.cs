@@ -23,5 +23,15 @@ public class DeliveriesZone : Zone, IZoneCapacity {
 	/// capacity.
 	/// </summary>
 	public int nAvailable { get { return Capacity - nUsed; } }
+	/// <summary>
+	/// The first cell of the zone that has room for another pile.
+	/// </summary>
+	public bool FindSpot(out Vector2 spot) {
+		foreach (Vector2 v in coordinates) {
+			if (Game.current.Map().GetCell(v).availableCapacity > 0) { spot = v; return true; }
+		}
+		spot = Vector2.zero;
+		return false;
+	}
 
 }

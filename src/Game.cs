@@ -573,7 +573,7 @@ public class Game : MonoBehaviour
     /// </summary>
     public void OnFailed()
     {
-        GameTimer.instance.SetSpeed(0);
+        GameTimer.instance.SetSpeed(0, 0);
         Debug.Log("failed");
 
         GameObject ui = GameObject.Find("UI");

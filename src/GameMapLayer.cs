@@ -5,7 +5,7 @@ using UnityEngine;
 using Newtonsoft.Json.Linq;
 using Debug = UnityEngine.Debug;
 
-public class GameMapLayer
+public class GameMapLayer : TileLayer
 {
     public static int BASE = 0;
     public static int INDOORS = 1;
@@ -14,6 +14,7 @@ public class GameMapLayer
     public static int UNDERGROUND = 4;
     public static int DEBUG = 5;
     public static int OVERLAYS = 6;
+    public static int GRASS = BASE, FLOOR = INDOORS, FLOORS = WALLS;
 
     public int layerNumber;
 
@@ -145,7 +146,7 @@ public class GameMapLayer
         return tiles[y][x];
     }
 
-    public GameTile GetTileAt(Vector2 coord)
+    public override GameTile GetTileAt(Vector2 coord)
     {
         return GetTileAt((int)coord.x, (int)coord.y);
     }

@@ -94,8 +94,7 @@ public class GetPickedUpTask : PassengerTask
                 yield return null; // no seriously, without this, unity can freeze for infinity.
                 agent.Log("PickupTask.NotYetReady -> Wander");
                 yield return Async(agent.mm.WanderNearby(
-                    () => { return vehicleReady() || LEAVENOW; }, 
-                    wanderTime: 5f
+                    () => { return vehicleReady() || LEAVENOW; }
                 ));
             }
 

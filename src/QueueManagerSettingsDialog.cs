@@ -15,10 +15,10 @@ public class QueueManagerSettingsDialog : MonoBehaviour {
     public void SetManager(SmartQueueManager manager) {
         this.manager = manager;
         // Index 0 is ENTRY_INDEX; every other mode shows as 1, round robin.
-        dropdown.value = manager.mode == SmartQueueManager.Mode.ENTRY_INDEX ? 0 : 1;
+        dropdown.value = manager.mode == SmartQueueManager.Mode.FIFO ? 0 : 1;
     }
 
     private void onValueChanged() {
-        manager.SetMode(dropdown.value == 0 ? SmartQueueManager.Mode.ENTRY_INDEX : SmartQueueManager.Mode.ROUND_ROBIN);
+        manager.SetMode(dropdown.value == 0 ? SmartQueueManager.Mode.FIFO : SmartQueueManager.Mode.Priority);
     }
 }

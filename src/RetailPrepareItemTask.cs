@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using Agent;
-using Util = Agent.Util;
 using Context = Newtonsoft.Json.JsonPropertyAttribute;
 using Newtonsoft.Json;
 
@@ -65,14 +64,14 @@ public class RetailPrepareItemTask : Task {
 		if(food_sprite == null){
 			food_sprite = CreateSprite(food.UncookedSprite == null ? food.sprite.name : food.UncookedSprite.name).GetComponent<Prefab>();
 		}
-		agent.GrabObject(food_sprite, relativeScale:true);
+		agent.GrabObject(food_sprite, mutable: true);
 		food_sprite.transform.localPosition = food.spriteOffset + new Vector2(0, 0.2f);
 		
 		this.MoveNext();
 	}
 	
 	private IEnumerator ReturnToCart(){
-		agent.GrabObject(food_sprite, relativeScale:true);
+		agent.GrabObject(food_sprite, mutable: true);
 		food_sprite.transform.localPosition = food.spriteOffset + new Vector2(0, 0.2f);
 
 		// if order suddenly became not workable, toss out the sprite and cancel task
@@ -90,7 +89,7 @@ public class RetailPrepareItemTask : Task {
 		while(!agent.mm.isOnLocation) yield return null;
 
 		agent.OnMovement(order.Prep_marker.GetMarker().direction);
-		agent.DropObject(food_sprite, relativeScale: true);
+		agent.DropObject(food_sprite);
 		// The tray position uses the first food's offset for every item, not this item's offset.
 		order.PutOnTray(food_sprite, order.food[0].spriteOffset);
 		
@@ -113,14 +112,14 @@ public class RetailPrepareItemTask : Task {
 		AkSoundEngine.PostEvent("Prep_Table_Grab", order.PrepCart.gameObject);
 
 		// prefab will be sent along with deliver task and activated there
-		agent.GrabObject(food_sprite, relativeScale:true);
+		agent.GrabObject(food_sprite, mutable: true);
 
 		while(!agent.mm.MoveTo(appliance.GetComponent<PlaceableObject>().GetPossibleMarkers(this.agent)[0].worldPosition())){
 			agent.ShowThoughtBubble("unable 120");
 			yield return null;
 		}
 		while(!agent.mm.isOnLocation) yield return null;
-		agent.DropObject(food_sprite, relativeScale:true);
+		agent.DropObject(food_sprite);
 
 		// An appliance with a child object shows that child while cooking, and the food sprite is
 		// hidden until delivery turns it back on.
@@ -136,13 +135,13 @@ public class RetailPrepareItemTask : Task {
 	}
 	
 	private IEnumerator PlaceFoodOnTray(){
-		agent.GrabObject(food_sprite.GetComponent<Prefab>(), relativeScale:true);
+		agent.GrabObject(food_sprite.GetComponent<Prefab>(), mutable: true);
 		while(!agent.mm.MoveTo(order.Prep_marker.GetMarker().worldPosition())){
 			agent.ShowThoughtBubble("unable 146");
 			yield return null;
 		}
 		while(!agent.mm.isOnLocation) yield return null;
-		agent.DropObject(food_sprite.GetComponent<Prefab>(), relativeScale:true);
+		agent.DropObject(food_sprite.GetComponent<Prefab>());
 		order.PutOnTray(food_sprite, order.food[0].spriteOffset);
 
 		// if order suddenly became not workable, toss out the sprite and cancel task

@@ -400,7 +400,7 @@ public class Spawner: MonoBehaviour {
                     RequestVehicle(
                         ObjectPool.current.Fetch<Vehicle>(
                             RandomInstance.rand.NextDouble() < 0 ? "Vehicles/Passenger Taxi" : "Vehicles/Passenger Vehicle",
-                            callback: (vehicle) => {
+                            configure: (vehicle) => {
                                 vehicle.description = "pax";
                                 vehicle.initialState = BaseAgent.State.InboundDropoff;
                                 vehicle.Capacity = nPassengers;
@@ -422,7 +422,7 @@ public class Spawner: MonoBehaviour {
                 RequestVehicle(
                     ObjectPool.current.Fetch<Vehicle>(
                         "Vehicles/Passenger Bus",
-                        callback: (vehicle) => {
+                        configure: (vehicle) => {
                             vehicle.description = "pax";
                             vehicle.initialState = BaseAgent.State.InboundDropoff;
                             vehicle.Capacity = tech_busCapacity;
@@ -529,7 +529,7 @@ public class Spawner: MonoBehaviour {
         RequestVehicle(
             ObjectPool.current.Fetch<Vehicle>(
                 "Vehicles/PassengerVehicle1",
-                callback: (vehicle) => {
+                configure: (vehicle) => {
                     vehicle.description = "debug";
                     vehicle.initialState = BaseAgent.State.Leaving;
                 }

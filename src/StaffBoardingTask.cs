@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using Agent;
-using Util = Agent.Util;
 using Newtonsoft.Json;
 using Context = Newtonsoft.Json.JsonPropertyAttribute;
 

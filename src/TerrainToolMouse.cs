@@ -87,7 +87,7 @@ public class TerrainToolMouse : MonoBehaviour {
 										// The absolute value is shown, so a refund and a charge of
 										// the same amount read the same. "C0" formats as currency
 										// with no decimals.
-										indicator.ArbitraryText = tool.name + "\nCost: " + Mathf.Abs(tool.ExpectedCost()).ToString("C0");
+										indicator.ArbitraryText = tool.name + "\nCost: " + System.Math.Abs(tool.ExpectedCost()).ToString("C0");
 										foreach(var error in tool.getUniqueErrors(indicator.CoveredGameCoords())){
 												indicator.ArbitraryText += "\n<color=red><size=16>" + error + "</size></color>";
 										}

@@ -36,7 +36,7 @@ public class UseBenchTask: PassengerTask {
     }
 
     public static IEnumerator Sit(Agent.Passenger agent, SmartObject bench){
-        if (bench.placeableObject.facing != PlaceableObject.FacingDirection.North){
+        if (bench.placeableObject.facing != PlaceableObject.Orientation.Back){
             agent.appearance.BendLegs(true);
         }
         yield return true;

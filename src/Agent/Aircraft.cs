@@ -852,19 +852,19 @@ namespace Agent
 
 		public IEnumerator LeaveGate_Enter()
 		{
-			am.path = new Path();
+			am.path = new CooperativeAstar.Path();
 			// Waits until the taxiway next to the gate is reserved so pushback does not drive into
 			// another aircraft.
 			while (!flight.gate.SecureAdjacentTaxiway(out am.path.reservations, this)) {
 				yield return Util.WaitForGameMinutes(1f);
 			}
 			
-			if (flight.gate.connectorState != AircraftGate.ConnectorState.Empty) {
+			if (flight.gate.connectorState != AircraftGate.ConnectorState.Undocked) {
 				while (!flight.gate.Undock(this)) {
 					yield return null;
 				}
 
-				while (flight.gate.connectorState != AircraftGate.ConnectorState.Empty) {
+				while (flight.gate.connectorState != AircraftGate.ConnectorState.Undocked) {
 					yield return null;
 				}
 				
@@ -1089,7 +1089,7 @@ namespace Agent
 			}
 			
 			if (desks.Count > 0) {
-				enqueuedTasks.Add(Game.current.tasks.Enqueue(Task.QueueType.Staff, new LuggageTask_Indoors(flight, desks)));
+				enqueuedTasks.Add(Game.current.tasks.Enqueue(Task.QueueType.Staff, new LuggageTask_Indoors(flight, desks, true)));
 			} else {
 				addStatus(Status.BaggageLoadedIndoors);
 			}

@@ -158,7 +158,7 @@ namespace Agent
             foreach(GameObject go in currentZone.AllGameObjects())
             {
                 RetailObject retail = go.GetComponent<RetailObject>();
-                if(retail != null && retail.NeededToRefill() > 0)
+                if(retail != null && retail.NeededToRefill(null) > 0)
                 {
                     // Uses the first marker only, so this throws if the counter offers the laborer
                     // no marker.
@@ -268,7 +268,7 @@ namespace Agent
 
         private void SpawnDude()
         {
-            dude = ObjectPool.current.Fetch<BaseAgent>("Staff/Laborer", (staff) => 
+            dude = ObjectPool.current.Fetch<BaseAgent>("Staff/Laborer", configure: (staff) => 
             {
                 staff.initialState = BaseAgent.State.None;
                 // The laborer is spawned with no state machine state and no movement forces, so it

@@ -115,7 +115,7 @@ namespace Agent
 
             initialState = State.CheckNeeds;
             // About 30% of passengers use business queues.
-            queueType = (UnityEngine.Random.value < 0.3f) ? SmartQueue.Type.Business : SmartQueue.Type.Normal;
+            queueType = (UnityEngine.Random.value < 0.3f) ? SmartQueue.Type.FirstClass : SmartQueue.Type.Coach;
             personality = Personality.Default;
 
         	needs = gameObject.GetComponent<NeedManager>();
@@ -345,8 +345,8 @@ namespace Agent
         public override void OnMovement (Vector2 directionVector) {
             // Facing front or back shows the side view of the bag, and facing left or right shows
             // the front view.
-            if (CarryOn_Front != null && base.NewFacing(directionVector) != AgentAppearance.Facing.None) {
-                if (base.NewFacing(directionVector) == AgentAppearance.Facing.Front || base.NewFacing(directionVector) == AgentAppearance.Facing.Back)
+            if (CarryOn_Front != null && NewFacing(directionVector) != AgentAppearance.Facing.None) {
+                if (NewFacing(directionVector) == AgentAppearance.Facing.Front || NewFacing(directionVector) == AgentAppearance.Facing.Back)
                     appearance.Accessory = CarryOn_Side;
                 else
                     appearance.Accessory = CarryOn_Front;

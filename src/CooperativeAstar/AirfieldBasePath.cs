@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using DG.Tweening;
 
 namespace CooperativeAstar {
 	/// <summary>
@@ -149,7 +150,7 @@ namespace CooperativeAstar {
 		Arrow arrow = null;
 		private void ShowSeekVector(Agent.AircraftMovement vm, Vector2 seek) {
 		    if (this.arrow == null) {
-		        this.arrow = Util.Create3D("Arrow").GetComponent<Arrow>();
+		        this.arrow = Util.Create3D("Arrow", Vector3.zero).GetComponent<Arrow>();
 		    }
 		    
 		    this.arrow.SortingLayerName = "UI";

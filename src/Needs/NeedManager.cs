@@ -184,7 +184,7 @@ namespace Needs {
 			SetScope(ObjectCache.instance.FilterSmartObjects(type));
 		}
 
-		public void SetScope(Zone zone, Type[] validTypes) {
+		public void SetScope(Zone zone, params Type[] validTypes) {
 			isScoped = true;
 
 			List<SmartObject> objs = new List<SmartObject>();

@@ -214,8 +214,8 @@ namespace TerrainTools {
                             RequiredMaterials [tile.name]++;
 
                             // These tools only count tiles; they add no material cost or build
-                            // request. `name` here may already be the override.
-                            if (this is ZoneTool || name == "清除" || name == "Demolish")
+                            // request.
+                            if (this is ZoneTool || this.name == "清除" || this.name == "Demolish")
                                 continue;
 
                             // 这不是一个非常优雅的解决方法，但它应该可以工作

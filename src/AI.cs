@@ -1,0 +1,2 @@
+// Namespace that Agent/Janitor.cs imports; it holds no types.
+namespace AI { }

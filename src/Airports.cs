@@ -1,0 +1,2 @@
+// Namespace that SatisfactionRating.cs imports; it holds no types.
+namespace Airports { }

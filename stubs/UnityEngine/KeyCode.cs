@@ -1,0 +1,47 @@
+// Stands in for the Unity engine's UnityEngine.KeyCode, with the engine's values.
+namespace UnityEngine
+{
+    public enum KeyCode
+    {
+        None = 0,
+        Tab = 9,
+        Escape = 27,
+        Space = 32,
+        Alpha1 = 49,
+        Alpha2 = 50,
+        Alpha3 = 51,
+        A = 97,
+        B = 98,
+        C = 99,
+        D = 100,
+        E = 101,
+        F = 102,
+        G = 103,
+        H = 104,
+        I = 105,
+        J = 106,
+        K = 107,
+        L = 108,
+        M = 109,
+        N = 110,
+        O = 111,
+        P = 112,
+        Q = 113,
+        R = 114,
+        S = 115,
+        T = 116,
+        U = 117,
+        V = 118,
+        W = 119,
+        X = 120,
+        Y = 121,
+        Z = 122,
+        Home = 278,
+        End = 279,
+        PageUp = 280,
+        PageDown = 281,
+        LeftShift = 304,
+        LeftControl = 306,
+        LeftCommand = 310
+    }
+}

@@ -1,0 +1,15 @@
+// Stands in for the Unity engine's UnityEngine.Ray.
+namespace UnityEngine
+{
+    public struct Ray
+    {
+        public Ray(Vector3 origin, Vector3 direction)
+        {
+            this.origin = origin;
+            this.direction = direction;
+        }
+
+        public Vector3 origin { get; }
+        public Vector3 direction { get; }
+    }
+}
