@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using UnityEngine;
 
 /// <summary>
-/// A* over the map's cells, for walkers and for bags on conveyors. Moves go eight ways but never
-/// cut the corner of a closed cell; a step costs its length plus the cost objects and queues have
-/// added to the cell it enters. Cells without the searched property are closed unless walls may be
-/// crossed; the goal cell itself can always be entered.
+/// A* over the map's cells, for walkers and for bags on conveyors. Walkers move eight ways but
+/// never cut the corner of a closed cell, bags four; a step costs its length plus the cost objects
+/// and queues have added to the cell it enters. Cells without the searched property are closed
+/// unless walls may be crossed; the goal cell itself can always be entered.
 /// </summary>
 public class AStar_Friendly
 {
@@ -108,6 +108,8 @@ public class AStar_Friendly
                     Node next = nodes[y * width + x];
                     if (next.closedIn == search || (next != target && !IsOpen(x, y))) continue;
                     bool diagonal = dx != 0 && dy != 0;
+                    // Bags keep to the belts' straight runs; only walkers and drivers cut across.
+                    if (diagonal && property == Cell.Property.Conveyer) continue;
                     if (diagonal && (!IsOpen(current.x + dx, current.y) || !IsOpen(current.x, current.y + dy))) continue;
 
                     float g = current.g + (diagonal ? DIAGONAL : 1f) + map.GetCell(x, y).AddedCost(property);

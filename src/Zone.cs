@@ -156,7 +156,7 @@ public class Zone
         {
             GameTile tile = GameTile.Create(coords, tool.spriteName);
             tile.constructionState = GameTile.State.Finished;
-            Game.current.Map().layers[LAYER].AddTile(tile, updateSpriteBuffer: true);
+            Game.current.Map().layers[LAYER].AddTile(tile, true);
         }
         Game.current.Map().layers[LAYER].TileMesh().EnableCommitMode();
     }

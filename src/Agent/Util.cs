@@ -70,7 +70,8 @@ namespace Agent
             foreach (Vector2 v in candidates)
             {
                 float distance = Vector2.Distance(start, v);
-                if (distance <= maxDistance && distance < best && Cell.At(v).availableCapacity > 0)
+                Cell cell = Cell.At(v);
+                if (distance <= maxDistance && distance < best && cell != null && cell.availableCapacity > 0)
                 {
                     best = distance;
                     target = v;

@@ -493,7 +493,7 @@ namespace TerrainTools {
                 
                 foreach (GameTile tile in selection) {
                     tile.constructionState = GameTile.State.Finished;
-                    _game.Map().layers [tile.layerNumber].AddTile (tile, overwrite: true);
+                    _game.Map().layers [tile.layerNumber].AddTile (tile, true);
                     tile.Reload (true);
                     tile.ReloadNeighbors ();
                     if (!(this is ZoneTool)) {

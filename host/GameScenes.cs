@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+/// <summary>
+/// Does the engine's part of starting the game: the scene files are not shipped, so the objects of
+/// each scene are built here in code, with the inspector fields the scene sets. Objects are made
+/// inactive and switched on once wired, Game first, as the project's execution order has it.
+/// </summary>
+public static class GameScenes
+{
+    static readonly List<GameObject> roots = new List<GameObject>();
+
+    /// <summary>Hands the scene loader to the engine and loads the first scene.</summary>
+    public static void Launch()
+    {
+        SceneManager.sceneLoader = Build;
+        SceneManager.LoadScene("Scenes/GameLoader");
+    }
+
+    public static void Build(string scene)
+    {
+        roots.Clear();
+        switch (scene) {
+            case "Scenes/GameLoader":
+                Root("GameLoader", typeof(GameLoader));
+                break;
+            case "Scenes/Demo":
+                BuildDemo();
+                break;
+            default:
+                Debug.LogError("No such scene: " + scene);
+                return;
+        }
+        foreach (var go in roots) go.SetActive(true);
+    }
+
+    static GameObject Root(string name, params Type[] components)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        foreach (var t in components) go.AddComponent(t);
+        roots.Add(go);
+        return go;
+    }
+
+    static GameObject Child(GameObject parent, string name, params Type[] components)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        foreach (var t in components) go.AddComponent(t);
+        return go;
+    }
+
+    static T Widget<T>(GameObject parent, string name) where T : Component
+    {
+        return Child(parent, name, typeof(RectTransform), typeof(T)).GetComponent<T>();
+    }
+
+    static void BuildDemo()
+    {
+        // The Game object comes first: the other scripts read Game.current in their Awake.
+        var gameObject = Root("Game", typeof(Game), typeof(GameMoney), typeof(FlowFieldMovement), typeof(SFX));
+        Child(gameObject, "Map", typeof(GameMap));
+        var game = gameObject.GetComponent<Game>();
+        game.tileResolution = 32;
+        game.airlineConcernNegative = new AnimationCurve(new Keyframe(0, 0), new Keyframe(1, -1));
+
+        var camera = Root("Main Camera", typeof(Camera), typeof(CameraZoom), typeof(CameraMove));
+        camera.tag = "MainCamera";
+
+        Root("RoadNodes Container");
+        Root("Base Underlay", typeof(SpriteRenderer));
+        Root("ObjectPool", typeof(ObjectPool));
+        Root("ObjectCache", typeof(ObjectCache));
+        Root("Zone Text Layer");
+        var spawner = Root("Spawner", typeof(Spawner)).GetComponent<Spawner>();
+        spawner.flightPassengerSpawnCurve = new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 1));
+        Root("FunctionalObjectManager", typeof(FunctionalObjectManager));
+        Root("DirtyFloorManager", typeof(DirtyFloorManager));
+        Root("TilePropertyDisplay", typeof(TilePropertyDisplay));
+        Root("Wind", typeof(Wind));
+        Child(Root("Weather", typeof(Weather_Precipitation)), "Precipitation", typeof(ParticleSystem));
+        foreach (var type in new[] { WallPolygons.WallTileTypes.Wall, WallPolygons.WallTileTypes.Fence }) {
+            var walls = Root(type + " Polygons", typeof(WallPolygons), typeof(SFPolygon)).GetComponent<WallPolygons>();
+            walls.WallTileType = type;
+            walls.SFPolygonInstance = walls.GetComponent<SFPolygon>();
+        }
+
+        // The UI canvas, with the UIManager and the placement indicator on one object.
+        var ui = Root("UI", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(CanvasGroup), typeof(UIButtons));
+        var manager = Child(ui, "UIManager", typeof(RectTransform), typeof(UIManager), typeof(PlacementIndicator));
+        game.ui = manager.GetComponent<UIManager>();
+        var indicator = manager.GetComponent<PlacementIndicator>();
+        indicator.x_text = Child(manager, "x", typeof(TMPro.TextMeshPro));
+        indicator.y_text = Child(manager, "y", typeof(TMPro.TextMeshPro));
+        indicator.arbitrary_text = Child(manager, "text", typeof(TMPro.TextMeshPro));
+        indicator.IndicatorText = indicator.arbitrary_text;
+
+        // The clock, with its speed buttons and the lights it moves.
+        var timer = Child(ui, "GameTimer", typeof(RectTransform), typeof(Text), typeof(GameTimer)).GetComponent<GameTimer>();
+        timer.btnGameSpeed0 = Widget<Button>(ui, "Pause");
+        timer.btnGameSpeed1 = Widget<Button>(ui, "Speed 1");
+        timer.btnGameSpeed2 = Widget<Button>(ui, "Speed 2");
+        timer.btnGameSpeed3 = Widget<Button>(ui, "Speed 3");
+        timer.theSunLight = Root("Sun Light", typeof(RectTransform), typeof(SFDirectionalLight)).GetComponent<SFDirectionalLight>();
+        timer.theIndoorLight = Root("Indoor Light", typeof(RectTransform), typeof(SFDirectionalLight)).GetComponent<SFDirectionalLight>();
+        game.timer = timer;
+
+        // The balance at the top, and the line items that show each change.
+        var money = gameObject.GetComponent<GameMoney>();
+        money.TopMoneyDisplay = Child(ui, "Money", typeof(RectTransform));
+        Child(money.TopMoneyDisplay, "Balance", typeof(RectTransform), typeof(Text), typeof(Outline));
+        money.txtMoneyIndicatorContainer = Child(ui, "Money Changes", typeof(RectTransform));
+        money.prefab_MoneyIndicatorLineItem = Child(ui, "Money Change", typeof(RectTransform), typeof(Text), typeof(CanvasRenderer));
+        money.prefab_MoneyIndicatorLineItem.SetActive(false);
+
+        game.txtPassengerSatisfaction = Widget<Text>(ui, "Passenger Satisfaction");
+        game.txtAirlineSatisfaction = Widget<Text>(ui, "Airline Satisfaction");
+
+        BuildSettings(ui, game, camera);
+    }
+
+    static void BuildSettings(GameObject ui, Game game, GameObject camera)
+    {
+        var settings = Child(ui, "Preferences", typeof(RectTransform), typeof(UIGlobalSettings)).GetComponent<UIGlobalSettings>();
+        settings.zoomController = camera.GetComponent<CameraZoom>();
+        settings.moveController = camera.GetComponent<CameraMove>();
+        settings.ZoomCentering = Widget<Dropdown>(ui, "Zoom Centering");
+        settings.CameraZoomSpeed = Widget<Slider>(ui, "Zoom Speed");
+        settings.CameraPanSpeed = Widget<Slider>(ui, "Pan Speed");
+        settings.EdgeScrolling = Widget<Switch>(ui, "Edge Scrolling");
+        settings.ZoneOverlays = Widget<Switch>(ui, "Zone Overlays");
+        settings.GameVolume = Widget<Slider>(ui, "Game Volume");
+        settings.CrowdVolume = Widget<Slider>(ui, "Crowd Volume");
+        settings.Autosave = Widget<Switch>(ui, "Autosave");
+        settings.AutosaveInterval = Widget<Dropdown>(ui, "Autosave Interval");
+        settings.InstantBuild = Widget<Switch>(ui, "Instant Build");
+        settings.DebugView = Widget<Dropdown>(ui, "Debug View");
+        game.globalGameSettings = settings;
+
+        var newGame = Child(ui, "New Game", typeof(RectTransform), typeof(UINewGame)).GetComponent<UINewGame>();
+        newGame.GameMode_Dropdown = Widget<Dropdown>(ui, "Game Mode").gameObject;
+        newGame.MapSize_Dropdown = Widget<Dropdown>(ui, "Map Size").gameObject;
+        newGame.Weather_Toggle = Widget<Switch>(ui, "Weather").gameObject;
+        newGame.Events_Toggle = Widget<Switch>(ui, "Events").gameObject;
+        newGame.Tutorial_Toggle = Widget<Switch>(ui, "Tutorial").gameObject;
+        newGame.CleanSlateStart_Toggle = Widget<Switch>(ui, "Clean Slate").gameObject;
+        newGame.gameObject.SetActive(false);
+        game.newGameDialog = newGame;
+
+        var video = Child(ui, "Graphics", typeof(RectTransform), typeof(UIGraphicsSettings)).GetComponent<UIGraphicsSettings>();
+        video.fullScreen = Widget<Switch>(ui, "Full Screen");
+        video.vsync = Widget<Switch>(ui, "VSync");
+        video.resolutionDropdown = Widget<Dropdown>(ui, "Resolution");
+        video.qualityDropdown = Widget<Dropdown>(ui, "Quality");
+        video.UIScale = Widget<Dropdown>(ui, "UI Scale");
+        video.confirmationBox = Child(ui, "Confirm Resolution", typeof(RectTransform));
+        Widget<Button>(video.confirmationBox, "Keep");
+        Widget<Button>(video.confirmationBox, "Revert");
+        video.confirmationBox.SetActive(false);
+        video.text = Widget<TMPro.TextMeshProUGUI>(video.confirmationBox, "Countdown");
+        game.videoSettingsDialog = video;
+    }
+
+    /// <summary>The texts of the UI that are showing, one line each, since nothing is drawn.</summary>
+    public static IEnumerable<string> VisibleTexts()
+    {
+        foreach (var text in UnityEngine.Object.FindObjectsOfType<Text>()) {
+            if (text.isActiveAndEnabled && !string.IsNullOrEmpty(text.text))
+                yield return text.name + ": " + text.text.Replace("\n", " ");
+        }
+    }
+}
