@@ -71,6 +71,7 @@ public static class GameScenes
         var camera = Root("Main Camera", typeof(Camera), typeof(CameraZoom), typeof(CameraMove));
         camera.tag = "MainCamera";
 
+        Root("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
         Root("RoadNodes Container");
         Root("Base Underlay", typeof(SpriteRenderer));
         Root("ObjectPool", typeof(ObjectPool));
@@ -91,7 +92,13 @@ public static class GameScenes
 
         // The UI canvas, with the UIManager and the placement indicator on one object.
         var ui = Root("UI", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(CanvasGroup), typeof(UIButtons));
-        var manager = Child(ui, "UIManager", typeof(RectTransform), typeof(UIManager), typeof(PlacementIndicator));
+        // The mouse controllers sit beside it, off until the UIManager turns them on.
+        var manager = Child(ui, "UIManager", typeof(RectTransform), typeof(UIManager), typeof(PlacementIndicator),
+            typeof(ObjectPlacementMouseController), typeof(StaffPlacementMouseController), typeof(RoadPlacementController),
+            typeof(QueuesMouseController), typeof(ObjectExtendMouseController), typeof(TerrainToolMouse), typeof(UISelectableObject));
+        foreach (var controller in manager.GetComponents<MonoBehaviour>()) {
+            if (!(controller is UIManager)) controller.enabled = false;
+        }
         game.ui = manager.GetComponent<UIManager>();
         var indicator = manager.GetComponent<PlacementIndicator>();
         indicator.x_text = Child(manager, "x", typeof(TMPro.TextMeshPro));
@@ -121,6 +128,65 @@ public static class GameScenes
         game.txtAirlineSatisfaction = Widget<Text>(ui, "Airline Satisfaction");
 
         BuildSettings(ui, game, camera);
+        BuildPanels(ui, manager.GetComponent<UIManager>(), camera);
+    }
+
+    static T Panel<T>(GameObject ui, string name) where T : UIModal
+    {
+        var panel = Child(ui, name, typeof(RectTransform), typeof(T));
+        panel.SetActive(false);
+        var modal = panel.GetComponent<T>();
+        modal.ContentContainer = Child(panel, "Content", typeof(RectTransform));
+        modal.prefabButton = Child(panel, "Button", typeof(RectTransform), typeof(Image), typeof(Button), typeof(UIModalButton));
+        Widget<Text>(modal.prefabButton, "Text");
+        modal.prefabButton.SetActive(false);
+        return modal;
+    }
+
+    static void BuildPanels(GameObject ui, UIManager manager, GameObject camera)
+    {
+        var hover = Child(ui, "Hover Box", typeof(RectTransform), typeof(UIHoverBox), typeof(LayoutElement));
+        var box = hover.GetComponent<UIHoverBox>();
+        box.txtHeading = Widget<Text>(hover, "Heading");
+        box.txtSubHeading = Widget<Text>(hover, "Sub Heading");
+        box.txtOtherText = Widget<Text>(hover, "Other Text");
+        Widget<LayoutElement>(hover, "Layout");
+        hover.SetActive(false);
+        manager.HoverBox = box;
+
+        var note = Child(ui, "Notification", typeof(RectTransform), typeof(UINotification));
+        var notification = note.GetComponent<UINotification>();
+        notification.txtTitle = Widget<Text>(note, "Title");
+        notification.txtMessage = Widget<Text>(note, "Message");
+        notification.btnDismiss = Widget<Button>(note, "Dismiss");
+        note.SetActive(false);
+        manager.notification = notification;
+
+        var buttons = ui.GetComponent<UIButtons>();
+        buttons.cameraMove = camera.GetComponent<CameraMove>();
+        buttons.cameraZoom = camera.GetComponent<CameraZoom>();
+        buttons.objectsModal = Panel<UIModal_Objects>(ui, "Objects").gameObject;
+        Panel<UIModal_Staff>(ui, "Staff");
+        Panel<UIModal_Tileset>(ui, "Tileset");
+        Panel<UIModal_Queues>(ui, "Queues");
+        Panel<UIModal_Reports>(ui, "Reports");
+        buttons.rwyupgradesModal = Panel<UIModal_RunwayUpgrades>(ui, "Runway Upgrades");
+        buttons.zonesModal = Panel<UIModal_Zones>(ui, "Zones");
+        ui.GetComponentInChildren<UIGlobalSettings>(true).zonesController = buttons.zonesModal;
+        var utilities = Panel<UIModal_Utilities>(ui, "Utilities");
+        utilities.toggleUnderground = Widget<Toggle>(utilities.gameObject, "Underground").gameObject;
+        buttons.utilitiesModal = utilities.gameObject;
+        manager.utilityController = utilities;
+
+        // The tutorial, with its steps off until it turns them on one by one.
+        var tutorialObject = Child(ui, "Tutorial", typeof(RectTransform), typeof(SimAirportTutorial), typeof(TutorialStep));
+        var tutorial = tutorialObject.GetComponent<SimAirportTutorial>();
+        tutorial.Heading = Widget<Text>(tutorialObject, "Heading");
+        tutorial.Body = Widget<Text>(tutorialObject, "Body");
+        tutorial.NextBtn = Widget<Button>(tutorialObject, "Next");
+        tutorial.PrevBtn = Widget<Button>(tutorialObject, "Previous");
+        tutorialObject.GetComponent<TutorialStep>().enabled = false;
+        buttons.tutorial = tutorialObject;
     }
 
     static void BuildSettings(GameObject ui, Game game, GameObject camera)

@@ -84,7 +84,8 @@ public class Cell
             case Property.Wall:
                 return map.layers[GameMapLayer.WALLS].GetTileAt(x, y) != null ? 0f : 1f;
             case Property.Conveyer:
-                return Game.current.c2.data[y][x];
+                float[][] conveyors = Game.current.c2.data;
+                return y < conveyors.Length && x < conveyors[y].Length ? conveyors[y][x] : 1f;
             case Property.Immutable:
                 RoadNode road = map.roadNodes[y][x];
                 return road != null && road.immutable ? 0f : 1f;

@@ -33,13 +33,17 @@ public class FlowFieldPathfinder
 
     /// <summary>
     /// Queues a new field towards the destinations, stored under id when done; a request for the
-    /// same id still waiting in the queue is replaced.
+    /// same id still waiting in the queue is replaced. Searches go ahead of waiting repairs, so a
+    /// building that changes many cells does not hold up the zones' new fields.
     /// </summary>
     public void FindPath(List<Cell> destinations, int id, string modifier = null, string tag = null)
     {
         ThreadedJob running = isRunning ? jobs[0] : null;
         jobs.RemoveAll(j => j != running && j is SearchPathJob && ((SearchPathJob)j).zoneIndex == id);
-        jobs.Add(new SearchPathJob(destinations, id, this, modifier, tag));
+        int firstRepair = jobs.FindIndex(j => j != running && j is FlowFieldChangeJob);
+        SearchPathJob job = new SearchPathJob(destinations, id, this, modifier, tag);
+        if (firstRepair < 0) jobs.Add(job);
+        else jobs.Insert(firstRepair, job);
     }
 
     /// <summary>

@@ -66,6 +66,7 @@ public class GameMap : MonoBehaviour
     private Cell[][] cells;
     private bool batchCellUpdate;
     private HashSet<Cell> changedCells = new HashSet<Cell>();
+    private List<GameMapLayer> allLayers = new List<GameMapLayer>();
     private HashSet<Vector2> dividerTiles = new HashSet<Vector2>();
     private int dividerTilesFrame = -1;
 
@@ -77,6 +78,12 @@ public class GameMap : MonoBehaviour
         if (UnlitDefaultMaterial == null) UnlitDefaultMaterial = new Material(Shader.Find("Sprites/Default"));
         if (IndoorObjectMaterial == null) IndoorObjectMaterial = new Material(Shader.Find("Sprites/Diffuse"));
         if (OutdoorParticleMaterial == null) OutdoorParticleMaterial = new Material(Shader.Find("Particles/Additive"));
+        // The layers exist, empty, from the start: the placement indicator and the debug view take
+        // theirs before the game sets the map up.
+        if (Game.current != null && Game.current.Map() == this)
+        {
+            InitializeLayers(null);
+        }
     }
 
     void Update()
@@ -125,23 +132,7 @@ public class GameMap : MonoBehaviour
         pathfinderFlow = new FlowFieldPathfinder();
         vehiclePathfinder = new VehiclePathfinder();
 
-        // Each layer joins the list before it is filled, so tiles reloading on it find it; the
-        // layers above are not there yet, so a loaded ground tile leaves the walls on it alone.
-        foreach (GameMapLayer old in layers)
-        {
-            Destroy(old.gameObject);
-        }
-        layers = new List<GameMapLayer>();
-        for (int n = 0; n < game.numLayers; n++)
-        {
-            GameObject obj = new GameObject(n + " - " + LAYER_NAMES[n]);
-            obj.transform.SetParent(transform, false);
-            obj.AddComponent<TileMesh>();
-            GameMapLayer layer = new GameMapLayer(n);
-            layers.Add(layer);
-            layer.InitializeTerrain(obj, state);
-            layer.TileMesh().SetSortingLayer("Default", n);
-        }
+        InitializeLayers(state);
 
         if (state == null)
         {
@@ -167,6 +158,38 @@ public class GameMap : MonoBehaviour
                 zone.GenerateFlowfield();
                 zone.CalibrateTextAgain();
             }
+        }
+    }
+
+    /// <summary>
+    /// Makes the layer objects the first time, then (re)fills each layer in turn, for a new map or
+    /// from the save. A layer joins the list only when its turn comes, so a loaded ground tile that
+    /// reloads does not reach the walls layer above it, which is still to be filled.
+    /// </summary>
+    private void InitializeLayers(GameState state)
+    {
+        if (allLayers.Count == 0)
+        {
+            for (int n = 0; n < Game.current.numLayers; n++)
+            {
+                GameMapLayer layer = new GameMapLayer(n);
+                layer.gameObject = new GameObject(n + " - " + LAYER_NAMES[n]);
+                layer.gameObject.transform.SetParent(transform, false);
+                layer.gameObject.AddComponent<TileMesh>();
+                allLayers.Add(layer);
+            }
+        }
+        layers = new List<GameMapLayer>();
+        foreach (GameMapLayer layer in allLayers)
+        {
+            TileMesh mesh = layer.gameObject.GetComponent<TileMesh>();
+            foreach (MeshSector sector in mesh.mesh_sectors)
+            {
+                Destroy(sector.gameObject);
+            }
+            mesh.mesh_sectors.Clear();
+            layers.Add(layer);
+            layer.InitializeTerrain(layer.gameObject, state);
         }
     }
 
@@ -403,7 +426,7 @@ public class GameMap : MonoBehaviour
     {
         get
         {
-            if (dividerTilesFrame != Time.frameCount)
+            if (dividerTilesFrame != Time.frameCount && placeableObjects != null)
             {
                 HashSet<Vector2> found = new HashSet<Vector2>();
                 for (int y = 0; y < placeableObjects.Length; y++)

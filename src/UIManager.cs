@@ -76,6 +76,7 @@ public class UIManager : MonoBehaviour {
             GameMap map = Game.current.Map();
             if (map != null && map.IsDrawMode())
                 map.SetDrawObject(null);
+            lastTool = null;
         }
         controller.enabled = on;
     }
@@ -114,8 +115,10 @@ public class UIManager : MonoBehaviour {
         if (map.activeTool != lastTool) {
             lastTool = map.activeTool;
             TerrainToolMouse brush = GetComponent<TerrainToolMouse>();
-            if (lastTool != null && brush != null && !brush.enabled)
+            if (lastTool != null && brush != null && !brush.enabled) {
                 EnableDefault();
+                brush.OnSelectTool(lastTool);
+            }
         }
 
         if (Input.GetKeyDown(KeyCode.Escape))

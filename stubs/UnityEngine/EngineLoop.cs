@@ -4,7 +4,7 @@
 //   2. Time advances by frameStep (deltaTime = frameStep * Time.timeScale);
 //   3. Start, once, for enabled scripts on active objects that have not started;
 //   4. Update; 5. Invoke/InvokeRepeating due in game time; 6. coroutines; 7. LateUpdate;
-//   8. coroutines waiting for WaitForEndOfFrame; 9. the destruction asked for by Object.Destroy.
+//   8. Camera.onPostRender, then the coroutines waiting for WaitForEndOfFrame; 9. the destruction asked for by Object.Destroy.
 // An exception thrown by a message, coroutine or invoked method is logged with Debug.LogException
 // and the frame goes on.
 using System;
@@ -60,6 +60,7 @@ namespace UnityEngine
             RunCoroutines(false);
             foreach (var mb in live.ToArray())
                 if (mb.started && Runs(mb)) Messages.Call(mb, "LateUpdate");
+            Camera.PostRender();
             inEndOfFrame = true;
             RunCoroutines(true);
             inEndOfFrame = false;

@@ -32,9 +32,15 @@
 // Art (Sprite, Texture2D, Material, AudioClip, Font, Shader, Mesh ...) is not shipped: asked for
 // by path, an art type gives a blank placeholder named after the path's last part. A missing
 // asset of any other type loads as null, as in the engine.
+//
+// A sprite sheet (a texture sliced into named sprites) holds the names of its sprites:
+//     { "$sheet": [ "Floor01", "Wall_0", "Wall_1" ] }
+// LoadAll<Sprite> of its path gives one blank placeholder sprite of each name, in that order. A
+// sheet's path is matched ignoring case, as the engine does.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -87,6 +93,8 @@ namespace UnityEngine
 
         public static T[] LoadAll<T>(string path) where T : Object
         {
+            var sheet = typeof(T) == typeof(Sprite) ? LoadSheet(path.Replace('\\', '/').Trim('/')) : null;
+            if (sheet != null) return (T[])(object)sheet;
             var found = new List<T>();
             var dir = Path.Combine(root, path.Replace('\\', '/').Trim('/'));
             if (!Directory.Exists(dir)) return found.ToArray();
@@ -128,6 +136,18 @@ namespace UnityEngine
             art = (Object)Activator.CreateInstance(type, true);
             art.name = path.Substring(path.LastIndexOf('/') + 1);
             return cache[key] = art;
+        }
+
+        // The sprites of the sheet `path`, or null if it is no sheet.
+        static Sprite[] LoadSheet(string path)
+        {
+            var file = root;
+            foreach (var part in (path + ".json").Split('/'))
+                if (file != null) file = Directory.Exists(file) ? Array.Find(Directory.GetFileSystemEntries(file), e => string.Equals(Path.GetFileName(e), part, StringComparison.OrdinalIgnoreCase)) : null;
+            if (file == null || !File.Exists(file)) return null;
+            var names = JObject.Parse(File.ReadAllText(file))["$sheet"] as JArray;
+            path = file.Substring(root.Length, file.Length - root.Length - 5).Replace('\\', '/').Trim('/');
+            return names == null ? null : names.Select(n => (Sprite)Placeholder(path + "/" + (string)n, typeof(Sprite))).ToArray();
         }
 
         static Object LoadAsset(string path, Type type)
