@@ -61,7 +61,12 @@ public static class GameScenes
 
     static void BuildDemo()
     {
-        // The Game object comes first: the other scripts read Game.current in their Awake.
+        // The plain objects that Game.Awake and the others look up by name are there before them.
+        Root("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
+        Root("RoadNodes Container");
+        Root("Base Underlay", typeof(SpriteRenderer));
+        Root("Zone Text Layer");
+        // The Game object comes first of the scripts: the others read Game.current in their Awake.
         var gameObject = Root("Game", typeof(Game), typeof(GameMoney), typeof(FlowFieldMovement), typeof(SFX));
         Child(gameObject, "Map", typeof(GameMap));
         var game = gameObject.GetComponent<Game>();
@@ -71,12 +76,8 @@ public static class GameScenes
         var camera = Root("Main Camera", typeof(Camera), typeof(CameraZoom), typeof(CameraMove));
         camera.tag = "MainCamera";
 
-        Root("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
-        Root("RoadNodes Container");
-        Root("Base Underlay", typeof(SpriteRenderer));
         Root("ObjectPool", typeof(ObjectPool));
         Root("ObjectCache", typeof(ObjectCache));
-        Root("Zone Text Layer");
         var spawner = Root("Spawner", typeof(Spawner)).GetComponent<Spawner>();
         spawner.flightPassengerSpawnCurve = new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 1));
         Root("FunctionalObjectManager", typeof(FunctionalObjectManager));

@@ -124,7 +124,7 @@ public class DismantleTask : ConstructionTask
             yield return Util.WaitForGameSeconds(180);
             DismantleRoadNode();
         }
-        else if (behavior == "清除")
+        else if (behavior == "Clear")
         {
             yield return Util.WaitForGameMinutes(2);
             ClearCell();

@@ -60,7 +60,7 @@ public class UIModal_Tileset : UIModal {
             OnClickRoad("1way-road");
             return;
         }
-        if(name.Contains("出租车"))
+        if(name.Contains("Taxiway"))
         {
             OnClickRoad("taxi");
             return;

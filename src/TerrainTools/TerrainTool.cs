@@ -215,7 +215,7 @@ namespace TerrainTools {
 
                             // These tools only count tiles; they add no material cost or build
                             // request.
-                            if (this is ZoneTool || this.name == "清除" || this.name == "Demolish")
+                            if (this is ZoneTool || this.name == "Clear" || this.name == "Demolish")
                                 continue;
 
                             // 这不是一个非常优雅的解决方法，但它应该可以工作
@@ -258,7 +258,7 @@ namespace TerrainTools {
         public double ExpectedCost () {
             this.expectedCost = 0.0;
 
-            if (this.name == "清除" || this.name == "Demolish" || this is ZoneTool)
+            if (this.name == "Clear" || this.name == "Demolish" || this is ZoneTool)
                 return 0.0;
 
                     
@@ -385,7 +385,7 @@ namespace TerrainTools {
                 AddError (position, "Cannot be outdoors");
                 valid = false;
             }
-            if (name != "Demolish" && name != "清除") {
+            if (name != "Demolish" && name != "Clear") {
                 // Ground-layer and outdoor-only tools need layers 1 and 2 empty above them first.
                 if (layerNumber == 0 || requiresOutdoors) {
                     if (_game.Map().layers.Count >= 2 && _game.Map ().layers [1].GetTileAt (position) != null) {

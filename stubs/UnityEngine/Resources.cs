@@ -141,10 +141,11 @@ namespace UnityEngine
         // The sprites of the sheet `path`, or null if it is no sheet.
         static Sprite[] LoadSheet(string path)
         {
-            var file = root;
+            var found = new[] { root }.AsEnumerable();
             foreach (var part in (path + ".json").Split('/'))
-                if (file != null) file = Directory.Exists(file) ? Array.Find(Directory.GetFileSystemEntries(file), e => string.Equals(Path.GetFileName(e), part, StringComparison.OrdinalIgnoreCase)) : null;
-            if (file == null || !File.Exists(file)) return null;
+                found = found.Where(Directory.Exists).SelectMany(d => Directory.GetFileSystemEntries(d)).Where(e => string.Equals(Path.GetFileName(e), part, StringComparison.OrdinalIgnoreCase));
+            var file = found.Where(File.Exists).OrderBy(e => e, StringComparer.Ordinal).FirstOrDefault();
+            if (file == null) return null;
             var names = JObject.Parse(File.ReadAllText(file))["$sheet"] as JArray;
             path = file.Substring(root.Length, file.Length - root.Length - 5).Replace('\\', '/').Trim('/');
             return names == null ? null : names.Select(n => (Sprite)Placeholder(path + "/" + (string)n, typeof(Sprite))).ToArray();
