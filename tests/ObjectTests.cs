@@ -1,0 +1,44 @@
+using System.Linq;
+using Newtonsoft.Json;
+using UnityEngine;
+using Xunit;
+
+public class ObjectTests
+{
+    [Fact]
+    public void GuidFetchFindsARegisteredPrefab()
+    {
+        Start.NewGame();
+        var prefab = new GameObject("thing").AddComponent<Prefab>();
+        prefab.Register();
+        Assert.Same(prefab, GUID.Fetch(prefab.guid));
+        prefab.Register(4242);
+        Assert.Same(prefab, GUID.Fetch(4242));
+    }
+
+    [Fact]
+    public void ComponentDataComesBackThroughThePrefab()
+    {
+        Start.NewGame();
+        var bag = ObjectPool.current.Fetch("无可放置位/垃圾袋");
+        bag.GetComponent<TrashBag>().busy = true;
+        string saved = JsonConvert.SerializeObject(bag.GetComponent<Prefab>().GetComponentData(), GameSerializer.Settings());
+
+        var copy = ObjectPool.current.Fetch("无可放置位/垃圾袋");
+        copy.GetComponent<TrashBag>().busy = false;
+        copy.GetComponent<Prefab>().ConfigureComponents(JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, object>>(saved, GameSerializer.Settings()));
+        Assert.True(copy.GetComponent<TrashBag>().busy);
+    }
+
+    [Fact]
+    public void AssignmentsComeBackJoinedAfterLoad()
+    {
+        var game = Start.NewGame();
+        var assignments = game.assignments.GetAllAssignments();
+        Assert.NotEmpty(assignments);
+
+        var loaded = new AssignableObjectManager();
+        loaded.Load(JsonConvert.DeserializeObject<System.Collections.Generic.List<Assignment>>(JsonConvert.SerializeObject(assignments)));
+        Assert.Equal(assignments.Count, loaded.GetAllAssignments().Count);
+    }
+}

@@ -1,0 +1,53 @@
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>Starts the game as the host does, so every test runs against the scene the program builds.</summary>
+public static class Start
+{
+    public static Game NewGame(int frames = 5)
+    {
+        GameLoader.LoadCount = 0;
+        Debug.exceptionCount = 0;
+        GameScenes.Launch();
+        EngineLoop.RunFrames(frames);
+        return Game.current;
+    }
+}
+
+public class StartTests
+{
+    [Fact]
+    public void DefaultNewGameBuildsTheGateAndRuns()
+    {
+        var game = Start.NewGame();
+        Assert.True(Game.isLoaded);
+        Assert.Equal(160, game.size_x);
+        Assert.True(game._money.current_balance < 250000d);
+        Assert.True(game.Map().ZonesByType(Zone.ZoneType.Deliveries).Count > 0);
+        Assert.Equal(9, game.staff.Count);
+        Assert.Contains(game.agents, a => a is Agent.Janitor);
+
+        double before = GameTimer.instance.totalGameSeconds;
+        EngineLoop.RunFrames(300);
+        Assert.True(GameTimer.instance.totalGameSeconds > before);
+    }
+
+    [Fact]
+    public void CleanSlateFromTheNewGameDialogStartsOverWithNoGate()
+    {
+        var game = Start.NewGame();
+        var dialog = game.newGameDialog;
+        dialog.gameObject.SetActive(true);
+        dialog.CleanSlateStart_Toggle.GetComponent<Switch>().isOn = true;
+        dialog.BeginNewGame();
+        EngineLoop.RunFrames(5);
+
+        Assert.NotSame(game, Game.current);
+        Assert.Equal(1000000d, Game.current._money.current_balance);
+        Assert.Empty(Game.current.Runways_All);
+        Assert.Equal(2, GameLoader.LoadCount);
+    }
+}
