@@ -91,8 +91,8 @@ public static class GameScenes
             walls.SFPolygonInstance = walls.GetComponent<SFPolygon>();
         }
 
-        // The UI canvas, with the UIManager and the placement indicator on one object.
-        var ui = Root("UI", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(CanvasGroup), typeof(UIButtons));
+        // The UI canvas and its keyboard shortcuts, with the UIManager and the placement indicator on one object.
+        var ui = Root("UI", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(CanvasGroup), typeof(UIButtons), typeof(UIKeybinding));
         // The mouse controllers sit beside it, off until the UIManager turns them on.
         var manager = Child(ui, "UIManager", typeof(RectTransform), typeof(UIManager), typeof(PlacementIndicator),
             typeof(ObjectPlacementMouseController), typeof(StaffPlacementMouseController), typeof(RoadPlacementController),
@@ -138,9 +138,11 @@ public static class GameScenes
         panel.SetActive(false);
         var modal = panel.GetComponent<T>();
         modal.ContentContainer = Child(panel, "Content", typeof(RectTransform));
-        modal.prefabButton = Child(panel, "Button", typeof(RectTransform), typeof(Image), typeof(Button), typeof(UIModalButton));
+        // The button prefab: an active template, kept under an object that is never shown.
+        var assets = new GameObject(name + " Prefabs");
+        assets.SetActive(false);
+        modal.prefabButton = Child(assets, "Button", typeof(RectTransform), typeof(Image), typeof(Button), typeof(UIModalButton));
         Widget<Text>(modal.prefabButton, "Text");
-        modal.prefabButton.SetActive(false);
         return modal;
     }
 
@@ -162,6 +164,15 @@ public static class GameScenes
         notification.btnDismiss = Widget<Button>(note, "Dismiss");
         note.SetActive(false);
         manager.notification = notification;
+
+        // The inspector's dialog is in the scene, closed, so closing it before the first selection works.
+        var inspector = manager.GetComponent<UISelectableObject>();
+        inspector.dialog = (GameObject)UnityEngine.Object.Instantiate(Resources.Load("UI/Prefabs/SelectedObjectDialog"));
+        inspector.dialog.transform.SetParent(ui.transform, false);
+        inspector.dialog.SetActive(false);
+        inspector.txtTitle = inspector.dialog.transform.Find("MainWindow/Heading/Title").GetComponent<Text>();
+        inspector.BtnContainer = inspector.dialog.transform.Find("MainWindow/TabButtons").gameObject;
+        inspector.TabContainer = inspector.dialog.transform.Find("MainWindow/Tabs").gameObject;
 
         var buttons = ui.GetComponent<UIButtons>();
         buttons.cameraMove = camera.GetComponent<CameraMove>();
@@ -188,6 +199,74 @@ public static class GameScenes
         tutorial.PrevBtn = Widget<Button>(tutorialObject, "Previous");
         tutorialObject.GetComponent<TutorialStep>().enabled = false;
         buttons.tutorial = tutorialObject;
+
+        // The clock's speed buttons call the toolbar's handlers, as the scene wires them.
+        var timer = ui.GetComponentInChildren<GameTimer>(true);
+        timer.btnGameSpeed0.onClick.AddListener(buttons.Pause);
+        timer.btnGameSpeed1.onClick.AddListener(buttons.Speed1);
+        timer.btnGameSpeed2.onClick.AddListener(buttons.Speed2);
+        timer.btnGameSpeed3.onClick.AddListener(buttons.Speed3);
+        BuildFinancePanels(ui);
+
+        // The queue editor's desk settings: how a desk picks from its queues.
+        var queueSettings = Child(ui, "Queue Manager Settings", typeof(RectTransform));
+        queueSettings.SetActive(false);
+        var modes = Widget<Dropdown>(queueSettings, "Mode");
+        modes.options = new List<Dropdown.OptionData> { new Dropdown.OptionData("FIFO"), new Dropdown.OptionData("Priority") };
+        queueSettings.AddComponent<QueueManagerSettingsDialog>();
+        manager.GetComponent<QueuesMouseController>().managerSettingsDialog = queueSettings;
+        BuildHangarMenu(ui);
+    }
+
+    /// <summary>The hangar's vehicle dialog, closed: five slot rows (number, name, action button) and the buy submenu.</summary>
+    static void BuildHangarMenu(GameObject ui)
+    {
+        var panel = Child(ui, "Hangar Menu", typeof(RectTransform), typeof(Canvas));
+        panel.SetActive(false);
+        var menu = panel.AddComponent<HangarMenu>();
+        menu.title = Widget<Text>(panel, "Title");
+        menu.submenu = Child(panel, "Submenu", typeof(RectTransform), typeof(Canvas));
+        menu.submenuTitle = Widget<Text>(menu.submenu, "Title");
+        menu.submenuButtons = Child(menu.submenu, "Buttons", typeof(RectTransform));
+        menu.slots = Child(panel, "Slots", typeof(RectTransform));
+        for (int i = 0; i < 5; i++) {
+            var row = Child(menu.slots, "Slot " + (i + 1), typeof(RectTransform));
+            Widget<Text>(row, "Number").text = (i + 1).ToString();
+            Widget<Text>(row, "Name");
+            Widget<Text>(Widget<Button>(row, "Action").gameObject, "Text");
+        }
+        var assets = new GameObject("Hangar Menu Prefabs");
+        assets.SetActive(false);
+        menu.prefabButton = Child(assets, "Button", typeof(RectTransform), typeof(Image), typeof(Button));
+        Widget<Text>(menu.prefabButton, "Text");
+    }
+
+    /// <summary>The bank-loan and pricing panels, closed until the player opens them.</summary>
+    static void BuildFinancePanels(GameObject ui)
+    {
+        var bank = Child(ui, "Bank Loans", typeof(RectTransform));
+        bank.SetActive(false);
+        var loans = bank.AddComponent<UIBankLoans>();
+        loans.CurrentBankLoan = Widget<Text>(bank, "Current Loan");
+        loans.CurrentBankInterest = Widget<Text>(bank, "Current Interest");
+        loans.CurrentMaxLoan = Widget<Text>(bank, "Max Loan");
+        loans.IncreaseLoan = Widget<Button>(bank, "Increase");
+        loans.IncreaseLoan.gameObject.AddComponent<HoverTooltip>();
+        loans.DecreaseLoan = Widget<Button>(bank, "Decrease");
+        loans.DecreaseLoan.gameObject.AddComponent<HoverTooltip>();
+
+        var prices = Child(ui, "Pricing", typeof(RectTransform));
+        prices.SetActive(false);
+        var pricing = prices.AddComponent<UIPricing>();
+        pricing.RunwayUsage = Widget<Slider>(prices, "Runway Usage");
+        pricing.RunwayUsage.maxValue = 3000;
+        pricing.RunwayUsage_Amount = Widget<Text>(prices, "Runway Usage Amount");
+        pricing.TerminalUsage = Widget<Slider>(prices, "Terminal Usage");
+        pricing.TerminalUsage.maxValue = 150;
+        pricing.TerminalUsage_Amount = Widget<Text>(prices, "Terminal Usage Amount");
+        pricing.SaveBtn = Widget<Button>(prices, "Save");
+        pricing.SaveBtn.gameObject.AddComponent<HoverTooltip>();
+        Widget<Text>(pricing.SaveBtn.gameObject, "Text");
     }
 
     static void BuildSettings(GameObject ui, Game game, GameObject camera)

@@ -379,7 +379,8 @@ public class Game : MonoBehaviour
             this.autosaveDialog.transform.SetParent(GameObject.Find("UI").transform, false);
             this.autosaveDialog.transform.SetAsLastSibling();
         }
-        var text = this.autosaveDialog.GetComponentInChildren<UnityEngine.UI.Text>();
+        // The dialog is hidden between autosaves, so the search includes inactive objects.
+        var text = this.autosaveDialog.GetComponentInChildren<UnityEngine.UI.Text>(true);
         text.fontSize = 28;
 
         // Backup names are built by string replacement on the full path, so they only come out

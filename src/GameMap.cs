@@ -79,9 +79,15 @@ public class GameMap : MonoBehaviour
         if (IndoorObjectMaterial == null) IndoorObjectMaterial = new Material(Shader.Find("Sprites/Diffuse"));
         if (OutdoorParticleMaterial == null) OutdoorParticleMaterial = new Material(Shader.Find("Particles/Additive"));
         // The layers exist, empty, from the start: the placement indicator and the debug view take
-        // theirs before the game sets the map up.
+        // theirs before the game sets the map up. The materials and the vehicle pathfinder are there
+        // before a save's tiles and vehicles are read.
         if (Game.current != null && Game.current.Map() == this)
         {
+            if (Game.current.ConstructionMaterials.Count == 0)
+            {
+                Game.current.ConstructionMaterials = Resources.LoadAll<ConstructionMaterial>(MATERIALS_FOLDER).ToList();
+            }
+            vehiclePathfinder = new VehiclePathfinder();
             InitializeLayers(null);
         }
     }
@@ -130,7 +136,8 @@ public class GameMap : MonoBehaviour
         if (state == null || tileCache == null) tileCache = new TileCache();
         pathfinder = new Pathfinder();
         pathfinderFlow = new FlowFieldPathfinder();
-        vehiclePathfinder = new VehiclePathfinder();
+        // Vehicles read from a save take the vehicle pathfinder in their Awake, before Setup.
+        if (vehiclePathfinder == null) vehiclePathfinder = new VehiclePathfinder();
 
         InitializeLayers(state);
 
@@ -157,6 +164,7 @@ public class GameMap : MonoBehaviour
                 }
                 zone.GenerateFlowfield();
                 zone.CalibrateTextAgain();
+                if (zone is IAssignable) Game.current.assignments.Register(zone as IAssignable);
             }
         }
     }
@@ -194,18 +202,14 @@ public class GameMap : MonoBehaviour
     }
 
     /// <summary>
-    /// Loads the construction materials, then makes the terrain tools (one per material of a
-    /// generic tool config, else one per config) and a zone tool per zone type; once per scene.
+    /// Makes the terrain tools (one per material of a generic tool config, else one per config) and
+    /// a zone tool per zone type; once per scene.
     /// </summary>
     private void LoadTools()
     {
         if (_terrainTools.Count > 0)
         {
             return;
-        }
-        if (Game.current.ConstructionMaterials.Count == 0)
-        {
-            Game.current.ConstructionMaterials = Resources.LoadAll<ConstructionMaterial>(MATERIALS_FOLDER).ToList();
         }
         foreach (TerrainToolConfig config in Resources.LoadAll<TerrainToolConfig>(TERRAIN_TOOLS_FOLDER))
         {
@@ -220,7 +224,10 @@ public class GameMap : MonoBehaviour
         }
         foreach (ZoneToolConfig config in Resources.LoadAll<ZoneToolConfig>(ZONE_TOOLS_FOLDER))
         {
-            AddTool(ZoneTool.Create(config));
+            // Zone tools have their own menu (UIModal_Zones), not the tile bar.
+            ZoneTool tool = ZoneTool.Create(config);
+            tool.userVisible = false;
+            AddTool(tool);
         }
         Debug.Log("GameMap: " + Game.current.ConstructionMaterials.Count + " materials, " + _terrainTools.Count + " terrain tools");
     }
@@ -457,12 +464,15 @@ public class GameMap : MonoBehaviour
         if (!zones.Contains(zone))
         {
             zones.Add(zone);
+            // A zone that takes assignments (a kitchen) is offered in the assignment editor.
+            if (zone is IAssignable) Game.current.assignments.Register(zone as IAssignable);
         }
     }
 
     public void RemoveZone(Zone zone)
     {
         zones.Remove(zone);
+        if (zone is IAssignable) Game.current.assignments.Deregister(zone as IAssignable);
     }
 
     /// <summary>

@@ -74,10 +74,10 @@ public class HangarMenu : MonoBehaviour
 
             // Copy the index so each listener captures its own slot rather than the loop variable.
             int slot = i;
-            Button btn = row.GetComponentInChildren<Button>();
+            Button btn = row.GetComponentInChildren<Button>(true);
             // Text index 0 is skipped; 1 is the vehicle name and 2 the action label.
-            var slotNameText = row.GetComponentsInChildren<Text>()[1];
-            var slotActionText = row.GetComponentsInChildren<Text>()[2];
+            var slotNameText = row.GetComponentsInChildren<Text>(true)[1];
+            var slotActionText = row.GetComponentsInChildren<Text>(true)[2];
             // Clear listeners first, since rows are reused every refresh and would otherwise fire
             // several handlers.
             btn.onClick.RemoveAllListeners();
@@ -108,7 +108,7 @@ public class HangarMenu : MonoBehaviour
                 }
             }
             else {
-                row.GetComponentInChildren<Button>().onClick.AddListener(() => UI_BtnAdd(slot));
+                row.GetComponentInChildren<Button>(true).onClick.AddListener(() => UI_BtnAdd(slot));
             }
         }
     }
@@ -181,8 +181,8 @@ public class HangarMenu : MonoBehaviour
         GameObject b = Instantiate(prefabButton).gameObject as GameObject;
         Button btn = b.GetComponent<Button>();
         btn.transform.SetParent(submenuButtons.transform, false);
-        btn.GetComponentInChildren<Text>().text = name;
-        btn.GetComponentInChildren<Text>().fontSize = 16;
+        btn.GetComponentInChildren<Text>(true).text = name;
+        btn.GetComponentInChildren<Text>(true).fontSize = 16;
         btn.GetComponent<Image>().sprite = sprite;
         // The vehicle name and prefab path captured here are what AddSlot and the price lookups
         // receive.

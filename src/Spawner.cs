@@ -399,7 +399,7 @@ public class Spawner: MonoBehaviour {
                 if (nPassengers > 0) {
                     RequestVehicle(
                         ObjectPool.current.Fetch<Vehicle>(
-                            RandomInstance.rand.NextDouble() < 0 ? "Vehicles/Passenger Taxi" : "Vehicles/Passenger Vehicle",
+                            RandomInstance.rand.NextDouble() < 0 ? "Vehicles/Passenger Taxi" : "Vehicles/Passenger Vehicle", false,
                             configure: (vehicle) => {
                                 vehicle.description = "pax";
                                 vehicle.initialState = BaseAgent.State.InboundDropoff;
@@ -421,7 +421,7 @@ public class Spawner: MonoBehaviour {
             for (int i = 0; i < tech_nBuses; i++) {
                 RequestVehicle(
                     ObjectPool.current.Fetch<Vehicle>(
-                        "Vehicles/Passenger Bus",
+                        "Vehicles/Passenger Bus", false,
                         configure: (vehicle) => {
                             vehicle.description = "pax";
                             vehicle.initialState = BaseAgent.State.InboundDropoff;
@@ -528,7 +528,7 @@ public class Spawner: MonoBehaviour {
     void RequestDebugVehicle() {
         RequestVehicle(
             ObjectPool.current.Fetch<Vehicle>(
-                "Vehicles/PassengerVehicle1",
+                "Vehicles/PassengerVehicle1", false,
                 configure: (vehicle) => {
                     vehicle.description = "debug";
                     vehicle.initialState = BaseAgent.State.Leaving;

@@ -125,9 +125,14 @@ public class UIModal : MonoBehaviour {
     /// </summary>
     protected void BuildButtonsFromFolder(string folder) {
         foreach (GameObject prefab in Resources.LoadAll<GameObject>(folder)) {
-            string path = folder + "/" + prefab.name;
+            Prefab asset = prefab.GetComponent<Prefab>();
+            string path = asset != null ? asset.path : folder + "/" + prefab.name;
             PlaceableObject placeable = prefab.GetComponent<PlaceableObject>();
             BaseAgent agent = prefab.GetComponent<BaseAgent>();
+            // Only agents that are hired (and so can be fired) are offered; passengers and
+            // laborers come by themselves.
+            if (agent != null && !agent.canBeFired)
+                continue;
 
             var button = Instantiate(prefabButton).GetComponent<Button>();
             button.transform.SetParent(ContentContainer.transform, false);

@@ -35,4 +35,31 @@ public class MapTests
         Assert.DoesNotContain(path, p => p.x == 140 && p.y >= 90 && p.y < 110);
         Assert.Contains(path, p => p.x == 140);
     }
+
+    [Fact]
+    public void FlowFieldLeadsRoundAWall()
+    {
+        var map = Start.NewGame().Map();
+        for (int y = 90; y < 110; y++) map.Set(new Vector2(140, y), Cell.Property.Walkable, false);
+
+        map.pathfinderFlow.FindPath(new List<Cell> { map.GetCell(143, 100) }, 77, null, "test");
+        // The field is worked out on a background thread and handed over by the map's Update.
+        for (int i = 0; i < 2000 && !map.pathfinderFlow.storedFlowFieldsPerZone.ContainsKey(77); i++) {
+            EngineLoop.RunFrame();
+            System.Threading.Thread.Sleep(5);
+        }
+        var field = map.pathfinderFlow.storedFlowFieldsPerZone[77];
+
+        // Each code points at the neighbour with the lowest integration: 1 up, 2 down, 3 right,
+        // 4 up right, 5 down right, 6 left, 7 up left, 8 down left.
+        var steps = new Dictionary<int, Vector2> {
+            { 1, new Vector2(0, 1) }, { 2, new Vector2(0, -1) }, { 3, new Vector2(1, 0) }, { 4, new Vector2(1, 1) },
+            { 5, new Vector2(1, -1) }, { 6, new Vector2(-1, 0) }, { 7, new Vector2(-1, 1) }, { 8, new Vector2(-1, -1) } };
+        var at = new Vector2(137, 100);
+        for (int i = 0; i < 200 && at != new Vector2(143, 100); i++) {
+            at += steps[field.Get((int)at.y, (int)at.x)];
+            Assert.True(map.IsWalkable(at));
+        }
+        Assert.Equal(new Vector2(143, 100), at);
+    }
 }

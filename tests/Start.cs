@@ -9,6 +9,8 @@ public static class Start
 {
     public static Game NewGame(int frames = 5)
     {
+        // The game before ends as the program's quitting ends it.
+        if (Game.current != null) Game.current.SendMessage("OnApplicationQuit");
         GameLoader.LoadCount = 0;
         Debug.exceptionCount = 0;
         GameScenes.Launch();
@@ -29,10 +31,16 @@ public class StartTests
         Assert.True(game.Map().ZonesByType(Zone.ZoneType.Deliveries).Count > 0);
         Assert.Equal(9, game.staff.Count);
         Assert.Contains(game.agents, a => a is Agent.Janitor);
+        Assert.NotEmpty(game.AircraftGate_All);
+        var runway = Assert.Single(game.Runways_All);
+        // The runway's footprint is its 90 x 10 tiles along the top of the map, so it lies across.
+        Assert.Equal(new Rect(70, 110, 90, 10), runway.GetRect());
+        Assert.True(runway.isHorizontal());
 
         double before = GameTimer.instance.totalGameSeconds;
         EngineLoop.RunFrames(300);
         Assert.True(GameTimer.instance.totalGameSeconds > before);
+        Assert.Equal(0, Debug.exceptionCount);
     }
 
     [Fact]
@@ -49,5 +57,6 @@ public class StartTests
         Assert.Equal(1000000d, Game.current._money.current_balance);
         Assert.Empty(Game.current.Runways_All);
         Assert.Equal(2, GameLoader.LoadCount);
+        Assert.Equal(0, Debug.exceptionCount);
     }
 }

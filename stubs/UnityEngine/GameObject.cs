@@ -36,11 +36,6 @@ namespace UnityEngine
         {
             get { var p = tr.parentT; return active && !destroyed && ((object)p == null ? !isTemplate : p.go.activeInHierarchy); }
         }
-        // Active ignoring the template flag: a prefab's inactive root is still searched like an asset.
-        internal bool activeForSearch
-        {
-            get { var p = tr.parentT; return active && ((object)p == null || p.go.activeForSearch); }
-        }
 
         public void SetActive(bool value)
         {
@@ -132,7 +127,9 @@ namespace UnityEngine
         }
         static bool Collect(GameObject g, bool includeInactive, Predicate<Component> match, List<Component> into, bool first)
         {
-            if (!includeInactive && !g.activeForSearch) return false;
+            // Each object is judged by its own active flag, from the searched object down: what
+            // lies above it (a closed dialog, a prefab's template root) does not hide it.
+            if (!includeInactive && !g.active) return false;
             foreach (var c in g.components)
                 if (match(c)) { into.Add(c); if (first) return true; }
             foreach (var child in g.tr.children)

@@ -1,8 +1,9 @@
 // Stands in for the Unity engine's Object.Instantiate: clones a GameObject with its children and
 // components, or an asset. Component fields are copied the way the engine serializes them: public
 // and [SerializeField] fields of serializable types ([NonSerialized] and readonly ones are not);
-// arrays and lists are copied, not shared; references to objects inside the cloned hierarchy point
-// to their clones, references outside stay. The engine's own components copy all their state.
+// arrays and lists are copied, not shared, and a null one comes back empty, as the engine's
+// serializer gives it; references to objects inside the cloned hierarchy point to their clones,
+// references outside stay. The engine's own components copy all their state.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -95,8 +96,14 @@ namespace UnityEngine
         {
             for (var t = src.GetType(); t != null && t != typeof(object) && !IsBase(t); t = t.BaseType) {
                 bool native = IsNative(t);
-                foreach (var f in t.GetFields(Fields))
-                    if (native || IsSerialized(f)) f.SetValue(dst, CopyValue(f.GetValue(src), map));
+                foreach (var f in t.GetFields(Fields)) {
+                    if (!native && !IsSerialized(f)) continue;
+                    var v = CopyValue(f.GetValue(src), map);
+                    var ft = f.FieldType;
+                    if (v == null && !native && ft.IsArray) v = Array.CreateInstance(ft.GetElementType(), 0);
+                    else if (v == null && !native && ft.IsGenericType && ft.GetGenericTypeDefinition() == typeof(List<>)) v = Activator.CreateInstance(ft);
+                    f.SetValue(dst, v);
+                }
             }
         }
 

@@ -35,8 +35,10 @@
 //
 // A sprite sheet (a texture sliced into named sprites) holds the names of its sprites:
 //     { "$sheet": [ "Floor01", "Wall_0", "Wall_1" ] }
-// LoadAll<Sprite> of its path gives one blank placeholder sprite of each name, in that order. A
-// sheet's path is matched ignoring case, as the engine does.
+// LoadAll<Sprite> of its path gives one blank placeholder sprite of each name, in that order, the
+// same object that Load<Sprite>("<sheet path>/<name>") gives. A sheet's path is matched ignoring
+// case, as the engine does. An entry may give a blank sprite's size (fields as in Sprite.cs):
+//     { "name": "Runway", "rect": { "width": 90, "height": 10 }, "pivot": { "x": 0, "y": 0 }, "pixelsPerUnit": 1 }
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -148,7 +150,15 @@ namespace UnityEngine
             if (file == null) return null;
             var names = JObject.Parse(File.ReadAllText(file))["$sheet"] as JArray;
             path = file.Substring(root.Length, file.Length - root.Length - 5).Replace('\\', '/').Trim('/');
-            return names == null ? null : names.Select(n => (Sprite)Placeholder(path + "/" + (string)n, typeof(Sprite))).ToArray();
+            return names == null ? null : names.Select(n => SheetSprite(path, n)).ToArray();
+        }
+
+        static Sprite SheetSprite(string path, JToken entry)
+        {
+            var sized = entry as JObject;
+            var sprite = (Sprite)Placeholder(path + "/" + (string)(sized != null ? sized["name"] : entry), typeof(Sprite));
+            if (sized != null) Populate(sprite, sized, null);
+            return sprite;
         }
 
         static Object LoadAsset(string path, Type type)

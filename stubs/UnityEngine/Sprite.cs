@@ -1,5 +1,8 @@
 // Stands in for the Unity engine's UnityEngine.Sprite: a rectangle of a texture, with its pivot and
-// pixels per world unit.
+// pixels per world unit. A blank sprite given inline in a prefab or sheet may set its size:
+//     { "rect": { "width": 90, "height": 10 }, "pivot": { "x": 0, "y": 0 }, "pixelsPerUnit": 1 }
+using Newtonsoft.Json;
+
 namespace UnityEngine
 {
     public class Sprite : Object
@@ -13,9 +16,9 @@ namespace UnityEngine
         private Sprite(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             this.texture = texture;
-            this.rect = rect;
-            this.pivot = pivot;
-            this.pixelsPerUnit = pixelsPerUnit;
+            m_Rect = rect;
+            m_Pivot = pivot;
+            m_PixelsPerUnit = pixelsPerUnit;
         }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
@@ -24,7 +27,10 @@ namespace UnityEngine
         }
 
         public Texture2D texture { get; }
-        public Rect rect { get; }
+        public Rect rect { get { return m_Rect; } }
+        [SerializeField, JsonProperty("rect")] Rect m_Rect;
+        [SerializeField, JsonProperty("pivot")] Vector2 m_Pivot;
+        [SerializeField, JsonProperty("pixelsPerUnit")] float m_PixelsPerUnit;
 
         // The sprite is not packed, so its place in the texture is its rect.
         public Rect textureRect
@@ -33,8 +39,8 @@ namespace UnityEngine
         }
 
         // Pivot in pixels from the rect's bottom-left corner.
-        internal Vector2 pivot { get; }
-        internal float pixelsPerUnit { get; }
+        internal Vector2 pivot { get { return m_Pivot; } }
+        internal float pixelsPerUnit { get { return m_PixelsPerUnit; } }
 
         // The texture coordinates of the corners: bottom left, top left, top right, bottom right.
         public Vector2[] uv

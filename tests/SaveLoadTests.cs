@@ -1,0 +1,100 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Agent;
+using Xunit;
+
+public class SaveLoadTests
+{
+    // The save folder the save menu uses, under a new data folder for each test.
+    static string SavesDir()
+    {
+        Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "saves-" + System.Guid.NewGuid());
+        return Directory.CreateDirectory(Path.Combine(Application.persistentDataPath, "SavesDir")).FullName;
+    }
+
+    // What the load menu does with the picked file, then the frames of the scene reload.
+    static Game Load(string path)
+    {
+        GameLoader.NextGameStartupData = new GameLoader.NewGameSpecs { filename = path };
+        GameLoader.RestartClean();
+        EngineLoop.RunFrames(5);
+        return Game.current;
+    }
+
+    [Fact]
+    public void SavedGameComesBackThroughTheLoader()
+    {
+        var game = Start.NewGame();
+        string path = Path.Combine(SavesDir(), "My Airport.airport");
+        var foundation = game.Map().GetTerrainTool("Foundation");
+        foundation.SetPosition(120, 60);
+        foundation.SetSize(8, 6);
+        foundation.Draw(true);
+        var toilet = Util.AddObjectProcedurally("Placeable/Toilet", new Vector3(100, 40), PlaceableObject.Orientation.Front).GetComponent<Prefab>();
+        int guid = toilet.guid;
+        game._money.ChangeBalance(-50000, "Cheat.");
+        EngineLoop.RunFrames(300);
+        double clock = GameTimer.instance.totalGameSeconds;
+        double balance = game._money.current_balance;
+        int objects = game.prefabs.Count(p => p.commitable && !p.isPooled);
+        int piles = game.prefabs.Count(p => p.GetComponent<SupplyPile>()?.material != null);
+        Assert.NotEqual(0, piles);
+        Assert.True(game.Save(path));
+
+        var loaded = Load(path);
+        Assert.NotSame(game, loaded);
+        Assert.Equal(160, loaded.size_x);
+        Assert.True(loaded.Map().IsProperty(Cell.Property.Wall, new Vector2(120, 60)));
+        Assert.True(loaded.Map().IsProperty(Cell.Property.Indoors, new Vector2(122, 62)));
+        Assert.Equal(game.Map().zones.Count, loaded.Map().zones.Count);
+        Assert.Equal(objects, loaded.prefabs.Count(p => p.commitable && !p.isPooled));
+        Assert.Equal(piles, loaded.prefabs.Count(p => p.GetComponent<SupplyPile>()?.material != null));
+        var back = GUID.Fetch(guid);
+        Assert.NotSame(toilet, back);
+        Assert.Equal("Placeable/Toilet", back.path);
+        Assert.Equal(new Vector3(100, 40), back.transform.position);
+        Assert.Equal(balance, loaded._money.current_balance);
+        Assert.InRange(GameTimer.instance.totalGameSeconds, clock, clock + 10);
+        Assert.False(SimAirportTutorial.instance.gameObject.activeSelf);
+        Assert.Equal(path, loaded.autosavePath);
+    }
+
+    [Fact]
+    public void AutosaveKeepsThreeRotatingCopiesBesideTheSave()
+    {
+        var game = Start.NewGame();
+        string dir = SavesDir();
+        game.globalGameSettings.AutosaveInterval.value = 0;
+        game.globalGameSettings.Autosave.isOn = true;
+        Game.autosave_minutes_to_seconds = 1;
+        try {
+            game.Save(Path.Combine(dir, "Home.airport"));
+            EngineLoop.RunFrames(4 * 10 * 30 + 30);
+        } finally {
+            Game.autosave_minutes_to_seconds = 60;
+        }
+
+        var files = Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f).ToArray();
+        Assert.Equal(new[] { "Home.airport", "Home.as0.airport", "Home.as1.airport", "Home.as2.airport" }, files);
+        Assert.True(Load(Path.Combine(dir, "Home.as0.airport")).Map().ZonesByType(Zone.ZoneType.Deliveries).Count > 0);
+    }
+
+    [Fact]
+    public void ObjectWhosePrefabIsGoneIsLeftOutAndTheRestLoads()
+    {
+        var game = Start.NewGame();
+        string path = Path.Combine(SavesDir(), "Old.airport");
+        var toilet = Util.AddObjectProcedurally("Placeable/Toilet", new Vector3(100, 40), PlaceableObject.Orientation.Front).GetComponent<Prefab>();
+        int guid = toilet.guid;
+        game.Save(path);
+        File.WriteAllText(path, File.ReadAllText(path).Replace("\"Placeable/Toilet\"", "\"Placeable/Retired Toilet\""));
+
+        var loaded = Load(path);
+        Assert.True(Game.isLoaded);
+        Assert.Null(GUID.Fetch(guid));
+        Assert.DoesNotContain(loaded.prefabs, p => p.path == "Placeable/Toilet");
+        Assert.Contains(loaded.prefabs, p => p.path == "Placeable/Runway");
+        Assert.Equal(game._money.current_balance, loaded._money.current_balance);
+    }
+}
