@@ -191,13 +191,23 @@ public static class GameScenes
         manager.utilityController = utilities;
 
         // The tutorial, with its steps off until it turns them on one by one.
-        var tutorialObject = Child(ui, "Tutorial", typeof(RectTransform), typeof(SimAirportTutorial), typeof(TutorialStep));
+        var tutorialObject = Child(ui, "Tutorial", typeof(RectTransform), typeof(SimAirportTutorial));
         var tutorial = tutorialObject.GetComponent<SimAirportTutorial>();
         tutorial.Heading = Widget<Text>(tutorialObject, "Heading");
         tutorial.Body = Widget<Text>(tutorialObject, "Body");
         tutorial.NextBtn = Widget<Button>(tutorialObject, "Next");
+        tutorial.NextBtn.onClick.AddListener(tutorial.NextStep);
         tutorial.PrevBtn = Widget<Button>(tutorialObject, "Previous");
-        tutorialObject.GetComponent<TutorialStep>().enabled = false;
+        tutorial.PrevBtn.onClick.AddListener(tutorial.PrevStep);
+        foreach (var page in new[] {
+            new[] { "Welcome", "Build an airport that passengers and airlines want to use." },
+            new[] { "Terminal", "Lay a foundation and floors, then zone Ticketing and Security." },
+            new[] { "Flights", "Add a runway and a gate, then accept flights from the airlines." } }) {
+            var step = tutorialObject.AddComponent<TutorialStep>();
+            step.Heading = page[0];
+            step.Body = page[1];
+            step.enabled = false;
+        }
         buttons.tutorial = tutorialObject;
 
         // The clock's speed buttons call the toolbar's handlers, as the scene wires them.
@@ -276,20 +286,36 @@ public static class GameScenes
         settings.moveController = camera.GetComponent<CameraMove>();
         settings.ZoomCentering = Widget<Dropdown>(ui, "Zoom Centering");
         settings.CameraZoomSpeed = Widget<Slider>(ui, "Zoom Speed");
+        settings.CameraZoomSpeed.maxValue = 4;
         settings.CameraPanSpeed = Widget<Slider>(ui, "Pan Speed");
         settings.EdgeScrolling = Widget<Switch>(ui, "Edge Scrolling");
+        settings.EdgeScrolling.isOn = true;
         settings.ZoneOverlays = Widget<Switch>(ui, "Zone Overlays");
+        settings.ZoneOverlays.isOn = true;
         settings.GameVolume = Widget<Slider>(ui, "Game Volume");
+        settings.GameVolume.maxValue = 100;
         settings.CrowdVolume = Widget<Slider>(ui, "Crowd Volume");
+        settings.CrowdVolume.maxValue = 100;
         settings.Autosave = Widget<Switch>(ui, "Autosave");
         settings.AutosaveInterval = Widget<Dropdown>(ui, "Autosave Interval");
         settings.InstantBuild = Widget<Switch>(ui, "Instant Build");
         settings.DebugView = Widget<Dropdown>(ui, "Debug View");
         game.globalGameSettings = settings;
 
+        // The airport status under the settings, closed until the player opens it.
+        var status = Child(ui, "Airport Status", typeof(RectTransform));
+        status.SetActive(false);
+        var requirements = status.AddComponent<GameSettingsDialog>();
+        requirements.AirportRequirementsHeading = Widget<Text>(status, "Heading");
+        requirements.AirportRequirements = Widget<Text>(status, "Requirements");
+
         var newGame = Child(ui, "New Game", typeof(RectTransform), typeof(UINewGame)).GetComponent<UINewGame>();
-        newGame.GameMode_Dropdown = Widget<Dropdown>(ui, "Game Mode").gameObject;
-        newGame.MapSize_Dropdown = Widget<Dropdown>(ui, "Map Size").gameObject;
+        var modes = Widget<Dropdown>(ui, "Game Mode");
+        modes.AddOptions(new List<string> { "Sandbox", "Normal" });
+        newGame.GameMode_Dropdown = modes.gameObject;
+        var sizes = Widget<Dropdown>(ui, "Map Size");
+        sizes.AddOptions(new List<string> { "Medium", "Large", "Extra Large" });
+        newGame.MapSize_Dropdown = sizes.gameObject;
         newGame.Weather_Toggle = Widget<Switch>(ui, "Weather").gameObject;
         newGame.Events_Toggle = Widget<Switch>(ui, "Events").gameObject;
         newGame.Tutorial_Toggle = Widget<Switch>(ui, "Tutorial").gameObject;
@@ -311,12 +337,15 @@ public static class GameScenes
         game.videoSettingsDialog = video;
     }
 
-    /// <summary>The texts of the UI that are showing, one line each, since nothing is drawn.</summary>
+    /// <summary>
+    /// The texts of the UI that are showing, one line each, since nothing is drawn; rich-text tags
+    /// are left out, as the text would show them.
+    /// </summary>
     public static IEnumerable<string> VisibleTexts()
     {
         foreach (var text in UnityEngine.Object.FindObjectsOfType<Text>()) {
             if (text.isActiveAndEnabled && !string.IsNullOrEmpty(text.text))
-                yield return text.name + ": " + text.text.Replace("\n", " ");
+                yield return text.name + ": " + System.Text.RegularExpressions.Regex.Replace(text.text, "<[^>]*>", "").Replace("\n", " ");
         }
     }
 }

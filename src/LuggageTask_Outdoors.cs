@@ -117,6 +117,8 @@ public class LuggageTask_Outdoors : Task
             }
             bag.renderer.enabled = true;
             bag.StartConveyor(station.connection.producer, carousel.connection.consumer);
+            // Off the car the bag stands on the road; it starts at the station's end of the belt.
+            bag.mm.resetPosition = true;
             yield return Util.WaitForGameSeconds(SECONDS_PER_BAG);
         }
 

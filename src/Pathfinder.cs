@@ -58,7 +58,7 @@ public class Pathfinder
         Vector2 start, 
         Vector2 end, 
         bool canWalkThroughWalls = false, 
-        bool trimFirst = true)
+        bool trimFirst = false)
     {
         this.totalCalls++;
         cacheHit = false;

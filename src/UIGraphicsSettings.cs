@@ -186,6 +186,9 @@ public class UIGraphicsSettings : MonoBehaviour {
 		// below skip starting a new prompt.
 		isRevert = true;
 		UIKeybinding.YieldExclusiveKeybindings(this.gameObject);
+		// The switch goes back first: turning full screen on snaps to the largest mode, which the
+		// original resolution then replaces.
+		fullScreen.isOn = original_isFullScreen;
 		Screen.SetResolution((int)original_viewPort.x, (int)original_viewPort.y, original_isFullScreen);
 
 		SetResDropdownValue();
@@ -194,7 +197,6 @@ public class UIGraphicsSettings : MonoBehaviour {
 		qualityDropdown.value = QualitySettings.GetQualityLevel();
 		qualityDropdown.RefreshShownValue();
 
-		fullScreen.isOn = original_isFullScreen;
 		confirmationBox.SetActive(false);
 		// This also stops the running prompt coroutine when revert is reached through the button.
 		StopAllCoroutines();

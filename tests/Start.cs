@@ -13,6 +13,9 @@ public static class Start
         if (Game.current != null) Game.current.SendMessage("OnApplicationQuit");
         GameLoader.LoadCount = 0;
         Debug.exceptionCount = 0;
+        // The same draws each run, so a test sees the same game every time.
+        Random.InitState(1);
+        RandomInstance.rand = new System.Random(1);
         GameScenes.Launch();
         EngineLoop.RunFrames(frames);
         return Game.current;
