@@ -79,7 +79,8 @@ public static class GameScenes
         Root("ObjectPool", typeof(ObjectPool));
         Root("ObjectCache", typeof(ObjectCache));
         var spawner = Root("Spawner", typeof(Spawner)).GetComponent<Spawner>();
-        spawner.flightPassengerSpawnCurve = new AnimationCurve(new Keyframe(0, 1), new Keyframe(1, 1));
+        // Departing passengers come over the hours before departure, all of them by 90 minutes before it.
+        spawner.flightPassengerSpawnCurve = new AnimationCurve(new Keyframe(0, 0), new Keyframe(0.7f, 1));
         Root("FunctionalObjectManager", typeof(FunctionalObjectManager));
         Root("DirtyFloorManager", typeof(DirtyFloorManager));
         Root("TilePropertyDisplay", typeof(TilePropertyDisplay));

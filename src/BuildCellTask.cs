@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using System;
+using System.Linq;
 
 /// <summary>
 /// Carries one unit from a supply pile to a single cell and builds it there. It never expires and
@@ -25,8 +26,14 @@ public class BuildCellTask : ConstructionTask
 		return true;
 	}
 	
+	/// <summary>
+	/// A cell is built in the order its projects were drawn: the task waits while an earlier
+	/// project still has work at its cell, so a wall drawn over a pending floor is not removed
+	/// when that floor finishes, and a floor drawn over a pending wall still replaces it.
+	/// </summary>
 	public override bool ValidateAgent(Agent.BaseAgent agent) {
-		return true;
+		return !Game.current.ConstructionProjects.TakeWhile(p => p != pile.project).Any(p => p.SupplyPiles.Any(s =>
+			s.remainingJobPositions.Contains(position) || s.tasks.Any(t => (t as ConstructionTask)?.position == position)));
 	}
 
 	

@@ -117,7 +117,7 @@ public class FlowFieldPathfinder
 
     /// <summary>
     /// The unit direction the field gives at the agent's cell, aimed at the centre of the next cell;
-    /// zero with no field, off the field, or at a destination.
+    /// zero with no field, off the field, or at a destination, where the agent has arrived.
     /// </summary>
     public void AgentGetFlowVector(Agent.MovementManager agent, ref Vector2 desiredFlowValue, FlowField flowField)
     {
@@ -125,6 +125,11 @@ public class FlowFieldPathfinder
         Vector2 position = agent.Position();
         if (flowField == null || !position.IsValidMapPosition())
         {
+            return;
+        }
+        if (flowField.DestinationsInclude(position))
+        {
+            agent.Arrived();
             return;
         }
         int code = flowField.Get((int)position.y, (int)position.x);

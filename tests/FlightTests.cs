@@ -69,6 +69,8 @@ public class FlightTests
         Assert.DoesNotContain(flight, game.flightScheduler.Tomorrow);
         Assert.Equal(1, game.TodaysReportData().FlightsCount);
 
+        // Departing passengers come over the hours before departure, along the spawner's curve.
+        while (flight.timeToDeparture01 < 0.2f) EngineLoop.RunFrame();
         GameTimer.instance.SetSpeed(10, 3);
         EngineLoop.RunFrames(300);
         Assert.True(flight.nSpawnedDeparturePax > 0);
