@@ -33,17 +33,14 @@ public class FlowFieldPathfinder
 
     /// <summary>
     /// Queues a new field towards the destinations, stored under id when done; a request for the
-    /// same id still waiting in the queue is replaced. Searches go ahead of waiting repairs, so a
-    /// building that changes many cells does not hold up the zones' new fields.
+    /// same id still waiting in the queue is replaced. Jobs run in the order they come, so the
+    /// fields rebuilt after a change replace those repaired for the cells it changed.
     /// </summary>
     public void FindPath(List<Cell> destinations, int id, string modifier = null, string tag = null)
     {
         ThreadedJob running = isRunning ? jobs[0] : null;
         jobs.RemoveAll(j => j != running && j is SearchPathJob && ((SearchPathJob)j).zoneIndex == id);
-        int firstRepair = jobs.FindIndex(j => j != running && j is FlowFieldChangeJob);
-        SearchPathJob job = new SearchPathJob(destinations, id, this, modifier, tag);
-        if (firstRepair < 0) jobs.Add(job);
-        else jobs.Insert(firstRepair, job);
+        jobs.Add(new SearchPathJob(destinations, id, this, modifier, tag));
     }
 
     /// <summary>

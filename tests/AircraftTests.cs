@@ -57,14 +57,17 @@ public class AircraftTests
     }
 
     [Fact]
-    public void AFlightLandsPaysItsFeesDocksDeplanesAndBoardsItsPassengers()
+    public void AFlightLandsDocksDeplanesBoardsAndTakesOffPayingItsFees()
     {
-        var game = BuiltGame();
-        // A night flight would also need runway lights.
+        // The offer is taken at the start, before the day's offers can change; a night flight
+        // would also need runway lights.
+        var game = Start.NewGame();
         Func<FlightSchema, bool> fits = o => o.CanBeAccomodated() && o.time_block != FlightSchema.TimeBlock.Night;
-        var airline = game.airlines.First(a => a.IsAvailable() && a.AvailableOffers.Any(fits));
-        Assert.True(airline.AvailableOffers.First(fits).Accept());
+        Assert.True(game.airlines.First(a => a.IsAvailable() && a.AvailableOffers.Any(fits)).AvailableOffers.First(fits).Accept());
         var flight = game.flightScheduler.Tomorrow[0];
+        game.globalGameSettings.InstantBuild.isOn = true;
+        game.timer.SetSpeed(10, 3);
+        Assert.True(RunUntil(() => game.ConstructionProjects.Count == 0, 3000));
         game.timer.SetSpeed(200, 3);
         Assert.True(RunUntil(() => GameTimer.Day >= 2, 3000));
 
@@ -83,6 +86,11 @@ public class AircraftTests
         Assert.True(RunUntil(() => game.TodaysReportData().BoardedFlight > 0, 1500));
         Assert.True(flight.nDepartingScanned > 0);
         Assert.True(aircraft.Refueled && aircraft.BaggageUnloaded);
+
+        double before = 0;
+        Assert.True(RunUntil(() => { if (flight.Departed) return true; before = game._money.current_balance; return false; }, 12000));
+        Assert.Equal(before + UIPricing.RunwayUsageFee, game._money.current_balance);
+        Assert.False(flight.Canceled);
         Assert.Equal(0, Debug.exceptionCount);
     }
 }
