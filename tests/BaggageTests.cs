@@ -18,23 +18,6 @@ public class BaggageTests
         return done();
     }
 
-    /// <summary>
-    /// A clean-slate game begun from the default game's dialog, with three workmen hired in the
-    /// deliveries zone: there the player's work is the only work.
-    /// </summary>
-    static Game CleanSlateWithWorkmen()
-    {
-        var dialog = Start.NewGame().newGameDialog;
-        dialog.gameObject.SetActive(true);
-        dialog.CleanSlateStart_Toggle.GetComponent<Switch>().isOn = true;
-        dialog.BeginNewGame();
-        EngineLoop.RunFrames(5);
-        var game = Game.current;
-        var deliveries = game.Map().ZonesByType(Zone.ZoneType.Deliveries)[0];
-        for (int i = 0; i < 3; i++) game.AddAgent("Staff/Workman", deliveries.coordinates[i * 5], true);
-        game.timer.SetSpeed(10, 3);
-        return game;
-    }
 
     static T Place<T>(string path, int x, int y) where T : Component
     {
@@ -113,7 +96,7 @@ public class BaggageTests
     [Fact]
     public void ABagCheckedAtADeskWhoseStationCannotSendBagsOutWaitsAtTheDesk()
     {
-        CleanSlateWithWorkmen();
+        Start.CleanSlateWithWorkmen();
         var desk = Place<TicketingDesk>("Placeable/Ticketing Desk", 40, 40);
         var station = Place<LuggageRoutingStation>("Placeable/Luggage Routing Station", 44, 41);
         Assert.Equal(new Vector2(41, 42), desk.connection.producer.position);
@@ -154,7 +137,7 @@ public class BaggageTests
     [Fact]
     public void RemovingABeltCutsTheDeskOffItsStation()
     {
-        var game = CleanSlateWithWorkmen();
+        var game = Start.CleanSlateWithWorkmen();
         var desk = Place<TicketingDesk>("Placeable/Ticketing Desk", 40, 40);
         var station = Place<LuggageRoutingStation>("Placeable/Luggage Routing Station", 46, 41);
         var project = DrawAsPlayer("Conveyor Belt", new Vector2(41, 42), new Vector2(45, 42));

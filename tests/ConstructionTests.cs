@@ -12,23 +12,6 @@ using Xunit;
 /// </summary>
 public class ConstructionTests
 {
-    /// <summary>
-    /// Starts the default game, begins a clean-slate one from its dialog, hires three workmen in the
-    /// deliveries zone as the starting gate does, and sets the fastest game speed.
-    /// </summary>
-    static Game CleanSlateWithWorkmen()
-    {
-        var dialog = Start.NewGame().newGameDialog;
-        dialog.gameObject.SetActive(true);
-        dialog.CleanSlateStart_Toggle.GetComponent<Switch>().isOn = true;
-        dialog.BeginNewGame();
-        EngineLoop.RunFrames(5);
-        var game = Game.current;
-        var deliveries = game.Map().ZonesByType(Zone.ZoneType.Deliveries)[0];
-        for (int i = 0; i < 3; i++) game.AddAgent("Staff/Workman", deliveries.coordinates[i * 5], true);
-        game.timer.SetSpeed(10, 3);
-        return game;
-    }
 
     /// <summary>Runs frames, ten at a time, until done or out of frames.</summary>
     static bool RunUntil(Func<bool> done, int maxFrames = 1500)
@@ -54,7 +37,7 @@ public class ConstructionTests
     [Fact]
     public void DrawnFoundationIsSuppliedByTruckAndBuiltByWorkmen()
     {
-        var game = CleanSlateWithWorkmen();
+        var game = Start.CleanSlateWithWorkmen();
         var map = game.Map();
         double balance = game._money.current_balance;
 
@@ -85,7 +68,7 @@ public class ConstructionTests
     [Fact]
     public void ClearTakesAnObjectAwayAndLeavesItAsASupplyPile()
     {
-        var game = CleanSlateWithWorkmen();
+        var game = Start.CleanSlateWithWorkmen();
         var map = game.Map();
         var bench = Util.AddObjectProcedurally("Placeable/Bench", new Vector3(20, 20), PlaceableObject.Orientation.Front).GetComponent<PlaceableObject>();
         Assert.Same(bench, map.FindObjectAt(new Vector2(20, 20)));
@@ -105,7 +88,7 @@ public class ConstructionTests
     [Fact]
     public void DemolishTakesUpARoadAndRefundsItsAsphalt()
     {
-        var game = CleanSlateWithWorkmen();
+        var game = Start.CleanSlateWithWorkmen();
         var map = game.Map();
         var road = RoadNode.Create("1way-road", new Vector2(20, 20), false, Vector2.down);
         EngineLoop.RunFrames(1);
@@ -160,7 +143,7 @@ public class ConstructionTests
     [Fact]
     public void PlacedObjectIsRotatedBuiltAndDismantled()
     {
-        var game = CleanSlateWithWorkmen();
+        var game = Start.CleanSlateWithWorkmen();
         var map = game.Map();
         var controller = game.ui.GetComponent<ObjectPlacementMouseController>();
         game.ui.EnableExclusive<ObjectPlacementMouseController>();
@@ -198,7 +181,7 @@ public class ConstructionTests
     [Fact]
     public void DrawnTaxiwayAndRoadAreBuiltIntoTheRoadGraph()
     {
-        var game = CleanSlateWithWorkmen();
+        var game = Start.CleanSlateWithWorkmen();
         var controller = game.ui.GetComponent<RoadPlacementController>();
         game.ui.EnableSpecific(typeof(PlacementIndicator), typeof(RoadPlacementController));
         double balance = game._money.current_balance;

@@ -20,6 +20,25 @@ public static class Start
         EngineLoop.RunFrames(frames);
         return Game.current;
     }
+
+    /// <summary>
+    /// A clean-slate game begun from the default game's dialog, with three workmen hired in the
+    /// deliveries zone as the starting gate does, at the fastest game speed: there the player's work
+    /// is the only work.
+    /// </summary>
+    public static Game CleanSlateWithWorkmen()
+    {
+        var dialog = Start.NewGame().newGameDialog;
+        dialog.gameObject.SetActive(true);
+        dialog.CleanSlateStart_Toggle.GetComponent<Switch>().isOn = true;
+        dialog.BeginNewGame();
+        EngineLoop.RunFrames(5);
+        var game = Game.current;
+        var deliveries = game.Map().ZonesByType(Zone.ZoneType.Deliveries)[0];
+        for (int i = 0; i < 3; i++) game.AddAgent("Staff/Workman", deliveries.coordinates[i * 5], true);
+        game.timer.SetSpeed(10, 3);
+        return game;
+    }
 }
 
 public class StartTests
