@@ -56,7 +56,9 @@ public class GameplayTests
         Assert.NotEqual(startInterest, game.airlines[0].interest);
         float live;
         Assert.True(AgentSatisfaction.GetAggregate(out live));
-        Assert.Equal(live.ToString("P0"), game.txtPassengerSatisfaction.text);
+        // The figure is refreshed once a game minute, so it may lag the live average a little.
+        Assert.True(Mathf.Abs(game.satisfaction.passengers - live) < 0.05f);
+        Assert.Equal(game.satisfaction.passengers.ToString("P0"), game.txtPassengerSatisfaction.text);
         Assert.Equal(game.airlines.Average(a => a.interest).ToString("P0"), game.txtAirlineSatisfaction.text);
     }
 
