@@ -191,7 +191,9 @@ public static class GameScenes
         buttons.utilitiesModal = utilities.gameObject;
         manager.utilityController = utilities;
 
-        // The tutorial, with its steps off until it turns them on one by one.
+        // The tutorial, with its steps off until it turns them on one by one. It starts before the
+        // game, which may set its step from a save, as the project's script execution order has it.
+        EngineLoop.executionOrder[typeof(SimAirportTutorial)] = -1;
         var tutorialObject = Child(ui, "Tutorial", typeof(RectTransform), typeof(SimAirportTutorial));
         var tutorial = tutorialObject.GetComponent<SimAirportTutorial>();
         tutorial.Heading = Widget<Text>(tutorialObject, "Heading");

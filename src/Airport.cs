@@ -6,7 +6,6 @@ public static class Airport {
     /// The sizes of gates and of the aircraft they take.
     /// </summary>
     public static class Size {
-        public const AircraftGate.GateSize Small = AircraftGate.GateSize.Small;
         public const AircraftGate.GateSize Large = AircraftGate.GateSize.Large;
     }
 }

@@ -28,7 +28,10 @@ public class DeliveriesZone : Zone, IZoneCapacity {
 	/// </summary>
 	public bool FindSpot(out Vector2 spot) {
 		foreach (Vector2 v in coordinates) {
-			if (Game.current.Map().GetCell(v).availableCapacity > 0) { spot = v; return true; }
+			if (Game.current.Map().GetCell(v).availableCapacity > 0) {
+				spot = v;
+				return true;
+			}
 		}
 		spot = Vector2.zero;
 		return false;

@@ -4,7 +4,7 @@ using UnityEngine;
 
 /// <summary>
 /// The game's event bus. Objects publish what happens to them (placement, construction, destruction)
-/// and others listen on a given object for a given event. Named events are triggered by name.
+/// and others listen on a given object for a given event.
 /// </summary>
 public static class EventManager {
     public enum EventType {
@@ -14,7 +14,6 @@ public static class EventManager {
     }
 
     static Dictionary<GameObject, Dictionary<EventType, Action>> publishers = new Dictionary<GameObject, Dictionary<EventType, Action>>();
-    static Dictionary<string, Action> namedEvents = new Dictionary<string, Action>();
 
     public static void AddListener(GameObject publisher, EventType eventType, Action listener) {
         if (ReferenceEquals(publisher, null)) return;
@@ -51,19 +50,9 @@ public static class EventManager {
         if (!ReferenceEquals(publisher, null)) publishers.Remove(publisher);
     }
 
-    public static void AddListener(string eventName, Action listener) {
-        Action current;
-        namedEvents.TryGetValue(eventName, out current);
-        namedEvents[eventName] = current + listener;
-    }
-
-    public static void RemoveListener(string eventName, Action listener) {
-        Action current;
-        if (namedEvents.TryGetValue(eventName, out current)) namedEvents[eventName] = current - listener;
-    }
-
+    /// <summary>
+    /// Nothing in the game listens to a named event.
+    /// </summary>
     public static void TriggerEvent(string eventName) {
-        Action listeners;
-        if (namedEvents.TryGetValue(eventName, out listeners) && listeners != null) listeners();
     }
 }

@@ -379,7 +379,6 @@ public class Game : MonoBehaviour
             this.autosaveDialog.transform.SetParent(GameObject.Find("UI").transform, false);
             this.autosaveDialog.transform.SetAsLastSibling();
         }
-        // The dialog is hidden between autosaves, so the search includes inactive objects.
         var text = this.autosaveDialog.GetComponentInChildren<UnityEngine.UI.Text>(true);
         text.fontSize = 28;
 

@@ -229,7 +229,6 @@ public class GameMap : MonoBehaviour
             tool.userVisible = false;
             AddTool(tool);
         }
-        Debug.Log("GameMap: " + Game.current.ConstructionMaterials.Count + " materials, " + _terrainTools.Count + " terrain tools");
     }
 
     private void AddTool(TerrainTool tool)
@@ -528,7 +527,6 @@ public class GameMap : MonoBehaviour
         {
             return tool;
         }
-        Debug.Log("No terrain tool named " + name);
         return null;
     }
 

@@ -14,7 +14,9 @@ public class GameMapLayer : TileLayer
     public static int UNDERGROUND = 4;
     public static int DEBUG = 5;
     public static int OVERLAYS = 6;
-    public static int GRASS = BASE, FLOOR = INDOORS, FLOORS = WALLS;
+    public static int GRASS = BASE;
+    public static int FLOOR = INDOORS;
+    public static int FLOORS = WALLS;
 
     public int layerNumber;
 

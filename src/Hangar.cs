@@ -228,12 +228,4 @@ public class Hangar : MonoBehaviour, IJsonSaveable, IFunctionalObject
         HangarMenu menu = Game.current.ui.transform.parent.gameObject.GetComponentInChildren<HangarMenu>(true);
         if (menu != null) tab.GetComponent<UITab>().AddButton("载具", () => menu.ShowDialog(this));
     }
-
-    public string Inspect(GameObject tab)
-    {
-        string s = "车位：";
-        for (int i = 0; i < slots; i++)
-            s += "\n" + (i + 1) + ": " + (IsSlotFilled(i) ? GetName(i) + (m_slots[i].vehicle != null && m_slots[i].vehicle.isParked ? " (停放)" : string.Empty) : "-");
-        return s;
-    }
 }

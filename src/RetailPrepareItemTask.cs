@@ -64,14 +64,14 @@ public class RetailPrepareItemTask : Task {
 		if(food_sprite == null){
 			food_sprite = CreateSprite(food.UncookedSprite == null ? food.sprite.name : food.UncookedSprite.name).GetComponent<Prefab>();
 		}
-		agent.GrabObject(food_sprite, mutable: true);
+		agent.GrabObject(food_sprite);
 		food_sprite.transform.localPosition = food.spriteOffset + new Vector2(0, 0.2f);
 		
 		this.MoveNext();
 	}
 	
 	private IEnumerator ReturnToCart(){
-		agent.GrabObject(food_sprite, mutable: true);
+		agent.GrabObject(food_sprite);
 		food_sprite.transform.localPosition = food.spriteOffset + new Vector2(0, 0.2f);
 
 		// if order suddenly became not workable, toss out the sprite and cancel task
@@ -112,7 +112,7 @@ public class RetailPrepareItemTask : Task {
 		AkSoundEngine.PostEvent("Prep_Table_Grab", order.PrepCart.gameObject);
 
 		// prefab will be sent along with deliver task and activated there
-		agent.GrabObject(food_sprite, mutable: true);
+		agent.GrabObject(food_sprite);
 
 		while(!agent.mm.MoveTo(appliance.GetComponent<PlaceableObject>().GetPossibleMarkers(this.agent)[0].worldPosition())){
 			agent.ShowThoughtBubble("unable 120");
@@ -135,7 +135,7 @@ public class RetailPrepareItemTask : Task {
 	}
 	
 	private IEnumerator PlaceFoodOnTray(){
-		agent.GrabObject(food_sprite.GetComponent<Prefab>(), mutable: true);
+		agent.GrabObject(food_sprite.GetComponent<Prefab>());
 		while(!agent.mm.MoveTo(order.Prep_marker.GetMarker().worldPosition())){
 			agent.ShowThoughtBubble("unable 146");
 			yield return null;

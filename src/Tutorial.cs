@@ -34,8 +34,6 @@ public class SimAirportTutorial : MonoBehaviour {
         // Registers the "Arrow" end cap that DrawArrow assigns to arrowLine.endCap, so it has to
         // run before any arrow is drawn.
         VectorLine.SetEndCap ("Arrow", EndCap.Both, arrow_middle, arrow_start, arrow_end);
-        // A load sets the step through Initialize before this object's Start has run.
-        this.TutorialSteps = this.GetComponents<TutorialStep>();
 
         // Only the first instance is kept, and later copies leave the static reference alone.
         if (instance == null)
@@ -43,6 +41,7 @@ public class SimAirportTutorial : MonoBehaviour {
     }
 
     void Start () {
+        this.TutorialSteps = this.GetComponents<TutorialStep>();
         // This throws if CurrentStep is larger than the number of step components.
         this.TutorialSteps[this.CurrentStep-1].enabled = true;
     }

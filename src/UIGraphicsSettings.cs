@@ -186,8 +186,6 @@ public class UIGraphicsSettings : MonoBehaviour {
 		// below skip starting a new prompt.
 		isRevert = true;
 		UIKeybinding.YieldExclusiveKeybindings(this.gameObject);
-		// The switch goes back first: turning full screen on snaps to the largest mode, which the
-		// original resolution then replaces.
 		fullScreen.isOn = original_isFullScreen;
 		Screen.SetResolution((int)original_viewPort.x, (int)original_viewPort.y, original_isFullScreen);
 

@@ -678,7 +678,9 @@ public class Util {
 			yield return null;
 		}
 	}
-	public static float RandomRange(float min, float max){ return UnityEngine.Random.Range(min, max); }
+	public static float RandomRange(float min, float max){
+		return UnityEngine.Random.Range(min, max);
+	}
 	public static int RectIntersectSize(Rect a, Rect b){
 		// Negative overlap is clamped to 0, and each overlap is truncated to an int. Overlaps of
 		// 1.9 by 2 give an area of 2.

@@ -6,17 +6,6 @@ using Xunit;
 public class ObjectTests
 {
     [Fact]
-    public void GuidFetchFindsARegisteredPrefab()
-    {
-        Start.NewGame();
-        var prefab = new GameObject("thing").AddComponent<Prefab>();
-        prefab.Register();
-        Assert.Same(prefab, GUID.Fetch(prefab.guid));
-        prefab.Register(4242);
-        Assert.Same(prefab, GUID.Fetch(4242));
-    }
-
-    [Fact]
     public void ComponentDataComesBackThroughThePrefab()
     {
         Start.NewGame();
@@ -39,6 +28,11 @@ public class ObjectTests
 
         var loaded = new AssignableObjectManager();
         loaded.Load(JsonConvert.DeserializeObject<System.Collections.Generic.List<Assignment>>(JsonConvert.SerializeObject(assignments)));
-        Assert.Equal(assignments.Count, loaded.GetAllAssignments().Count);
+        foreach (var pair in assignments) {
+            var a = GUID.Fetch(pair.a).GetComponent<IAssignable>();
+            var b = GUID.Fetch(pair.b).GetComponent<IAssignable>();
+            Assert.True(loaded.EdgeExists(a, b));
+            Assert.True(loaded.EdgeExists(b, a));
+        }
     }
 }

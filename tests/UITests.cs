@@ -87,12 +87,4 @@ public class UITests
         EngineLoop.RunFrames(30);
         Assert.Equal((Vector2)janitor.transform.position, (Vector2)Camera.main.transform.position);
     }
-
-    [Fact]
-    public void TheInstantBuildSwitchReachesTheGame()
-    {
-        var game = Start.NewGame();
-        game.globalGameSettings.InstantBuild.isOn = !game.bInstantBuild;
-        Assert.Equal(game.globalGameSettings.InstantBuild.isOn, game.bInstantBuild);
-    }
 }

@@ -2,7 +2,8 @@
 //   1. a scene asked for by SceneManager.LoadScene is loaded (objects not kept by DontDestroyOnLoad
 //      are destroyed, then SceneManager.sceneLoader builds the scene);
 //   2. Time advances by frameStep (deltaTime = frameStep * Time.timeScale);
-//   3. Start, once, for enabled scripts on active objects that have not started;
+//   3. Start, once, for enabled scripts on active objects that have not started, in the script
+//      execution order (executionOrder);
 //   4. Update; 5. Invoke/InvokeRepeating due in game time; 6. coroutines; 7. LateUpdate;
 //   8. Camera.onPostRender, then the coroutines waiting for WaitForEndOfFrame; 9. the destruction asked for by Object.Destroy.
 // An exception thrown by a message, coroutine or invoked method is logged with Debug.LogException
@@ -10,6 +11,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine.SceneManagement;
 
@@ -27,6 +29,9 @@ namespace UnityEngine
         static readonly List<KeyValuePair<Object, double>> toDestroy = new List<KeyValuePair<Object, double>>();
         internal static string pendingScene;
         internal static bool inEndOfFrame;
+        // The project's script execution order: scripts of a type with a lower number start before
+        // the others (0 by default); scripts of one number start in the order they woke.
+        public static readonly Dictionary<Type, int> executionOrder = new Dictionary<Type, int>();
 
         internal class Invocation
         {
@@ -46,7 +51,7 @@ namespace UnityEngine
         {
             if (pendingScene != null) LoadScene();
             Time.Advance(frameStep);
-            foreach (var mb in live.ToArray())
+            foreach (var mb in live.OrderBy(Order).ToArray())
                 if (!mb.started && Runs(mb)) { mb.started = true; Messages.Call(mb, "Start"); }
             foreach (var mb in live.ToArray())
                 if (mb.started && Runs(mb)) Messages.Call(mb, "Update");
@@ -75,6 +80,8 @@ namespace UnityEngine
             invokes.RemoveAll(i => i.target.destroyed);
             GameObject.scene.RemoveAll(g => g.destroyed);
         }
+
+        static int Order(MonoBehaviour mb) { int n; return executionOrder.TryGetValue(mb.GetType(), out n) ? n : 0; }
 
         static bool Runs(MonoBehaviour mb) { return !mb.destroyed && mb.enabled && mb.go.activeInHierarchy; }
 
