@@ -227,6 +227,119 @@ public static class GameScenes
         queueSettings.AddComponent<QueueManagerSettingsDialog>();
         manager.GetComponent<QueuesMouseController>().managerSettingsDialog = queueSettings;
         BuildHangarMenu(ui);
+        BuildAirlinesView(ui);
+        BuildScheduleEditor(ui);
+        BuildFlightStatus(ui);
+        BuildResearchPanel(ui);
+        BuildReportCharts(ui);
+    }
+
+    /// <summary>A template kept under an object that is never shown, as the scene keeps its prefabs.</summary>
+    static GameObject Template(string holder, string name, params Type[] components)
+    {
+        var assets = new GameObject(holder);
+        assets.SetActive(false);
+        return Child(assets, name, components);
+    }
+
+    /// <summary>
+    /// The airlines list (key U), closed, with the detail view of one airline inside it: its terms,
+    /// fleet and offers, each offer with its accept button, and the accept-all button.
+    /// </summary>
+    static void BuildAirlinesView(GameObject ui)
+    {
+        var panel = Child(ui, "Airlines", typeof(RectTransform));
+        panel.SetActive(false);
+        var view = panel.AddComponent<UIAirlinesView>();
+        view.EntryContainer = Child(panel, "Entries", typeof(RectTransform));
+        view.EntryPrefab = Template("Airlines Prefabs", "Airline", typeof(RectTransform), typeof(Image), typeof(Button), typeof(HoverTooltip));
+        foreach (var column in new[] { "Name", "Accepted", "Offers", "Interest" }) Widget<Text>(view.EntryPrefab, column);
+
+        var details = Child(panel, "Airline Details", typeof(RectTransform));
+        details.SetActive(false);
+        var detail = details.AddComponent<UIAirlineDetailView>();
+        Widget<Text>(details, "Name");
+        detail.IndexView = view;
+        detail.KVEntriesContainer = Child(details, "Terms", typeof(RectTransform));
+        detail.KVEntry_Prefab = Template("Airline Details Prefabs", "Term", typeof(RectTransform));
+        Widget<Text>(detail.KVEntry_Prefab, "Key");
+        Widget<Text>(detail.KVEntry_Prefab, "Value");
+        detail.FleetContainer = Child(details, "Fleet", typeof(RectTransform));
+        detail.DailyFlightsContainer = Child(details, "Offers", typeof(RectTransform));
+        detail.DailyFlightEntry_Prefab = Template("Airline Details Prefabs", "Offer", typeof(RectTransform));
+        Widget<Text>(detail.DailyFlightEntry_Prefab, "Aircraft");
+        Widget<Text>(detail.DailyFlightEntry_Prefab, "Time Block");
+        Widget<Text>(Widget<Button>(detail.DailyFlightEntry_Prefab, "Accept").gameObject, "Text");
+        detail.AddAllBtn = Widget<Button>(details, "Accept All");
+        Widget<Text>(detail.AddAllBtn.gameObject, "Text");
+        view.DetailViewer = detail;
+        ui.GetComponent<UIButtons>().airlinesMenu = panel;
+    }
+
+    /// <summary>
+    /// The master schedule (key I), closed: a scrolling timeline with a row per gate, the gate
+    /// headings in a header row kept in view, and the box that confirms a cancellation.
+    /// </summary>
+    static void BuildScheduleEditor(GameObject ui)
+    {
+        var panel = Child(ui, "Flight Schedule", typeof(RectTransform));
+        panel.SetActive(false);
+        var editor = panel.AddComponent<UIMasterScheduleEditor>();
+        editor.scrollRect = Widget<ScrollRect>(panel, "Scroll View");
+        var content = Child(Child(editor.scrollRect.gameObject, "Viewport", typeof(RectTransform)), "Content", typeof(RectTransform));
+        editor.RowContainer = Child(content, "Rows", typeof(RectTransform));
+        editor.HeaderRow = Child(Child(content, "Header", typeof(RectTransform)), "Header Row", typeof(RectTransform));
+        editor.gateHeadingContainer = Child(editor.HeaderRow, "Gates", typeof(RectTransform));
+        editor.Row_Prefab = Template("Flight Schedule Prefabs", "Row", typeof(RectTransform), typeof(UIMasterScheduleRow));
+        editor.Row_Prefab.GetComponent<RectTransform>().sizeDelta = new Vector2(3000, 40);
+
+        editor.Cancellation_ConfirmBox = Child(panel, "Confirm Cancellation", typeof(RectTransform));
+        editor.Cancellation_Text = Widget<TMPro.TextMeshProUGUI>(editor.Cancellation_ConfirmBox, "Text");
+        editor.Cancellation_ConfirmBtn = Widget<Button>(editor.Cancellation_ConfirmBox, "Confirm");
+        editor.Cancellation_DoNotConfirmBtn = Widget<Button>(editor.Cancellation_ConfirmBox, "Keep");
+        editor.Cancellation_ConfirmBox.SetActive(false);
+        ui.GetComponent<UIButtons>().flightScheduleEditor = panel;
+    }
+
+    /// <summary>The flight status board (key E), closed: a line per flight of today.</summary>
+    static void BuildFlightStatus(GameObject ui)
+    {
+        var panel = Child(ui, "Flight Status", typeof(RectTransform));
+        panel.SetActive(false);
+        var board = panel.AddComponent<UIFlightStatus>();
+        board.EntryContainer = Child(panel, "Flights", typeof(RectTransform));
+        board.EntryPrefab = Template("Flight Status Prefabs", "Flight", typeof(RectTransform));
+        foreach (var column in new[] { "Flight", "Times", "Status" }) Widget<Text>(board.EntryPrefab, column);
+        ui.GetComponent<UIButtons>().flightStatusDialog = panel;
+    }
+
+    /// <summary>The research panel, closed until opened as the other build menus are.</summary>
+    static void BuildResearchPanel(GameObject ui)
+    {
+        Panel<UIModal_Research>(ui, "Research");
+    }
+
+    /// <summary>
+    /// The cash-flow and passenger-outcome charts, closed, inside the reports panel, with the
+    /// panel's buttons that show them.
+    /// </summary>
+    static void BuildReportCharts(GameObject ui)
+    {
+        var reports = ui.transform.Find("Reports").gameObject;
+        var cashflow = Child(reports, "Cash Flow Chart", typeof(RectTransform), typeof(UI_Reports_Cashflow));
+        cashflow.SetActive(false);
+        Child(cashflow, "Income", typeof(RectTransform), typeof(WMG_Pie_Graph));
+        Child(cashflow, "Expenses", typeof(RectTransform), typeof(WMG_Pie_Graph));
+        var outcomes = Child(reports, "Passenger Outcomes Chart", typeof(RectTransform), typeof(UI_Reports_PassengerOutcomes));
+        outcomes.SetActive(false);
+        Child(outcomes, "Departures", typeof(RectTransform), typeof(WMG_Pie_Graph));
+
+        var showCashflow = Widget<Button>(reports, "Cash Flow");
+        Widget<Text>(showCashflow.gameObject, "Text").text = "Cash Flow";
+        showCashflow.onClick.AddListener(() => cashflow.SetActive(true));
+        var showOutcomes = Widget<Button>(reports, "Passenger Outcomes");
+        Widget<Text>(showOutcomes.gameObject, "Text").text = "Passenger Outcomes";
+        showOutcomes.onClick.AddListener(() => outcomes.SetActive(true));
     }
 
     /// <summary>The hangar's vehicle dialog, closed: five slot rows (number, name, action button) and the buy submenu.</summary>

@@ -51,6 +51,7 @@ public class FlightScheduler {
 
         // Flight counts are reported when a day becomes today, not when it is generated.
         Game.current.TodaysReportData().FlightsCount += Today.Count;
+        Game.current.TodaysReportData().ScheduledPassengers_Departures += Today.Sum(e => e.nDeparting);
 
         foreach (FlightSchema schema in MasterFlightSchedule)
         {
