@@ -17,7 +17,7 @@ public class CameraZoom : MonoBehaviour {
     /// Set by the "Mouse Position" choice of the zoom centring menu: the point under the pointer
     /// stays put while zooming. Otherwise the zoom keeps the camera's centre.
     /// </summary>
-    public bool ZoomCenterOnCamera = true;
+    public bool ZoomCenterOnCamera = false;
 
     /// <summary>
     /// Fog colour when zoomed fully out; Weather_Precipitation fades it.

@@ -14,6 +14,7 @@ public class ThreadedJob
     public string tagName;
     private volatile bool isDone;
     private volatile bool isAborted;
+    private Thread thread;
 
     public void Start()
     {
@@ -21,7 +22,7 @@ public class ThreadedJob
         {
             running.Add(this);
         }
-        Thread thread = new Thread(Run);
+        thread = new Thread(Run);
         thread.IsBackground = true;
         thread.Name = tagName ?? GetType().Name;
         thread.Start();
@@ -45,8 +46,8 @@ public class ThreadedJob
     }
 
     /// <summary>
-    /// Used when the scene is left or the game quits: jobs still running finish their thread work,
-    /// but their OnFinished never runs.
+    /// Used when the scene is left or the game quits: jobs still running finish their thread work
+    /// before this returns, so none reads the next scene's game, and their OnFinished never runs.
     /// </summary>
     public static void AbortAll()
     {
@@ -55,6 +56,10 @@ public class ThreadedJob
             foreach (ThreadedJob job in running)
             {
                 job.isAborted = true;
+            }
+            foreach (ThreadedJob job in running)
+            {
+                job.thread.Join();
             }
             running.Clear();
         }

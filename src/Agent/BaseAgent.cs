@@ -188,9 +188,9 @@ namespace Agent
 
 			Game.current.agents.Add(this);
 
-			// A load has already put the agent into Initializing via ReturnData; overwriting it
-			// with initialState would lose the saved state.
-			if (fsm.State != State.Initializing)
+			// An agent read from a save is spawned before its data is returned and the map is set
+			// up, so it waits for ReturnData, whose Initializing leads to its saved state.
+			if (fsm.State != State.Initializing && ObjectPool.REGISTER_GUID_AT_INSTANTIATE)
 			{
 				fsm.ChangeState(initialState, StateTransition.Overwrite, true);
 			}
