@@ -84,6 +84,13 @@ public class AircraftTests
         Assert.True(RunUntil(() => flight.Docked && aircraft.Deplaned, 1500));
         Assert.Same(aircraft, flight.gate.dockedBy);
         Assert.True(RunUntil(() => game.TodaysReportData().BoardedFlight > 0, 1500));
+        // The reports panel's passenger chart shows them boarded, out of the flight's scheduled passengers.
+        var reports = GameObject.Find("UI").GetComponentInChildren<UIModal_Reports>(true);
+        reports.ShowModal();
+        reports.transform.Find("Passenger Outcomes").GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+        var outcomes = reports.GetComponentInChildren<UI_Reports_PassengerOutcomes>().GetComponentInChildren<WMG_Pie_Graph>();
+        Assert.Equal(game.TodaysReportData().BoardedFlight, outcomes.sliceValues[2]);
+        Assert.Equal(flight.nDeparting, outcomes.sliceValues.Sum());
         Assert.True(flight.nDepartingScanned > 0);
         Assert.True(aircraft.Refueled && aircraft.BaggageUnloaded);
 
