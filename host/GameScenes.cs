@@ -85,7 +85,7 @@ public static class GameScenes
         Root("DirtyFloorManager", typeof(DirtyFloorManager));
         Root("TilePropertyDisplay", typeof(TilePropertyDisplay));
         Root("Wind", typeof(Wind));
-        Child(Root("Weather", typeof(Weather_Precipitation)), "Precipitation", typeof(ParticleSystem));
+        BuildWeather(game);
         foreach (var type in new[] { WallPolygons.WallTileTypes.Wall, WallPolygons.WallTileTypes.Fence }) {
             var walls = Root(type + " Polygons", typeof(WallPolygons), typeof(SFPolygon)).GetComponent<WallPolygons>();
             walls.WallTileType = type;
@@ -131,6 +131,9 @@ public static class GameScenes
 
         BuildSettings(ui, game, camera);
         BuildPanels(ui, manager.GetComponent<UIManager>(), camera);
+        BuildGameMenu(ui, game);
+        BuildContextMenu(ui);
+        BuildTodoList(ui, game);
     }
 
     static T Panel<T>(GameObject ui, string name) where T : UIModal
@@ -303,13 +306,6 @@ public static class GameScenes
         settings.DebugView = Widget<Dropdown>(ui, "Debug View");
         game.globalGameSettings = settings;
 
-        // The airport status under the settings, closed until the player opens it.
-        var status = Child(ui, "Airport Status", typeof(RectTransform));
-        status.SetActive(false);
-        var requirements = status.AddComponent<GameSettingsDialog>();
-        requirements.AirportRequirementsHeading = Widget<Text>(status, "Heading");
-        requirements.AirportRequirements = Widget<Text>(status, "Requirements");
-
         var newGame = Child(ui, "New Game", typeof(RectTransform), typeof(UINewGame)).GetComponent<UINewGame>();
         var modes = Widget<Dropdown>(ui, "Game Mode");
         modes.AddOptions(new List<string> { "Sandbox", "Normal" });
@@ -336,6 +332,84 @@ public static class GameScenes
         video.confirmationBox.SetActive(false);
         video.text = Widget<TMPro.TextMeshProUGUI>(video.confirmationBox, "Countdown");
         game.videoSettingsDialog = video;
+    }
+
+    /// <summary>
+    /// The weather: the rain emitter, with its splashes, under a container that Weather_Precipitation
+    /// switches off at its start, and the lightning's light beside it.
+    /// </summary>
+    static void BuildWeather(Game game)
+    {
+        var weather = Root("Weather", typeof(Weather_Precipitation)).GetComponent<Weather_Precipitation>();
+        var rain = Child(Child(weather.gameObject, "Precipitation"), "Rain", typeof(ParticleSystem));
+        weather.RainSplashPS = Child(rain, "Rain Splash", typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+        weather.LightningLight = Child(weather.gameObject, "Lightning", typeof(SFLight), typeof(Lightning)).GetComponent<Lightning>();
+        game.Weather_Lightning = weather.LightningLight;
+    }
+
+    /// <summary>
+    /// The game menu, closed, with its toolbar button: save and load, the airport status, and the
+    /// buttons to the new-game, settings and graphics dialogs and to quit.
+    /// </summary>
+    static void BuildGameMenu(GameObject ui, Game game)
+    {
+        var buttons = ui.GetComponent<UIButtons>();
+        var menu = Child(ui, "Game Menu", typeof(RectTransform));
+        menu.SetActive(false);
+        var saves = menu.AddComponent<UISaveGameMenu>();
+        saves.SaveGameList_ScrollView = Child(menu, "Saved Games", typeof(RectTransform));
+        var assets = new GameObject("Game Menu Prefabs");
+        assets.SetActive(false);
+        saves.SaveGameList_PrefabButton = Child(assets, "Saved Game", typeof(RectTransform), typeof(Image), typeof(Button));
+        Widget<Text>(saves.SaveGameList_PrefabButton, "Name");
+        Widget<Text>(saves.SaveGameList_PrefabButton, "Date");
+        saves.TextInput = Widget<InputField>(menu, "Save Name").gameObject;
+        saves.PreviewImage = Widget<Image>(menu, "Preview").gameObject;
+        Widget<Button>(menu, "Save").onClick.AddListener(() => saves.SaveGameAs());
+        Widget<Button>(menu, "Load").onClick.AddListener(saves.LoadSelectedGame);
+        saves.ConfirmOverwriteScreen = Child(menu, "Confirm Overwrite", typeof(RectTransform));
+        Widget<Button>(saves.ConfirmOverwriteScreen, "Overwrite").onClick.AddListener(() => saves.SaveGameAs(true));
+        Widget<Button>(saves.ConfirmOverwriteScreen, "Cancel").onClick.AddListener(() => saves.ConfirmOverwriteScreen.SetActive(false));
+        saves.SavingNotify = Child(menu, "Saving", typeof(RectTransform), typeof(CanvasGroup));
+        Widget<Text>(saves.SavingNotify, "Text");
+
+        var status = Child(menu, "Airport Status", typeof(RectTransform));
+        status.SetActive(false);
+        var requirements = status.AddComponent<GameSettingsDialog>();
+        requirements.AirportRequirementsHeading = Widget<Text>(status, "Heading");
+        requirements.AirportRequirements = Widget<Text>(status, "Requirements");
+        Widget<Button>(status, "Close").onClick.AddListener(() => status.SetActive(false));
+        Widget<Button>(menu, "Status").onClick.AddListener(() => status.SetActive(true));
+
+        Widget<Button>(menu, "New Game").onClick.AddListener(() => game.newGameDialog.gameObject.SetActive(true));
+        Widget<Button>(menu, "Settings").onClick.AddListener(() => game.globalGameSettings.gameObject.SetActive(true));
+        Widget<Button>(menu, "Graphics").onClick.AddListener(() => game.videoSettingsDialog.gameObject.SetActive(true));
+        Widget<Button>(menu, "Quit").onClick.AddListener(buttons.OnQuit);
+        buttons.gameMenu = menu;
+        Widget<Button>(ui, "Menu").onClick.AddListener(buttons.Toggle_GameMenu);
+    }
+
+    /// <summary>The right-click menu: its panel is made on the UI canvas at its start, a button for each item.</summary>
+    static void BuildContextMenu(GameObject ui)
+    {
+        var menu = Child(ui, "Context Menu", typeof(RectTransform), typeof(ContextMenuGame)).GetComponent<ContextMenuGame>();
+        menu.canvas = ui.GetComponent<Canvas>();
+        var assets = new GameObject("Context Menu Prefabs");
+        assets.SetActive(false);
+        menu.prefabPanel = Widget<Image>(assets, "Panel");
+        menu.prefabButton = Widget<Button>(assets, "Item");
+        Widget<Text>(menu.prefabButton.gameObject, "Text");
+    }
+
+    /// <summary>The to-do list, closed, with its toolbar button.</summary>
+    static void BuildTodoList(GameObject ui, Game game)
+    {
+        var buttons = ui.GetComponent<UIButtons>();
+        var panel = Child(ui, "To-do List", typeof(RectTransform), typeof(TodoList));
+        panel.SetActive(false);
+        buttons.todoList = panel;
+        game.todoList = panel.GetComponent<TodoList>();
+        Widget<Button>(ui, "To-do").onClick.AddListener(buttons.Toggle_TodoList);
     }
 
     /// <summary>

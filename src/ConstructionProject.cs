@@ -292,7 +292,7 @@ public class ConstructionProject
 			if (sp.material != null && sp.material.isUtilities)
 				Game.current.c2.RemoveVectors(sp.remainingJobPositions);
 		
-		SupplyPiles.ForEach(e => e.OnProjectCanceled());
+		SupplyPiles.ToList().ForEach(e => e.OnProjectCanceled());
 		
 		Game.current.Map().Unlock(AllPositions(), isUnderground);
 		

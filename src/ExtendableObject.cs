@@ -91,13 +91,13 @@ public class ExtendableObject : MonoBehaviour {
 		// The pivot corner depends on facing, so position is set to the matching corner of the new
 		// bounds.
 		if (placeableObject.facing == PlaceableObject.Orientation.Right) {
-			position = new Vector3(newBounds.min.x, newBounds.min.y, transform.position.z);
+			position = new Vector3(newBounds.max.x, newBounds.min.y, transform.position.z);
 		} else if (placeableObject.facing == PlaceableObject.Orientation.Left) {
 			position = new Vector3(newBounds.min.x, newBounds.max.y, transform.position.z);
 		} else if (placeableObject.facing == PlaceableObject.Orientation.Back) {
 			position = new Vector3(newBounds.max.x, newBounds.max.y, transform.position.z);
 		} else { // Orientation.Front
-			position = new Vector3(newBounds.max.x, newBounds.min.y, transform.position.z);
+			position = new Vector3(newBounds.min.x, newBounds.min.y, transform.position.z);
 		}
 		// Speed is 0.2 of the total distance per second, so every resize takes about five seconds
 		// regardless of size.

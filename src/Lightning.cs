@@ -31,10 +31,6 @@ public class Lightning : MonoBehaviour
     /// </summary>
     public static void LightningStrike() {
         Lightning lightning = Game.current.Weather_Lightning;
-        // The precipitation's own light stands in when the game has none wired.
-        if (lightning == null && Game.current.Weather_Precipitation != null) {
-            lightning = Game.current.Weather_Precipitation.LightningLight;
-        }
         if (lightning == null || !lightning.isActiveAndEnabled || lightning.flash == null) {
             return;
         }

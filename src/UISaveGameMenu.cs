@@ -222,7 +222,7 @@ public class UISaveGameMenu : MonoBehaviour
 	{
         ConfirmOverwriteScreen.SetActive(false);
 		savedConfirmation = SavingNotify.GetComponent<CanvasGroup>();
-        SavingNotify.GetComponentInChildren<Text>().text = "保存中…";
+        SavingNotify.GetComponentInChildren<Text>(true).text = "保存中…";
 		savedConfirmation.alpha = 1f;
 		SavingNotify.SetActive(true);
 
@@ -230,7 +230,7 @@ public class UISaveGameMenu : MonoBehaviour
 		yield return new WaitForSecondsRealtime(0.5f);
 		Game.current.Save(full_path);
 
-        SavingNotify.GetComponentInChildren<Text>().text = "已保存！";
+        SavingNotify.GetComponentInChildren<Text>(true).text = "已保存！";
 
         // Refreshes the list so the new or overwritten save moves to the top.
         PopulateSaves();

@@ -216,6 +216,7 @@ public class OptionsTests
 
         // The airport status panel lists what keeps flights away.
         var status = GameObject.Find("UI").GetComponentInChildren<GameSettingsDialog>(true);
+        GameObject.Find("UI").GetComponent<UIButtons>().Toggle_GameMenu();
         status.gameObject.SetActive(true);
         EngineLoop.RunFrame();
         Assert.Equal("机场状态 - 运转需求不满足", status.AirportRequirementsHeading.text);
