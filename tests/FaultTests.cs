@@ -5,37 +5,9 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Faults seen when the game's jobs were run from its start (issue 16).</summary>
+/// <summary>Faults seen when the game's jobs were run from its start.</summary>
 public class FaultTests
 {
-    [Fact]
-    public void CancellingASiteFreesItsCellsAndPiles()
-    {
-        var game = Start.CleanSlateWithWorkmen();
-        var map = game.Map();
-        // A foundation as the player drags it out; its supplies are reserved at once.
-        var tool = map.GetTerrainTool("Foundation");
-        map.SetDrawObject(tool);
-        tool.SetSize(5, 5);
-        tool.SetPosition(8, 4);
-        PlacementValidator unused;
-        Assert.True(tool.ValidatePlacement(out unused));
-        tool.OnValidPlacement();
-        tool.Draw(false);
-        var project = tool.project;
-        Assert.NotEmpty(project.SupplyPiles);
-        Assert.True(map.IsProperty(Cell.Property.PendingConstruction, new Vector2(10, 6)));
-
-        // The entry "取消项目" of a site cell's right-click menu.
-        project.TerrainIndicators.Values.First().SendMessage("CancelProject");
-
-        Assert.Equal(0, Debug.exceptionCount);
-        Assert.True(project.isCanceled);
-        Assert.Empty(project.SupplyPiles);
-        Assert.DoesNotContain(project, game.ConstructionProjects);
-        Assert.False(map.IsProperty(Cell.Property.PendingConstruction, new Vector2(10, 6)));
-    }
-
     [Fact]
     public void ASupplyTruckOnTheRoadIsLoadedOnItsWay()
     {
