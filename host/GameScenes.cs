@@ -143,9 +143,7 @@ public static class GameScenes
         var modal = panel.GetComponent<T>();
         modal.ContentContainer = Child(panel, "Content", typeof(RectTransform));
         // The button prefab: an active template, kept under an object that is never shown.
-        var assets = new GameObject(name + " Prefabs");
-        assets.SetActive(false);
-        modal.prefabButton = Child(assets, "Button", typeof(RectTransform), typeof(Image), typeof(Button), typeof(UIModalButton));
+        modal.prefabButton = Template(name + " Prefabs", "Button", typeof(RectTransform), typeof(Image), typeof(Button), typeof(UIModalButton));
         Widget<Text>(modal.prefabButton, "Text");
         return modal;
     }
@@ -239,7 +237,7 @@ public static class GameScenes
         BuildReportCharts(ui);
     }
 
-    /// <summary>A template kept under an object that is never shown, as the scene keeps its prefabs.</summary>
+    /// <summary>An active template kept under an object that is never shown, as the scene keeps its prefabs.</summary>
     static GameObject Template(string holder, string name, params Type[] components)
     {
         var assets = new GameObject(holder);
@@ -364,9 +362,7 @@ public static class GameScenes
             Widget<Text>(row, "Name");
             Widget<Text>(Widget<Button>(row, "Action").gameObject, "Text");
         }
-        var assets = new GameObject("Hangar Menu Prefabs");
-        assets.SetActive(false);
-        menu.prefabButton = Child(assets, "Button", typeof(RectTransform), typeof(Image), typeof(Button));
+        menu.prefabButton = Template("Hangar Menu Prefabs", "Button", typeof(RectTransform), typeof(Image), typeof(Button));
         Widget<Text>(menu.prefabButton, "Text");
     }
 
@@ -473,9 +469,7 @@ public static class GameScenes
         menu.SetActive(false);
         var saves = menu.AddComponent<UISaveGameMenu>();
         saves.SaveGameList_ScrollView = Child(menu, "Saved Games", typeof(RectTransform));
-        var assets = new GameObject("Game Menu Prefabs");
-        assets.SetActive(false);
-        saves.SaveGameList_PrefabButton = Child(assets, "Saved Game", typeof(RectTransform), typeof(Image), typeof(Button));
+        saves.SaveGameList_PrefabButton = Template("Game Menu Prefabs", "Saved Game", typeof(RectTransform), typeof(Image), typeof(Button));
         Widget<Text>(saves.SaveGameList_PrefabButton, "Name");
         Widget<Text>(saves.SaveGameList_PrefabButton, "Date");
         saves.TextInput = Widget<InputField>(menu, "Save Name").gameObject;
@@ -509,10 +503,8 @@ public static class GameScenes
     {
         var menu = Child(ui, "Context Menu", typeof(RectTransform), typeof(ContextMenuGame)).GetComponent<ContextMenuGame>();
         menu.canvas = ui.GetComponent<Canvas>();
-        var assets = new GameObject("Context Menu Prefabs");
-        assets.SetActive(false);
-        menu.prefabPanel = Widget<Image>(assets, "Panel");
-        menu.prefabButton = Widget<Button>(assets, "Item");
+        menu.prefabPanel = Template("Context Menu Prefabs", "Panel", typeof(RectTransform), typeof(Image)).GetComponent<Image>();
+        menu.prefabButton = Template("Context Menu Prefabs", "Item", typeof(RectTransform), typeof(Button)).GetComponent<Button>();
         Widget<Text>(menu.prefabButton.gameObject, "Text");
     }
 

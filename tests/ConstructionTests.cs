@@ -14,14 +14,14 @@ public class ConstructionTests
 {
 
     /// <summary>Runs frames, ten at a time, until done or out of frames.</summary>
-    static bool RunUntil(Func<bool> done, int maxFrames = 1500)
+    internal static bool RunUntil(Func<bool> done, int maxFrames = 1500)
     {
         for (int frames = 0; frames < maxFrames && !done(); frames += 10) EngineLoop.RunFrames(10);
         return done();
     }
 
     /// <summary>What TerrainToolMouse does for a drag from (x, y) of the given size and its release.</summary>
-    static bool DrawAsPlayer(GameMap map, string toolName, int x, int y, int width, int height, out TerrainTools.TerrainTool tool)
+    internal static bool DrawAsPlayer(GameMap map, string toolName, int x, int y, int width, int height, out TerrainTools.TerrainTool tool)
     {
         tool = map.GetTerrainTool(toolName);
         map.SetDrawObject(tool);

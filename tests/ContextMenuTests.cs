@@ -36,14 +36,8 @@ public class ContextMenuTests
     {
         var game = Start.NewGame();
         var map = game.Map();
-        var tool = map.GetTerrainTool("Foundation");
-        map.SetDrawObject(tool);
-        tool.SetSize(5, 5);
-        tool.SetPosition(100, 40);
-        PlacementValidator unused;
-        Assert.True(tool.ValidatePlacement(out unused));
-        tool.OnValidPlacement();
-        tool.Draw(false);
+        TerrainTools.TerrainTool tool;
+        Assert.True(ConstructionTests.DrawAsPlayer(map, "Foundation", 100, 40, 5, 5, out tool));
         var project = tool.project;
         Assert.NotEmpty(project.SupplyPiles);
         EngineLoop.RunFrames(5);
