@@ -75,6 +75,8 @@ public static class GameScenes
 
         var camera = Root("Main Camera", typeof(Camera), typeof(CameraZoom), typeof(CameraMove));
         camera.tag = "MainCamera";
+        // Back from the map, which lies at z 0, so the camera's rays reach the ground.
+        camera.transform.position = new Vector3(0, 0, -10);
 
         Root("ObjectPool", typeof(ObjectPool));
         Root("ObjectCache", typeof(ObjectCache));
@@ -235,6 +237,18 @@ public static class GameScenes
         BuildFlightStatus(ui);
         BuildResearchPanel(ui);
         BuildReportCharts(ui);
+        BuildToolbar(ui);
+    }
+
+    /// <summary>The toolbar's buttons, one for each build and management panel, each opening its panel.</summary>
+    static void BuildToolbar(GameObject ui)
+    {
+        var toolbar = Child(ui, "Toolbar", typeof(RectTransform));
+        foreach (var type in new[] { typeof(UIModal_Objects), typeof(UIModal_Tileset), typeof(UIModal_Zones), typeof(UIModal_Utilities),
+            typeof(UIModal_Staff), typeof(UIModal_Queues), typeof(UIModal_Reports), typeof(UIModal_Research) }) {
+            var panel = (UIModal)ui.GetComponentInChildren(type, true);
+            Widget<Button>(toolbar, panel.name).onClick.AddListener(panel.ShowModal);
+        }
     }
 
     /// <summary>An active template kept under an object that is never shown, as the scene keeps its prefabs.</summary>

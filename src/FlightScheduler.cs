@@ -51,7 +51,7 @@ public class FlightScheduler {
 
         // Flight counts are reported when a day becomes today, not when it is generated.
         Game.current.TodaysReportData().FlightsCount += Today.Count;
-        Game.current.TodaysReportData().ScheduledPassengers_Departures += Today.Sum(e => e.nDeparting);
+        Game.current.TodaysReportData().ScheduledPassengers_Departures += Today.Where(e => !e.Canceled).Sum(e => e.nDeparting);
 
         foreach (FlightSchema schema in MasterFlightSchedule)
         {

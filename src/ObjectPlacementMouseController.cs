@@ -161,7 +161,7 @@ public class ObjectPlacementMouseController : MonoBehaviour
                         obj.GetComponent<DepthSortByY>().SetColor(objColor);
 
                         prefab.commitable = true;
-                        placeableObject.OnValidPlacement();
+                        placeableObject.OnValidPlacement(false);
 
                         Game.current.ConstructionProjects.Add(new ConstructionProject(placeableObject));
 

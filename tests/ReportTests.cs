@@ -11,6 +11,10 @@ public class ReportTests
     {
         var game = Start.NewGame();
         var offer = game.airlines.Where(a => a.IsAvailable()).SelectMany(a => a.AvailableOffers).First(o => o.CanBeAccomodated());
+        // Accepted, terminated and accepted again on day 1: the first day-2 flight is cancelled
+        // before that day begins.
+        Assert.True(offer.Accept());
+        offer.Terminate();
         Assert.True(offer.Accept());
         var timer = GameTimer.instance;
         timer.totalGameSeconds = timer.next_hourly_update - 1;
@@ -29,11 +33,12 @@ public class ReportTests
         Assert.Contains(offer.airline.name + "飞行验收加成", cashflow[0].sliceLabels);
         Assert.Contains("工作人员工资", cashflow[1].sliceLabels);
 
-        // On day 2 the flight's passengers are scheduled; the terminal is not finished, so the
-        // flight is cancelled and passengers who came for it miss it.
+        // On day 2 the flight's passengers are scheduled, the cancelled one's not; the terminal is
+        // not finished, so the flight is cancelled and passengers who came for it miss it.
         timer.SetSpeed(200, 3);
         while (GameTimer.Day < 2) EngineLoop.RunFrame();
-        var flight = Assert.Single(game.flightScheduler.Today);
+        var flight = Assert.Single(game.flightScheduler.Today, f => !f.Canceled);
+        Assert.Equal(2, game.flightScheduler.Today.Count);
         var report = game.TodaysReportData();
         Assert.Equal(flight.nDeparting, report.ScheduledPassengers_Departures);
         for (int i = 0; i < 3000 && !(flight.Canceled && report.MissedFlight > 0); i++) EngineLoop.RunFrame();

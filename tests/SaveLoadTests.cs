@@ -97,4 +97,38 @@ public class SaveLoadTests
         Assert.Contains(loaded.prefabs, p => p.path == "Placeable/Runway");
         Assert.Equal(game._money.current_balance, loaded._money.current_balance);
     }
+
+    [Fact]
+    public void ObjectPlacedFromTheObjectsPanelComesBackOnItsCells()
+    {
+        var game = Start.NewGame();
+        string path = Path.Combine(SavesDir(), "Placed.airport");
+        var foundation = game.Map().GetTerrainTool("Foundation");
+        foundation.SetPosition(120, 60);
+        foundation.SetSize(8, 6);
+        foundation.Draw(true);
+        // The objects panel's Ticketing Desk button; the player points inside the room, turns the
+        // desk with the middle button until it faces Left, and clicks.
+        game.ui.EnableExclusive<ObjectPlacementMouseController>();
+        game.ui.GetComponent<ObjectPlacementMouseController>().SetActiveObject("Placeable/Ticketing Desk");
+        var desk = Object.FindObjectsOfType<PlaceableObject>().Single(p => !p.GetComponent<Prefab>().commitable);
+        Input.mousePosition = Camera.main.WorldToScreenPoint(new Vector3(123.5f, 63.5f));
+        for (int turns = 0; turns < 4 && desk.facing != PlaceableObject.Orientation.Left; turns++) {
+            Input.PressMouseButton(2);
+            EngineLoop.RunFrame();
+        }
+        Input.PressMouseButton(0);
+        EngineLoop.RunFrame();
+        Assert.True(desk.GetComponent<Prefab>().commitable);
+        var cells = desk.CoveredGameTiles().ToArray();
+        Assert.All(cells, cell => Assert.InRange(cell.x, 121, 126));
+        int guid = desk.GetComponent<Prefab>().guid;
+        Assert.True(game.Save(path));
+
+        var loaded = Load(path);
+        Assert.Equal(0, Debug.exceptionCount);
+        var back = GUID.Fetch(guid).GetComponent<PlaceableObject>();
+        Assert.Equal(cells, back.CoveredGameTiles());
+        Assert.All(cells, cell => Assert.Same(back, loaded.Map().placeableObjects[(int)cell.y][(int)cell.x]));
+    }
 }

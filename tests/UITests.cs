@@ -40,6 +40,24 @@ public class UITests
     }
 
     [Fact]
+    public void EachPanelOpensFromItsToolbarButtonAndClosesTheOneOpenBefore()
+    {
+        Start.NewGame();
+        var ui = GameObject.Find("UI").transform;
+        GameObject before = null;
+        foreach (Transform button in ui.Find("Toolbar")) {
+            ((UnityEngine.EventSystems.IPointerClickHandler)button.GetComponent<Button>()).OnPointerClick(null);
+            EngineLoop.RunFrame();
+            var panel = ui.Find(button.name).GetComponent<UIModal>().gameObject;
+            Assert.True(panel.activeSelf);
+            if (before != null) Assert.False(before.activeSelf);
+            before = panel;
+        }
+        Assert.Equal(new[] { "Objects", "Tileset", "Zones", "Utilities", "Staff", "Queues", "Reports", "Research" }, ui.Find("Toolbar").Cast<Transform>().Select(t => t.name));
+        Assert.Equal(0, Debug.exceptionCount);
+    }
+
+    [Fact]
     public void TheTileBarListsTheTerrainToolsButNotTheZones()
     {
         Start.NewGame();

@@ -66,6 +66,7 @@ namespace UnityEngine
             foreach (var mb in live.ToArray())
                 if (mb.started && Runs(mb)) Messages.Call(mb, "LateUpdate");
             Camera.PostRender();
+            Input.EndFrame();
             inEndOfFrame = true;
             RunCoroutines(true);
             inEndOfFrame = false;

@@ -1,5 +1,6 @@
-// Stands in for the Unity engine's UnityEngine.Physics and Physics2D. There is no physics scene:
-// raycasts find nothing; an area overlap finds the colliders whose boxes it touches.
+// Stands in for the Unity engine's UnityEngine.Physics and Physics2D. There is no physics scene: a
+// 3D ray finds the nearest mesh collider whose world box it crosses, 2D rays find nothing, and an
+// area overlap finds the colliders whose boxes it touches.
 namespace UnityEngine
 {
     public static class Physics
@@ -7,7 +8,31 @@ namespace UnityEngine
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = default(RaycastHit);
-            return false;
+            float nearest = maxDistance;
+            foreach (MeshCollider c in Object.FindObjectsOfType<MeshCollider>()) {
+                if (c.sharedMesh == null || c.sharedMesh.vertexCount == 0 || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                Vector3 at = c.transform.position;
+                float[] lo = { float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity }, hi = { float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity };
+                foreach (Vector3 p in c.sharedMesh.vertices) {
+                    float[] w = { p.x + at.x, p.y + at.y, p.z + at.z };
+                    for (int axis = 0; axis < 3; axis++) { lo[axis] = Mathf.Min(lo[axis], w[axis]); hi[axis] = Mathf.Max(hi[axis], w[axis]); }
+                }
+                float[] o = { ray.origin.x, ray.origin.y, ray.origin.z }, d = { ray.direction.x, ray.direction.y, ray.direction.z };
+                float enter = 0f, exit = float.PositiveInfinity;
+                for (int axis = 0; axis < 3; axis++) {
+                    if (d[axis] == 0f) {
+                        if (o[axis] < lo[axis] || o[axis] > hi[axis]) exit = -1f;
+                        continue;
+                    }
+                    float t0 = (lo[axis] - o[axis]) / d[axis], t1 = (hi[axis] - o[axis]) / d[axis];
+                    enter = Mathf.Max(enter, Mathf.Min(t0, t1));
+                    exit = Mathf.Min(exit, Mathf.Max(t0, t1));
+                }
+                if (enter > exit || enter > nearest) continue;
+                nearest = enter;
+                hitInfo = new RaycastHit { point = ray.origin + ray.direction * enter, collider = c };
+            }
+            return hitInfo.collider != null;
         }
     }
 

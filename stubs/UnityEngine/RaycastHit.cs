@@ -4,6 +4,7 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
+        public Collider collider { get; set; }
     }
 
     /// <summary>A 2D ray hit; collider is null when nothing was hit.</summary>
