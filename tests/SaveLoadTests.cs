@@ -120,6 +120,7 @@ public class SaveLoadTests
         Input.PressMouseButton(0);
         EngineLoop.RunFrame();
         Assert.True(desk.GetComponent<Prefab>().commitable);
+        Assert.Equal(PlaceableObject.Orientation.Left, desk.facing);
         var cells = desk.CoveredGameTiles().ToArray();
         Assert.All(cells, cell => Assert.InRange(cell.x, 121, 126));
         int guid = desk.GetComponent<Prefab>().guid;
