@@ -24,8 +24,20 @@ namespace UnityEngine
         public Vector3[] vertices
         {
             get { return (Vector3[])m_Vertices.Clone(); }
-            set { m_Vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0]; }
+            set
+            {
+                m_Vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0];
+                Vector3 lo = m_Vertices.Length > 0 ? m_Vertices[0] : Vector3.zero, hi = lo;
+                foreach (Vector3 v in m_Vertices) {
+                    lo = new Vector3(Mathf.Min(lo.x, v.x), Mathf.Min(lo.y, v.y), Mathf.Min(lo.z, v.z));
+                    hi = Vector3.Max(hi, v);
+                }
+                bounds = new Bounds((lo + hi) * 0.5f, hi - lo);
+            }
         }
+
+        // The box around the vertices, recalculated when they are set, as the engine does.
+        public Bounds bounds { get; private set; }
 
         public Vector2[] uv
         {

@@ -11,12 +11,8 @@ namespace UnityEngine
             float nearest = maxDistance;
             foreach (MeshCollider c in Object.FindObjectsOfType<MeshCollider>()) {
                 if (c.sharedMesh == null || c.sharedMesh.vertexCount == 0 || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                Vector3 at = c.transform.position;
-                float[] lo = { float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity }, hi = { float.NegativeInfinity, float.NegativeInfinity, float.NegativeInfinity };
-                foreach (Vector3 p in c.sharedMesh.vertices) {
-                    float[] w = { p.x + at.x, p.y + at.y, p.z + at.z };
-                    for (int axis = 0; axis < 3; axis++) { lo[axis] = Mathf.Min(lo[axis], w[axis]); hi[axis] = Mathf.Max(hi[axis], w[axis]); }
-                }
+                Vector3 at = c.transform.position, min = c.sharedMesh.bounds.min + at, max = c.sharedMesh.bounds.max + at;
+                float[] lo = { min.x, min.y, min.z }, hi = { max.x, max.y, max.z };
                 float[] o = { ray.origin.x, ray.origin.y, ray.origin.z }, d = { ray.direction.x, ray.direction.y, ray.direction.z };
                 float enter = 0f, exit = float.PositiveInfinity;
                 for (int axis = 0; axis < 3; axis++) {
