@@ -22,15 +22,21 @@ public class SaveLoadTests
         return Game.current;
     }
 
+    // A foundation of 8 x 6 at (120, 60), walled and floored at once: its inside is indoors.
+    static void BuildRoom(Game game)
+    {
+        var foundation = game.Map().GetTerrainTool("Foundation");
+        foundation.SetPosition(120, 60);
+        foundation.SetSize(8, 6);
+        foundation.Draw(true);
+    }
+
     [Fact]
     public void SavedGameComesBackThroughTheLoader()
     {
         var game = Start.NewGame();
         string path = Path.Combine(SavesDir(), "My Airport.airport");
-        var foundation = game.Map().GetTerrainTool("Foundation");
-        foundation.SetPosition(120, 60);
-        foundation.SetSize(8, 6);
-        foundation.Draw(true);
+        BuildRoom(game);
         var toilet = Util.AddObjectProcedurally("Placeable/Toilet", new Vector3(100, 40), PlaceableObject.Orientation.Front).GetComponent<Prefab>();
         int guid = toilet.guid;
         game._money.ChangeBalance(-50000, "Cheat.");
@@ -103,10 +109,7 @@ public class SaveLoadTests
     {
         var game = Start.NewGame();
         string path = Path.Combine(SavesDir(), "Placed.airport");
-        var foundation = game.Map().GetTerrainTool("Foundation");
-        foundation.SetPosition(120, 60);
-        foundation.SetSize(8, 6);
-        foundation.Draw(true);
+        BuildRoom(game);
         // The objects panel's Ticketing Desk button; the player points inside the room, turns the
         // desk with the middle button until it faces Left, and clicks.
         game.ui.EnableExclusive<ObjectPlacementMouseController>();
