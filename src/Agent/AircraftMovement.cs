@@ -493,8 +493,9 @@ namespace Agent
 
                 if (onArrivalAction != null)
                 {
-                    onArrivalAction();
+                    Action arrived = onArrivalAction;
                     onArrivalAction = null;
+                    arrived();
                 }
 
                 if (DisablePathfindingOnArrival())

@@ -812,9 +812,10 @@ namespace Agent
             {
                 if (onArrivalAction != null)
                 {
-                    onArrivalAction();
+                    Action oldFunc = onArrivalAction;
+                    onArrivalAction = null;
+                    oldFunc();
                 }
-                onArrivalAction = null;
                 return true;
             }
             // The action is already stored, so if no path exists, the Idle switch inside InitPath
