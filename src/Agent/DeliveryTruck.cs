@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using MonsterLove.StateMachine;
 using UnityEngine;
 using UnityEngine.Events;
@@ -160,9 +161,14 @@ namespace Agent
                 RetailObject retail = go.GetComponent<RetailObject>();
                 if(retail != null && retail.NeededToRefill(null) > 0)
                 {
-                    // Uses the first marker only, so this throws if the counter offers the laborer
-                    // no marker.
-                    Marker marker = go.GetComponent<PlaceableObject>().GetPossibleMarkers(dude)[0];
+                    // Uses the first marker only; a counter that offers the laborer no marker is
+                    // skipped.
+                    var markers = go.GetComponent<PlaceableObject>().GetPossibleMarkers(dude);
+                    if(!markers.Any())
+                    {
+                        continue;
+                    }
+                    Marker marker = markers[0];
                     dude.mm.MoveTo(marker.worldPosition());
                     while(!dude.mm.isOnLocation)
                     {
