@@ -23,6 +23,24 @@ public class MapTests
     }
 
     [Fact]
+    public void AWalkPastACornerNeverTurnsBack()
+    {
+        var map = Start.NewGame().Map();
+        // Two blocked cells beside the end of a diagonal walk.
+        map.Set(new Vector2(69, 48), Cell.Property.Walkable, false);
+        map.Set(new Vector2(68, 47), Cell.Property.Walkable, false);
+        var pax = ObjectPool.current.Fetch<Agent.Passenger>("Staff/Passenger", true, a => {
+            a.transform.position = new Vector3(60.5f, 40.5f);
+            a.initialState = Agent.BaseAgent.State.None;
+        }).GetComponent<Agent.Passenger>();
+
+        Assert.True(pax.mm.MoveTo(new Vector2(70.5f, 50.5f)));
+        var w = pax.mm.waypoints;
+        for (int i = 0; i + 2 < w.Count; i++)
+            Assert.False(w[i] == w[i + 2] && w[i] != w[i + 1], "walks back at waypoint " + i);
+    }
+
+    [Fact]
     public void PathfindersGoRoundAWall()
     {
         var map = Start.NewGame().Map();

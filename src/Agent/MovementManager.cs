@@ -751,7 +751,7 @@ namespace Agent
         {
             do
             {
-                yield return EfficientWalk(position);
+                yield return EfficientWalk(position, onArrival);
                 if (!isOnLocation)
                 {
                     agent.ShowThoughtBubble("卡住了！\n请开门");
@@ -1139,6 +1139,10 @@ namespace Agent
                     {
                         // Even the very next point is not in a straight line. It is emitted as it
                         // is and becomes the anchor, so progress is still one point per pass.
+                        if (meandering + 1 > lastOfIndex)
+                        {
+                            break;
+                        }
                         smoothedPath.Add(oldPath[anchor = (++meandering)]);
                     }
                 }
