@@ -80,7 +80,8 @@ public class Hangar : MonoBehaviour, IJsonSaveable, IFunctionalObject
             if (obj != null) ObjectPool.current.Dispose(obj);
             return;
         }
-        HangarVehicle hv = obj.GetComponent<HangarVehicle>() ?? obj.AddComponent<HangarVehicle>();
+        HangarVehicle hv = obj.GetComponent<HangarVehicle>();
+        if (hv == null) hv = obj.AddComponent<HangarVehicle>();
         hv.m_hangar = this;
         hv.m_slot = slot;
         m_slots[slot] = new Slot { name = name, prefab = prefab, type = type.FullName, vehicle = hv };

@@ -433,7 +433,8 @@ public class PlaceableObject : MonoBehaviour, IJsonSaveable {
 		SetupRenderers();
 		SetDefaultCollider();
 		// An existing DepthSortByY is reused; one is added only when missing.
-		depth_sorting = gameObject.GetComponent<DepthSortByY>() ?? gameObject.AddComponent<DepthSortByY>();
+		depth_sorting = gameObject.GetComponent<DepthSortByY>();
+		if (depth_sorting == null) depth_sorting = gameObject.AddComponent<DepthSortByY>();
 		depth_sorting.DepthHeight = height;
 		depth_sorting.RequiresContinuousUpdate = false;
 		Game.current.objects.Add(gameObject);

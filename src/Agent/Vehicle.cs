@@ -151,12 +151,16 @@ namespace Agent
             {
                 // Reuses a movement component already on the prefab and only adds one when none
                 // exists; mm points at whichever was chosen.
-                mm = am = GetComponent<AircraftMovement>() ?? gameObject.AddComponent<AircraftMovement>();
+                am = GetComponent<AircraftMovement>();
+                if (am == null) am = gameObject.AddComponent<AircraftMovement>();
+                mm = am;
                 am.spriteFacing = AircraftMovement.SpriteFacing.Up;
             }
             else
             {
-                mm = vm = GetComponent<VehicleMovement>() ?? gameObject.AddComponent<VehicleMovement>();
+                vm = GetComponent<VehicleMovement>();
+                if (vm == null) vm = gameObject.AddComponent<VehicleMovement>();
+                mm = vm;
             }
 
             // The movement component has to be in place before the base Awake runs.
