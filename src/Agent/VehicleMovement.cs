@@ -290,8 +290,8 @@ namespace Agent
             possible_dests.RemoveAll(e => e.Node == null || e.Node.neighbors == null || e.Node.neighbors.Count == 0);
             possible_dests = possible_dests.Slice(6);
             // The integer Random.Range excludes its upper bound, so the goal is the nearest or
-            // second nearest cell. At least two candidates must remain, or indexing throws.
-            RoadNode alt = possible_dests[UnityEngine.Random.Range(0, 2)];
+            // second nearest cell, or the only cell when just one remains.
+            RoadNode alt = possible_dests[UnityEngine.Random.Range(0, Mathf.Min(2, possible_dests.Count))];
             possible_dests.Remove(alt);
             alternativeDestinations = possible_dests;
             // Passes fromZone = true so the alternatives set just above are not cleared.
