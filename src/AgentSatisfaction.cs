@@ -69,7 +69,7 @@ public class AgentSatisfaction : MonoBehaviour {
 		var need = FindNeed(typeof(T));
 
 		if (need != null && needs.Contains(need) && need.enabled) {
-			// A resolved need keeps its mean at 1, because SampleEMA skips disabled needs.
+			// A failed need keeps its mean at 1, because SampleEMA skips disabled needs.
 			means[need] = 1;
 			need.enabled = false;
 			NormalizeWeights();
@@ -80,7 +80,7 @@ public class AgentSatisfaction : MonoBehaviour {
 		var need = FindNeed(typeof(T));
 
 		if (need != null && needs.Contains(need) && need.enabled) {
-			means[need] = 1;
+			means[need] = 0;
 			need.enabled = false;
 			NormalizeWeights();
 		}
