@@ -373,7 +373,11 @@ public class AircraftGate : MonoBehaviour, IAssignable, IFunctionalObject, IJson
     private void OnDrawGizmos()
     {
         // Show docking position
-        OnPlacement(); // set docking positions
+        Vector2 dockPos = placeable_obj.Markers()[0].position;
+        dockingPosition = transform.position + transform.localRotation * dockPos;
+        lookAtPosition = transform.position + transform.localRotation * new Vector2(dockPos.x, dockPos.y + 1);
+        preDockingPosition = transform.position + transform.localRotation * new Vector2(dockPos.x, -2.0f);
+        paxEntryPosition = placeable_obj.GetMarker("pax_spawn").worldPosition();
         Gizmos.color = Color.blue;
         Gizmos.DrawSphere((Vector3)dockingPosition + Vector3.forward, 1.00f);
         Gizmos.DrawSphere((Vector3)lookAtPosition + Vector3.forward, 1.00f);
@@ -541,6 +545,10 @@ public class AircraftGate : MonoBehaviour, IAssignable, IFunctionalObject, IJson
         Vector3 target = isDocking ? bridgeDockedAngles : bridgeUndockedAngles;
         Vector3 start = bridge.eulerAngles;
         float diff = isDocking ? target.z - bridge.eulerAngles.z : bridge.eulerAngles.z - target.z;
+        if (diff < -180f)
+        {
+            diff += 360f;
+        }
         for (float i = 0.000f; i < diff; i += GameTimer.Speed)
         {
             bridge.eulerAngles = start + new Vector3(0, 0, isDocking ? i : -i);
@@ -563,6 +571,10 @@ public class AircraftGate : MonoBehaviour, IAssignable, IFunctionalObject, IJson
         Vector3 target = isDocking ? connectorDockedAngles : connectorDockedAngles + new Vector3(0, 0, -10);
         Vector3 start = connector.eulerAngles;
         float diff = isDocking ? target.z - connector.eulerAngles.z : connector.eulerAngles.z - target.z;
+        if (diff < -180f)
+        {
+            diff += 360f;
+        }
         for (float i = 0.000f; i < diff; i += 0.200f * GameTimer.Speed)
         {
             connector.eulerAngles = start + new Vector3(0, 0, isDocking ? i : -i);
