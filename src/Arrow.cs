@@ -66,12 +66,11 @@ public class Arrow : MonoBehaviour {
 
 		float d = Vector2.Distance (p1, p2);
 		float l = lengthRelative * d;
-		// Vector2.Angle returns 0–180 with no sign. Only straight-down arrows get corrected, so
-		// other downward arrows mirror their heads, which still looks the same.
+		// Vector2.Angle returns 0–180 with no sign, so downward arrows measure it the other way round.
 		float angleBaseline = Vector2.Angle (p2 - p1, Vector2.right);
-		// has issue with 90-degree angle fix
-		if (angleBaseline == 90.0f && p2.y < p1.y)
-			angleBaseline = 270.0f;
+		// downward arrows take the angle past 180
+		if (p2.y < p1.y)
+			angleBaseline = 360.0f - angleBaseline;
 
 		float angle1 = (180 - angle);
 		float angle2 = (180 + angle);
