@@ -217,22 +217,26 @@ public class AssignableObjectManager {
     {
         List<Assignment> assignments = new List<Assignment>();
         List<IAssignable> ignore = new List<IAssignable>();
-        // Each link is stored in both directions, so every neighbour is added to the ignore list.
-        // That way a pair A–B is saved once, from whichever end comes first. Links that touch a
-        // KitchenZone are never written to the save.
+        // Each link is stored in both directions, so every key is added to the ignore list once
+        // its links are written. That way a pair A–B is saved once, from whichever end comes first.
+        // Links that touch a KitchenZone are never written to the save.
         foreach (KeyValuePair<IAssignable, List<IAssignable>> kvp in edges)
         {
             if (!ignore.Contains(kvp.Key))
             {
                 foreach (IAssignable value in kvp.Value)
                 {
-                    ignore.Add(value);
+                    if (ignore.Contains(value))
+                    {
+                        continue;
+                    }
                     if (kvp.Key is KitchenZone || value is KitchenZone)
                     {
                         continue;
                     }
                     assignments.Add(CreateAssignment(kvp.Key, value));
                 }
+                ignore.Add(kvp.Key);
             }
 
         }
