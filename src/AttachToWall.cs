@@ -171,8 +171,8 @@ public class AttachToWall : MonoBehaviour
 	}
 
 	/// <summary>
-	/// Does nothing unless some edge changed. Position and sorting order are reset before a new
-	/// offset is applied, so repeated calls never add up.
+	/// When no edge changed, only registers the attached edge in the index again. Position and
+	/// sorting order are reset before a new offset is applied, so repeated calls never add up.
 	/// </summary>
 	private void OnPlacement() {
         edges.ForEach(e => { e.Update(); });
@@ -204,6 +204,14 @@ public class AttachToWall : MonoBehaviour
                     break;
                 }
 
+            }
+        } else {
+            foreach (Edge edge in edges) {
+                if (edge.mask.Count > 0) {
+                    edge.positions.ForEach(e => {
+                        index[e] = this;
+                    });
+                }
             }
         }
 	}
