@@ -92,7 +92,7 @@ public class AverageWaitTime
 				return true;
 			}
 		}
-		return false;
+		return !windowIsTime;
 	}
 
 	private bool HasExpired(Dictionary<string, float> entry) {
