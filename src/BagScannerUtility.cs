@@ -26,7 +26,7 @@ public class BagScannerUtility : SmartObject {
 	public override bool IsFunctional(bool realtime = false) {
 		if (!realtime && FunctionalErrors != null) return FunctionalErrors.Count == 0;
 		base.IsFunctional(realtime);
-		if (Zone.FindAt(GameCoord()) != null && Zone.FindAt(GameCoord()).type != Zone.ZoneType.Security) {
+		if (Zone.FindAt(GameCoord()) == null || Zone.FindAt(GameCoord()).type != Zone.ZoneType.Security) {
 			FunctionalErrors.Add("需要安全区");
 		}
 		return FunctionalErrors.Count == 0;

@@ -43,7 +43,7 @@ public class BodyScannerUtility : SmartObject {
 	public override bool IsFunctional(bool realtime = false) {
 		if (!realtime && FunctionalErrors != null) return FunctionalErrors.Count == 0;
 		base.IsFunctional(realtime);
-		// Unlike the ID stand and bag scanner, being in no zone is also an error here.
+		// Unlike the ID stand, being in no zone is also an error here.
 		if (Zone.FindAt(GameCoord()) == null || Zone.FindAt(GameCoord()).type != Zone.ZoneType.Security) {
 			FunctionalErrors.Add("需要安全区");
 		}
