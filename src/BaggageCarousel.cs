@@ -271,7 +271,10 @@ public class BaggageCarousel : SmartObject
 	{
 		// Passengers without a flight or without checked bags never get a bag.
 		if (agent.flight == null || !agent.hasCheckedBags)
+		{
+			E_NOTFOUND = true;
 			return false;
+		}
 
 		for (int i = 0; i < bags.Count; i++)
 		{
