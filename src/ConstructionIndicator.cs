@@ -84,12 +84,12 @@ public class ConstructionIndicator : MonoBehaviour {
         
         Game.current.objects.Remove(gameObject);
         
-        // Removes each covered tile from both maps, whichever layer it was registered on.
+        // Removes each covered tile from both maps, whichever layer it was registered on, when it still points to this indicator.
         foreach (var pos in coveredTiles) {
-            if (activeIndicators.ContainsKey (pos)) {
+            if (activeIndicators.ContainsKey (pos) && activeIndicators [pos] == this) {
                 activeIndicators.Remove (pos);
             }
-            if (activeIndicators2.ContainsKey (pos)) {
+            if (activeIndicators2.ContainsKey (pos) && activeIndicators2 [pos] == this) {
                 activeIndicators2.Remove (pos);
             }
         }
