@@ -19,7 +19,7 @@ sealed class ConstructionMaterialConverter : JsonConverter
         var data = serializer.Deserialize<ConstructionMaterialData>(reader);
         // A material renamed or removed since saving comes back as whatever Find returns for an
         // unknown name.
-        return ConstructionMaterial.Find(data.name);
+        return data == null ? null : ConstructionMaterial.Find(data.name);
     }
 
     public override void WriteJson (JsonWriter writer, object value, JsonSerializer serializer)
