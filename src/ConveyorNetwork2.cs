@@ -149,6 +149,8 @@ public class ConveyorNetwork2
 	{
 		subgraphs.Clear ();
 		subgraphMask.Clear ();
+		capacities.Clear ();
+		reservations.Clear ();
 		endpoints.Clear ();
 		enabledPositions.Clear ();
 		data = Util.CreateFloatArray (Game.current.size_x, Game.current.size_y, 1.0f);
