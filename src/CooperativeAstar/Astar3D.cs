@@ -58,7 +58,10 @@ namespace CooperativeAstar
             isAircraft = vehicle is Aircraft;
 
             // Aircrafts must also release their runway reservations when packing up and leaving.
-            this.ignoredReservations.AddRange((vehicle as Aircraft).runwayExclusiveLock);
+            if (isAircraft)
+            {
+                this.ignoredReservations.AddRange((vehicle as Aircraft).runwayExclusiveLock);
+            }
 
             // The search result is ignored here; the release and register below always run, even
             // after an off-graph or overflow exit.
@@ -70,7 +73,10 @@ namespace CooperativeAstar
             reservations.Register(am.path);
             // Runway locks are registered again under this vehicle, so they survive the release
             // just above.
-            reservations.Register((vehicle as Aircraft).runwayExclusiveLock, vehicle);
+            if (isAircraft)
+            {
+                reservations.Register((vehicle as Aircraft).runwayExclusiveLock, vehicle);
+            }
         }
 
         public void AfterPath()
@@ -149,10 +155,10 @@ namespace CooperativeAstar
 
             trueDistanceHeuristic = backwardSearch.StartSearch(map, targetNode, startNode, vehicle);
 
-            // This test needs Finished together with a heuristic that is not E_NOPATH; when it
+            // This test needs Finished together with a heuristic that is E_NOPATH; when it
             // passes, the vehicle waits out the whole window and the path is marked unable to
             // move.
-            if (backwardSearch.Finished && trueDistanceHeuristic != ResumableAstar.E_NOPATH)
+            if (backwardSearch.Finished && trueDistanceHeuristic == ResumableAstar.E_NOPATH)
             {
                 UnityEngine.Debug.LogError("No path from " + startPosition + " [" + startNode + "] to " + targetPosition + " [" + targetNode + "] requiredClearance=" + vehicle.footprint.x + " TDH=" + trueDistanceHeuristic);
 
@@ -194,7 +200,7 @@ namespace CooperativeAstar
                         // If any footprint node is locked for this vehicle at that time, another
                         // vehicle holds the destination; the search then keeps going and no longer
                         // tries to stop here.
-                        if (!(vehicle as Aircraft).IsForcedDeparture && reservations.IsNodeLockedForMe(f, current.t, vehicle))
+                        if (!(isAircraft && (vehicle as Aircraft).IsForcedDeparture) && reservations.IsNodeLockedForMe(f, current.t, vehicle))
                         {
                              UnityEngine.Debug.Log(vehicle.FormattedVIN() + "At Destination, Not first tho.");
                              triedStealingDestination = true;
@@ -550,7 +556,7 @@ namespace CooperativeAstar
             }
 
             // A forced departure skips the reservation check and adds no reservations at all.
-            if ((vehicle as Aircraft).IsForcedDeparture)
+            if (isAircraft && (vehicle as Aircraft).IsForcedDeparture)
             {
                 return true;
             }
