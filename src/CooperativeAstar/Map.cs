@@ -208,12 +208,13 @@ namespace CooperativeAstar {
         /// nodes are included. A missing node at rampPosition makes self null.
         /// </summary>
         public int SetNeighbors(Vector2 rampPosition) {
-            Node self = GetNode(rampPosition, true);
+            Node self;
+            grid.TryGetValue(rampPosition, out self);
             int neighborCount = 0;
             // Add neighbors if there are roads around.
             foreach (Vector2 dx in new []{Vector2.up, Vector2.down, Vector2.right, Vector2.left}) {
                 Node other;
-                if ((other = GetNode(rampPosition + dx, true)) != null) {
+                if (self != null && grid.TryGetValue(rampPosition + dx, out other) && other != null) {
                     neighborCount += self.AddNeighborPair(other);
                 }
             }
