@@ -246,8 +246,8 @@ namespace CooperativeAstar
                 Cell3D cell = GetCell(key);
                 if (
                         vehicle == null ||
+                        cell == null ||
                         (
-                            cell != null &&
                             (cell.vehicle != vehicle) &&
                             (vehicle == null || cell.vehicle.am.PathingPriority >= vehicle.am.PathingPriority)
                         )
@@ -255,8 +255,11 @@ namespace CooperativeAstar
                     if (do_debug)
                     {
                         Debug.Log(vehicle.FormattedVIN()+"Cell taken, not by me, and their pri was >= ours. Cell as follows:");
-                        Debug.Log("Cell: " +
-                                      cell.ToString(string.Empty, 1)); 
+                        if (cell != null)
+                        {
+                            Debug.Log("Cell: " +
+                                          cell.ToString(string.Empty, 1));
+                        }
                     }
                     
                     return false;
