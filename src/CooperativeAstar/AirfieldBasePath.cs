@@ -249,6 +249,7 @@ namespace CooperativeAstar {
 
 			HashSet<NCKey> closedSet = new HashSet<NCKey>();
 			HashSet<NCKey> openSetHash = new HashSet<NCKey>();
+			Dictionary<NCKey, Cell2D> openLookup = new Dictionary<NCKey, Cell2D>();
 			
 			openSet.Add(new Cell2D(startNode));
 			openSetHash.Add (new NCKey (startNode, 0, false));
@@ -262,7 +263,10 @@ namespace CooperativeAstar {
 					break;
 				}
 				
-				foreach(Cell2D neighbor in lastPositionSnapshot.neighbors(map, neighborType, vehicle)) {
+				foreach(Cell2D found in lastPositionSnapshot.neighbors(map, neighborType, vehicle)) {
+					Cell2D neighbor;
+					if (!openLookup.TryGetValue(found.Key, out neighbor))
+						neighbor = found;
 					if (closedSet.Contains(neighbor.Key)) {
 						continue;
 					}
@@ -282,6 +286,7 @@ namespace CooperativeAstar {
 						if (!openSetHash.Contains(neighbor.Key)) {
 							openSet.Add(neighbor);
 							openSetHash.Add(neighbor.Key);
+							openLookup[neighbor.Key] = neighbor;
 						} else {
 							openSet.UpdateItem(neighbor);
 						}

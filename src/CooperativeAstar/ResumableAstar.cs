@@ -28,6 +28,7 @@ namespace CooperativeAstar
         private Dictionary<Node, Cell2D> closedCells; // A* "Closed" set.
         private HashSet<NCKey> closedKeys;
         private HashSet<NCKey> openKeys;
+        private Dictionary<NCKey, Cell2D> openLookup; // Open cells by key, to compare costs.
         /// <summary>
         /// Sentinel cost returned when the open set runs out before reaching the target.
         /// </summary>
@@ -54,6 +55,7 @@ namespace CooperativeAstar
                 closedCells = new Dictionary<Node, Cell2D>();
                 closedKeys = new HashSet<NCKey>();
                 openKeys = new HashSet<NCKey>();
+                openLookup = new Dictionary<NCKey, Cell2D>();
                 totalSearched = 0;
 
                 Invalidated = false;
@@ -62,8 +64,10 @@ namespace CooperativeAstar
                 this.targetNode = targetNode;
 
                 // Step 1) Add the starting cell to the open list.
-                openCells.Add(new Cell2D(startNode));
+                Cell2D startCell = new Cell2D(startNode);
+                openCells.Add(startCell);
                 openKeys.Add(new NCKey(startNode, 0, false));
+                openLookup[startCell.Key] = startCell;
                 
                 // Step 2) Repeat the following until the target cell
                 // has been added to the closed list.
@@ -121,6 +125,7 @@ namespace CooperativeAstar
                 return closedCells[targetNode].gCost;
 
             isWorstCase = false;
+            this.targetNode = targetNode;
 
             // The heuristic depends on the target, so open cells are re-scored when the search
             // resumes toward a new one.
@@ -139,8 +144,11 @@ namespace CooperativeAstar
                 totalSearched++;
 
                 // Scans neighbours in reverse, as chosen by NeighborType.Reverse.
-                foreach (Cell2D cell in currentCell.neighbors(map, Cell2D.NeighborType.Reverse))
+                foreach (Cell2D neighbor in currentCell.neighbors(map, Cell2D.NeighborType.Reverse))
                 {
+                    Cell2D cell;
+                    if (!openLookup.TryGetValue(neighbor.Key, out cell))
+                        cell = neighbor;
                     // (3.2) Skip scanning the cell if it is already in the closed list or is not passable.
                     if (closedKeys.Contains(cell.Key))
                         continue;
@@ -168,11 +176,11 @@ namespace CooperativeAstar
 
                     // (3.4) Skip new scanned cell if it is already in the open list but this
                     // time it has an worse cost than what was previously found.
+                    notopened = !openKeys.Contains(cell.Key);
                     if (thisG >= cell.gCost)
                     {
-                        // Sets notopened here as a side effect; when thisG is better the test is
-                        // skipped, so notopened keeps its earlier value.
-                        if (!(notopened = !openKeys.Contains(cell.Key)))
+                        // notopened is set just above for every scanned cell.
+                        if (!notopened)
                             continue;
                     }
 
@@ -188,6 +196,7 @@ namespace CooperativeAstar
                     {
                         openCells.Add(cell);
                         openKeys.Add(cell.Key);
+                        openLookup[cell.Key] = cell;
                     }
                     else
                     {
