@@ -67,17 +67,17 @@ public class DepthSortByY : MonoBehaviour
         Init();
     }
     public void SetRenderersActive(bool active_or_disabled) {
-        foreach(SpriteRenderer sp_renderer in orderedParts.Keys) {
+        foreach(Renderer sp_renderer in orderedParts.Keys) {
             sp_renderer.enabled = active_or_disabled;
         }
     }
     public void SetColor(Color color) {
-        foreach(SpriteRenderer sp_renderer in orderedParts.Keys) {
+        foreach(SpriteRenderer sp_renderer in orderedParts.Keys.OfType<SpriteRenderer>()) {
             sp_renderer.color = color;
         }
     }
     public void SetTemporarySortingOrder(int order) {
-        foreach (SpriteRenderer sp_renderer in orderedParts.Keys) {
+        foreach (Renderer sp_renderer in orderedParts.Keys) {
             sp_renderer.sortingOrder = order;
         }
     }
