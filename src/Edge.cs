@@ -208,7 +208,7 @@ public class EdgeSoup {
 			bool isclockwise = isClockwise();
 			// Fixes winding direction from the indoor flags so consumers get a consistent
 			// orientation.
-			if ((indoors && isclockwise) || (!indoors && !isclockwise) || (isFullyIndoors && !isclockwise)) {
+			if ((indoors && !isFullyIndoors && isclockwise) || (!indoors && !isclockwise) || (isFullyIndoors && !isclockwise)) {
 				System.Array.Reverse(optimizedPointsArray);
 				points.Reverse();
 			}
