@@ -587,7 +587,7 @@ public class Flight
 			DelayedDeparture = true;
 			Game.current.TodaysReportData().FlightsDelayed += 1;
 		}
-		else if (!DelayedArrival)
+		else if (!Landed && !DelayedArrival)
 		{
 			DelayedArrival = true;
 			Game.current.TodaysReportData().FlightsDelayed += 1;
