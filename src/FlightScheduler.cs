@@ -179,7 +179,7 @@ public class FlightScheduler {
                 // Distance in steps, scaled by the slot count; closer arrivals give a larger
                 // weight.
                 float fraction = (float)Mathf.Abs(arrivals[j] - proposedArrival) / minutesIncrement;
-                fraction /= m;
+                fraction = Mathf.Min(fraction / m, 1.0f);
 
                 // Weight (1 - fraction) raised to the power m falls steeply with distance; it is 1
                 // for an identical time.
