@@ -240,11 +240,13 @@ public class FlightSchema
 			return;
 		}
 		
-		// Reassigns the gate on every flight in both lists, not only this schema's flights.
+		// Reassigns the gate on this schema's flights in both lists.
 		foreach (Flight flight in Game.current.flightScheduler.Today)
-			flight.gate = gate;
+			if (flight.flightSchema == this)
+				flight.gate = gate;
 		foreach (Flight flight in Game.current.flightScheduler.Tomorrow)
-			flight.gate = gate;
+			if (flight.flightSchema == this)
+				flight.gate = gate;
 	}
 	
 	public void UpdateTomorrowsFlightTimes()
