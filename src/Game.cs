@@ -382,15 +382,14 @@ public class Game : MonoBehaviour
         var text = this.autosaveDialog.GetComponentInChildren<UnityEngine.UI.Text>(true);
         text.fontSize = 28;
 
-        // Backup names are built by string replacement on the full path, so they only come out
-        // right when autosavePath ends in "<name>.airport". With another extension the Replace
-        // matches nothing and every name equals autosavePath.
+        // Backup names are built in the folder of autosavePath from its base name, so they never
+        // equal autosavePath itself, whatever its extension or case.
         var name = Path.GetFileNameWithoutExtension(this.autosavePath);
-        var filename = name + ".airport";
+        var dir = Path.GetDirectoryName(this.autosavePath) ?? string.Empty;
         // The save is first written to a GUID-named file in the same folder, so a save that throws
         // never replaces .as0 and the existing backups are left untouched.
-        var temp_autofile = this.autosavePath.Replace(filename, Guid.NewGuid().ToString());
-        var autofile0 = this.autosavePath.Replace(filename, name + ".as0.airport");
+        var temp_autofile = Path.Combine(dir, Guid.NewGuid().ToString());
+        var autofile0 = Path.Combine(dir, name + ".as0.airport");
 
         try
         {
@@ -411,8 +410,8 @@ public class Game : MonoBehaviour
             // exists. The oldest backup is overwritten and lost.
             for (var i = this.autosave_limit - 1; i > 0; i--)
             {
-                var from = this.autosavePath.Replace(filename, name + ".as" + (i - 1) + ".airport");
-                var to = this.autosavePath.Replace(filename, name + ".as" + i + ".airport");
+                var from = Path.Combine(dir, name + ".as" + (i - 1) + ".airport");
+                var to = Path.Combine(dir, name + ".as" + i + ".airport");
                 if (File.Exists(from))
                 {
                     if (File.Exists(to)) { File.Delete(to);  }

@@ -87,6 +87,25 @@ public class SaveLoadTests
     }
 
     [Fact]
+    public void AutosaveBesideASaveWithAnUppercaseExtensionKeepsTheSave()
+    {
+        var game = Start.NewGame();
+        string dir = SavesDir();
+        game.globalGameSettings.AutosaveInterval.value = 0;
+        game.globalGameSettings.Autosave.isOn = true;
+        Game.autosave_minutes_to_seconds = 1;
+        try {
+            game.Save(Path.Combine(dir, "Home.AIRPORT"));
+            EngineLoop.RunFrames(10 * 30 + 30);
+        } finally {
+            Game.autosave_minutes_to_seconds = 60;
+        }
+
+        var files = Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f).ToArray();
+        Assert.Equal(new[] { "Home.AIRPORT", "Home.as0.airport" }, files);
+    }
+
+    [Fact]
     public void ObjectWhosePrefabIsGoneIsLeftOutAndTheRestLoads()
     {
         var game = Start.NewGame();
