@@ -90,6 +90,7 @@ public class GameSerializer {
         settings.NullValueHandling = NullValueHandling.Ignore;
 
         settings.TypeNameHandling = TypeNameHandling.Objects;
+        settings.Binder = new SaveTypeBinder();
         settings.Formatting = Formatting.Indented;
         settings.Error = (EventHandler<Newtonsoft.Json.Serialization.ErrorEventArgs>) delegate(System.Object sender, Newtonsoft.Json.Serialization.ErrorEventArgs args) {
          Debug.LogError(args.ErrorContext.Error.ToString());
@@ -179,6 +180,27 @@ public class GameSerializer {
         return true;
     }
 
+
+    // Only game types, Unity types, generic collections, object and simple values may be named in save data
+    private class SaveTypeBinder : DefaultSerializationBinder {
+        public override Type BindToType(string assemblyName, string typeName){
+            var type = base.BindToType(assemblyName, typeName);
+            if (!IsAllowed(type))
+                throw new JsonSerializationException("Type not allowed in save data: " + typeName);
+            return type;
+        }
+
+        private static bool IsAllowed(Type t){
+            if (t.IsArray) return IsAllowed(t.GetElementType());
+            if (t.IsGenericType){
+                if (!t.GetGenericArguments().All(IsAllowed)) return false;
+                t = t.GetGenericTypeDefinition();
+            }
+            if (t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(object) || t.IsValueType && t.Namespace == "System") return true;
+            if (t.Assembly == typeof(GameSerializer).Assembly) return true;
+            return t.Namespace == "System.Collections.Generic" || t.Namespace == "UnityEngine";
+        }
+    }
 
     // this is used by the settings above to ensure all passenger sub-types are serialized
     private static Type[] AllSubtypes(Type t){
