@@ -52,6 +52,7 @@ public class GetPickedUpTask : PassengerTask
             if (!agent.mm.MoveTo(zone))
             {
                 agent.ShowThoughtBubble("stuck");
+                zone = null;
                 yield return Util.WaitForGameMinutes(5);
                 continue;
             }
@@ -146,6 +147,7 @@ public class GetPickedUpTask : PassengerTask
                 }
 
                 Debug.LogError("Shouldn't get here. [1]");
+                yield return null;
             } 
         }
     }
