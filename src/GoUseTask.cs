@@ -412,10 +412,10 @@ public class GoUseTask : PassengerTask {
         int weirdLength = (util == null) ? 0 : util.path.Count*3;
         if (mySpot == -1) {
             // 没有自己。
-            posInLine = util.queue.Count();
-            // The line already runs past the fixed spots, so the agent joins without walking to
-            // its end.
-            if (posInLine > weirdLength) {
+            posInLine = util == null ? 0 : util.queue.Count();
+            // The line already runs past the fixed spots, or the queue has no geometry path, so
+            // the agent joins without walking to its end.
+            if (util == null || posInLine > weirdLength) {
                 queue.Add(Enqueue());
                 queue.Add(FindSpot());
                 DebugQueue();
