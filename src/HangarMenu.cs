@@ -90,6 +90,7 @@ public class HangarMenu : MonoBehaviour
             slotNameText.fontStyle = FontStyle.Normal;
             slotActionText.text = "Add";
             slotActionText.color = Color.white;
+            btn.interactable = true;
 
             if (m_hangar.IsSlotFilled(i))
             {
