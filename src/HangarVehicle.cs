@@ -46,11 +46,11 @@ public class HangarVehicle : MonoBehaviour, IJsonSaveable
         isParked = d.isParked;
         transition = d.transition;
         vehicle = GetComponent<Vehicle>();
-        // A parked vehicle is briefly activated so OnSpawn runs on load, then hidden again.
+        // A parked vehicle is briefly activated so OnSpawn runs on load, then hidden again unless it was pulling out.
         if (isParked) {
             gameObject.SetActive(true);
             vehicle.SendMessage("OnSpawn", SendMessageOptions.DontRequireReceiver);
-            gameObject.SetActive(false);
+            if (transition != 1) gameObject.SetActive(false);
         }
         // Restarts whichever move was under way when saved.
         if (transition == 1) StartCoroutine(Transition_Active());
