@@ -6,9 +6,11 @@ public class InformationEmitter : SmartObject {
     public int EffectDistance;
     public AnimationCurve EffectFalloff;
     private List<Vector2> effectedTiles;
+    private bool effectApplied;
 
     private void OnConstructionComplete() {
         SetTilesAsInfo();
+        effectApplied = true;
     }
 
     private void OnPlacement() {
@@ -38,6 +40,7 @@ public class InformationEmitter : SmartObject {
     private void OnDestroy() {
         // When the game quits the map may already be gone, so the effect is not removed then.
         if (Game.isQuitting) return;
+        if (!effectApplied) return;
         SetTilesAsInfo(false);
     }
 }
