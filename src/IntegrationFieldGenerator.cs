@@ -46,6 +46,7 @@ public class IntegrationFieldGenerator
         for(int i = 0; i < _areaTiles.Count; i++)
         {
             _areaTiles[i].areaTile = false;
+            _areaTiles[i].integrationValue = integrationResetValue;
         }
     }
 
