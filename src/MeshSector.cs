@@ -54,6 +54,7 @@ public class MeshSector : MonoBehaviour {
 				for (int i = 0; i < mesh.vertexCount; ++i) {
 						colors[i] = Color.clear;
 				}
+				meshColors = colors;
 				GetComponent<MeshFilter>().mesh.colors = colors;
 				Debug.Log("Set all colors to clear");
 		}
