@@ -191,7 +191,7 @@ namespace Needs
         /// Arrivals get threshold 1 and departures 0.
         /// </summary>
         [JsonIgnore]
-        public virtual float activationThreshold
+        public override float activationThreshold
         {
             get
             {
