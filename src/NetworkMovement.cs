@@ -202,6 +202,8 @@ public class NetworkMovement : MonoBehaviour
         {
             path = newPath;
             pathIndex = newPath.IndexOf(currentPosition);
+            nextPathPosition = path[Mathf.Min(pathIndex + 1, path.Count - 1)];
+            nextPosition = nextPathPosition + offset;
             UnityEngine.Debug.Log("UPDATE PATH: " + path.Count);
         }
         // See if we have to repath from current position to the new end with less effort
