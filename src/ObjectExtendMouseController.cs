@@ -324,7 +324,7 @@ public partial class ObjectExtendMouseController : MonoBehaviour
             // Cost() is the signed balance change, so a charge is negative. For a Cost of -120 the
             // label shows "$120.00" and needs a balance above 120; exactly 120 disables it.
             if (unsavedChanges)
-                contextMenuItems.Add(new ContextMenuItem("Apply " + editType + " ($" + ((-1) * Cost()).ToString("00.00") + ")", applyAction, Game.current._money.current_balance > ((-1) * Cost())));
+                contextMenuItems.Add(new ContextMenuItem("Apply " + editType + " ($" + ((-1) * Cost()).ToString("00.00") + ")", applyAction, validPlacement && Game.current._money.current_balance > ((-1) * Cost())));
             else
                 contextMenuItems.Add(new ContextMenuItem("Apply", applyAction, false));
 
@@ -350,6 +350,12 @@ public partial class ObjectExtendMouseController : MonoBehaviour
     /// <summary>Called by the context menu's apply function, applies any box changes.</summary>
     private void ApplyAction()
     {
+        if (!validPlacement)
+        {
+            SFX.PlayErrorSound();
+            return;
+        }
+
         SFX.Play("construction_major", 0.5f);
 
 

@@ -805,7 +805,7 @@ public class PlaceableObject : MonoBehaviour, IJsonSaveable {
 			}
 		}
 
-		PlacementValidator pv = new PlacementValidator(this);
+		PlacementValidator pv = new PlacementValidator(this, square);
 		pv.BlockedBy(BlockedBy);
 		pv.stopAtFirstError = false;
 

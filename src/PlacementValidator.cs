@@ -27,12 +27,12 @@ public class PlacementValidator {
 	}
 	
 	/// <summary>
-	/// The object's current rect is copied here, so the validator has to be rebuilt after the
-	/// object moves or rotates.
+	/// The given rect, or else the object's current rect, is copied here, so the validator has to
+	/// be rebuilt after the object moves or rotates.
 	/// </summary>
-	public PlacementValidator(PlaceableObject placeableObject) {
+	public PlacementValidator(PlaceableObject placeableObject, Rect? rect = null) {
 		this.placeableObject = placeableObject;
-		this.rect = placeableObject.GetRect();
+		this.rect = rect ?? placeableObject.GetRect();
 	}
 	
 	public PlacementValidator(Rect rect){
@@ -448,7 +448,7 @@ public class PlacementValidator {
 		what = null;
 		
 		foreach(var obj in PlaceableObjects()) {
-			if (obj.footprint.Overlaps(rect) && obj.ContainsProperty(PlaceableGroup.StaticObject)) {
+			if (obj != placeableObject && obj.footprint.Overlaps(rect) && obj.ContainsProperty(PlaceableGroup.StaticObject)) {
 				if (!obj.ContainsProperty(PlaceableGroup.Foilage) || (placeableObject != null && placeableObject.ContainsProperty(PlaceableGroup.Foilage))) {
 					what = obj.gameObject.name;
 					return false;

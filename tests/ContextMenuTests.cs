@@ -110,4 +110,22 @@ public class ContextMenuTests
         Assert.StartsWith("大小：(100.0, 10.0)", runway.Inspect(null));
         Assert.Equal(0, Debug.exceptionCount);
     }
+
+    [Fact]
+    public void RunwayIsNotLengthenedOntoABuildingSite()
+    {
+        var game = Start.NewGame();
+        var runway = game.Runways_All[0];
+        var controller = game.ui.GetComponent<ObjectExtendMouseController>();
+        TerrainTools.TerrainTool tool;
+        Assert.True(ConstructionTests.DrawAsPlayer(game.Map(), "Foundation", 60, 112, 5, 5, out tool));
+        double balance = game._money.current_balance;
+
+        Click(RightClick(controller, runway.gameObject), "Edit");
+        Drag(controller, new Vector3(70, 115), new Vector3(60, 115));
+        RightClick(controller, runway.gameObject).Single(i => i.text.StartsWith("Apply")).button.OnPointerClick(null);
+        EngineLoop.RunFrames(6 * 30);
+        Assert.Equal(new Rect(70, 110, 90, 10), runway.GetRect());
+        Assert.Equal(balance, game._money.current_balance);
+    }
 }
