@@ -269,7 +269,8 @@ public class ObjectPlacementMouseController : MonoBehaviour
     public void CreateObject()
     {
         obj = ObjectPool.current.Fetch(objectPath);
-        obj.transform.position = UnityEngine.Input.mousePosition;
+        obj.transform.position = lastSetPosition;
+        requiresValidation = true;
 
         placeableObject = obj.GetComponent<PlaceableObject>();
         prefab = obj.GetComponent<Prefab>();

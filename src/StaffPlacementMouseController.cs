@@ -176,6 +176,7 @@ public class StaffPlacementMouseController : MonoBehaviour
     public void SetActiveObject(string path)
     {
         objectPath = path;
+        lastValidatedPosition = Vector2.zero;
         DestroyActiveObject();
         CreateObject();
     }
