@@ -356,8 +356,8 @@ public class PlaceableObject : MonoBehaviour, IJsonSaveable {
 				rType = Marker.ReceiverType.StaffOnly;
 			}
 		}
-		// If the object has no Any markers and the agent gets no special list, this lookup throws.
-		return markersByType[rType];
+		// If the object has no Any markers and the agent gets no special list, an empty list is returned.
+		return markersByType.ContainsKey(rType) ? markersByType[rType] : new List<Marker>();
 	}
 
 	public Marker GetMarker(string tag) {
@@ -493,12 +493,14 @@ public class PlaceableObject : MonoBehaviour, IJsonSaveable {
 		// Batch mode wraps the per-cell cost edits so the map can apply them together; it is
 		// turned off again after the loop.
 		Game.current.Map().SetBatchCellUpdate(true);
-		// Placement adds 15 to both costs on every footprint cell, so this must subtract the same
-		// amount from the same footprintV2 cells, or the cost grid drifts after each build and
-		// demolish.
+		// Placement adds 15 to both costs (no walk cost for a metal detector) on every footprint
+		// cell, so this must subtract the same amount from the same footprintV2 cells, or the cost
+		// grid drifts after each build and demolish.
 		foreach(Vector2 pos in footprintV2) {
 			// Remove cost masks from key positions in the map cost grid;
-			_game.Map().ChangeCost(pos, Cell.Property.Walkable, -15);
+			if (!this.name.Contains("金属探测器")) {
+				_game.Map().ChangeCost(pos, Cell.Property.Walkable, -15);
+			}
 			_game.Map().ChangeCost(pos, Cell.Property.Driveable, -15);
 			_game.Map().placeableObjects[(int)pos.y][(int)pos.x] = null;
 		}
