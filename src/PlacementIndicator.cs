@@ -186,7 +186,7 @@ public class PlacementIndicator : MonoBehaviour
         SetDrag(true);
     }
     public void SetDragEnd(Vector2 mapPosition) {
-        NewDragEnd = mapPosition;
+        NewDragEnd = SnapV2(mapPosition);
         requiresUpdate = true;
         Vector2 oldpos = worldEnd;
         worldEnd = mapPosition;
