@@ -282,7 +282,8 @@ public class PlacementValidator {
                 }
             }
             
-            validPositions.Add(pos);
+            if (!invalidPositions.Contains(pos))
+                validPositions.Add(pos);
 		}
 		
 		if (placeableObject != null) {
@@ -331,13 +332,11 @@ public class PlacementValidator {
 			// Builds a ring one cell wider than the footprint on every side. For a 2x1 rect at
 			// (5,5), that is cells x 4..7, y 4..6.
 			List<Vector2> from_rect = new Rect (rect.min - new Vector2 (1f, 1f), rect.size + new Vector2 (2f, 2f)).RectToVector2 ();
-			// Meant to drop the ring's corners. Only the first offset hits a real corner. The
-			// other three offsets lie two cells past the ring's last row or column, so those
-			// Remove calls find nothing.
+			// Drops the ring's four corners.
 			from_rect.Remove (rect.min - new Vector2 (1f, 1f));
-			from_rect.Remove (rect.min + new Vector2 (rect.size.x + 2f, 0f));
-			from_rect.Remove (rect.min + new Vector2 (0f, rect.size.y + 2f));
-			from_rect.Remove (rect.min + new Vector2 (rect.size.x + 2f, rect.size.y + 2f));
+			from_rect.Remove (rect.min + new Vector2 (rect.size.x, -1f));
+			from_rect.Remove (rect.min + new Vector2 (-1f, rect.size.y));
+			from_rect.Remove (rect.min + new Vector2 (rect.size.x, rect.size.y));
 
 			// Each endpoint and its four neighbours are also tested against existing conveyor
 			// cells.
