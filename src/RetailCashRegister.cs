@@ -58,7 +58,7 @@ public class RetailCashRegister : SmartObject, IAssignable, IJsonSaveable {
 	#region Assignable Interface
 	public void OnAssignment(IAssignable other, bool created) {
 		if (!created) {
-			Kitchen = null;
+			if (other is KitchenZone) Kitchen = null;
 		} else {
 			if (other is KitchenZone) Kitchen = other as KitchenZone;
 		}
