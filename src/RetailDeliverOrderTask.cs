@@ -45,9 +45,12 @@ public class RetailDeliverOrderTask : Task
 
     protected override void _Start()
     {
-        // The action list is cleared and left empty, so MoveNext decides everything that follows.
+        // The action list is rebuilt: fetch the food when sprite and appliance are set, then deliver.
         actions.Clear();
-        MoveNext();
+        if (food_sprite != null && appliance != null)
+            actions.Add(() => agent.StartCoroutine(GetCookedFood()));
+        actions.Add(() => agent.StartCoroutine(DeliverOrder()));
+        actions[curActionIndex]();
     }
 
     IEnumerator GetCookedFood()

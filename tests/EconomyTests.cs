@@ -372,5 +372,25 @@ public class EconomyTests
         Assert.True(store.Take(pizza, 15));
         Assert.Contains(kitchen, FoodManager.instance.zonesPendingDelivery);
         Assert.True(FoodManager.instance.deliveryTruckSpawned);
+
+        // A worker who put an uncooked item on the tray at the prep cart carries it to the customer.
+        var worker = game.AddAgent("Staff/RetailWorker", new Vector2(14, y - 77)).GetComponent<Agent.RetailWorker>();
+        int exceptions = Debug.exceptionCount;
+        game.airlines[0].IsAvailable();
+        var customer = ObjectPool.current.Fetch<Agent.Passenger>("Staff/Passenger", true, p => {
+            p.transform.position = new Vector3(22, y - 77);
+            p.flight = game.airlines[0].offers[0].Concretize(GameTimer.MidnightForDay(GameTimer.Day + 1));
+            p.needs.AddDefault();
+            p.needs.Add<Needs.LifecycleDeparture>();
+        }).GetComponent<Agent.Passenger>();
+        var served = FoodManager.instance.GenerateOrder(kitchen, register, customer);
+        // The prepare task's check finds the prep cart and its marker, as the worker's queue does.
+        Assert.True(new RetailPrepareOrderTask(served).ValidateAgent(worker));
+        served.tray = ObjectPool.current.Fetch("NonPlaceable/FoodTray", true).GetComponent<Prefab>();
+        served.tray.transform.position = served.PrepCart.transform.position;
+        game.tasks.Enqueue(Task.QueueType.RetailWorker, new RetailDeliverOrderTask(served, worker), 1060);
+        for (int i = 0; i < 600 && !served.ready; i++) EngineLoop.RunFrame();
+        Assert.True(served.ready);
+        Assert.Equal(exceptions, Debug.exceptionCount);
     }
 }
