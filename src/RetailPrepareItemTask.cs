@@ -147,7 +147,8 @@ public class RetailPrepareItemTask : Task {
 		// if order suddenly became not workable, toss out the sprite and cancel task
 		if(order.canceled){
 			Debug.Log("order canceled, throwing it away & stopping prep");
-			GameObject.Destroy(order.tray.gameObject);
+			ObjectPool.current.Dispose(order.tray.gameObject);
+			order.tray = null;
 			Fail();
 			yield break;
 		}
