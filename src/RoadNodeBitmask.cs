@@ -192,19 +192,19 @@ public class RoadNodeBitmask
             //Spawn/Despawn weirdness
             if (isSpawnNode && rotation.z == 0 && (3 & bitmask) != 3)
             {
-                bitmask += 3; // Road
+                bitmask |= 3; // Road
             }
             if (isSpawnNode && rotation.z == 90 && (24 & bitmask) != 24)
             {
-                bitmask += 24; // Road
+                bitmask |= 24; // Road
             }
             if (isDespawnNode && rotation.z == 180 && (3 & bitmask) != 3)
             {
-                bitmask += 3; // Road
+                bitmask |= 3; // Road
             }
             if (isDespawnNode && rotation.z == 270 && (24 & bitmask) != 24)
             {
-                bitmask += 24; // Road
+                bitmask |= 24; // Road
             }
 
             // Determine special conditions
@@ -245,6 +245,7 @@ public class RoadNodeBitmask
                 if (node.hidden)
                 {
                     sr.color = new Color(1, 1, 1, 0.5f);
+                    sr.enabled = !node.enabled;
                 }
                 else
                 {
