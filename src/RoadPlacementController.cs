@@ -42,6 +42,7 @@ public class RoadPlacementController : MonoBehaviour
     /// </summary>
     public void SetType(string prefix)
     {
+        DrawArrow(false);
         type = prefix;
         if(type == "1way-road")
         {
