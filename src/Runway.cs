@@ -369,7 +369,7 @@ public class Runway : MonoBehaviour, IJsonSaveable, IFunctionalObject
 			}
 				
 			// hopefully the other busy nodes are reserved being in the other vehiclemap
-			if(reservations.Peek().Value == aircraft && CanReserveAll3DNodes(aircraft)) {
+			if(reservations.Count > 0 && reservations.Peek().Value == aircraft && CanReserveAll3DNodes(aircraft)) {
 				ReservationTable.instance.Register(aircraft.runwayExclusiveLock = GetReservation(), aircraft);
 				reservations.Dequeue();
 				reservedBy = aircraft;
