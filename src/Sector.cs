@@ -160,7 +160,7 @@ public class Sector
     }
 
     /// <summary>
-    /// Four-way lookup around a door tile; there is no map bounds check here.
+    /// Four-way lookup around a door tile; neighbours off the map are skipped.
     /// </summary>
     List<int> FindAdjacentsThruDoor(Vector2 coord, int[][] sectorData)
     {
@@ -169,6 +169,9 @@ public class Sector
         foreach(Vector2 p in four_neighbors) {
             int x = (int)(p.x + coord.x);
             int y = (int)(p.y + coord.y);
+
+            if (!ExtensionMethods.IsValidMapPosition(new Vector2(x, y)))
+                continue;
 
             if (sectorData[x][y] != 0 && sectorData[x][y] != id) {
                 result.Add(sectorData[x][y]);
