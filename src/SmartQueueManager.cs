@@ -26,7 +26,7 @@ public class SmartQueueManager {
         this.parent = o;
         // Mode is always Priority here; the mode argument is not used.
         this.mode = Mode.Priority;
-        AddQueue(new SmartQueue(SmartQueue.Type.Any));
+        defaultQueue = AddQueue(new SmartQueue(SmartQueue.Type.Any));
     }
 
     /// <summary>
@@ -41,6 +41,8 @@ public class SmartQueueManager {
     internal void OnDeserialization(System.Runtime.Serialization.StreamingContext context) {
         onEnqueueHooks = new List<Action>();
         onDequeueHooks = new List<Action>();
+        if(queues.Count == 1 && queues[0].geometry == null && queues[0].type == SmartQueue.Type.Any)
+            defaultQueue = queues[0];
         CacheTypes();
 
         foreach(var q in queues)
@@ -228,6 +230,7 @@ public class SmartQueueManager {
     }
 
     private void CacheTypes() {
+        SmartQueue keptDefault = queues.Contains(defaultQueue) ? defaultQueue : null;
         defaultQueue = null;
         queuesByType = new Dictionary<SmartQueue.Type, List<SmartQueue>>();
 
@@ -237,8 +240,8 @@ public class SmartQueueManager {
             if(q.geometry != null)
                 isGeometry = true;
 
-            // The last queue without geometry is taken as the default queue.
-            if(q.geometry == null)
+            // The automatic queue without geometry stays the default queue.
+            if(q.geometry == null && q == keptDefault)
                 defaultQueue = q;
 
             if(!queuesByType.ContainsKey(q.type))
