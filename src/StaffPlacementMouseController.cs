@@ -59,7 +59,7 @@ public class StaffPlacementMouseController : MonoBehaviour
                 mouseInWorldCoords.y = Mathf.Floor(mouseInWorldCoords.y) + 0.5f;
                 obj.transform.position = mouseInWorldCoords;
 
-                // Validates only when the snapped cell changes, and also sets
+                // Validates when the snapped cell changes or after a placement, and also sets
                 // lastValidatedPosition, which Validate reads.
                 if(lastValidatedPosition != (Vector2)mouseInWorldCoords)
                 {
@@ -84,6 +84,7 @@ public class StaffPlacementMouseController : MonoBehaviour
                         // CreatePrice is added to the balance, which matches the balance +
                         // CreatePrice < 0 check in Validate.
                         Game.current._money.ChangeBalance(agent.CreatePrice, "雇佣工作人员");
+                        lastValidatedPosition = Vector2.zero;
                         agent.gameObject.SendMessage("OnSpawn", SendMessageOptions.DontRequireReceiver);
                         objRenderer.sortingLayerName = "Entities";
 
