@@ -54,9 +54,9 @@ public class SupplyController
 
         var piles = pendingDelivery.ToArray();
         pendingDelivery.Clear();
-        // Instant build uses only the first deliveries zone; it throws if there is none. Piles
+        // Instant build uses only the first deliveries zone, if any has room. Piles
         // that do not fit are hidden and queued again for the next check.
-        var dz = (DeliveriesZone)Zone.FindByType(Zone.ZoneType.Deliveries)[0];
+        var dz = anyDeliveryZones ? (DeliveriesZone)Zone.FindByType(Zone.ZoneType.Deliveries)[0] : null;
         foreach (var pile in piles)
             if (dz != null && dz.FindSpot(out var spot))
             {   
