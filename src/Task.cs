@@ -38,6 +38,7 @@ public abstract class Task : _TaskSkeleton
                 {
                     Debug.LogError("expired/invalid " + GetType() + ":  Marking as OnDone");
                     OnDone();
+                    return;
                 }
 
                 // If, for some reason, the state is left over from a prior tasking, force a redo and hope there isn't a problem when the underlying issue is resolved...
