@@ -649,7 +649,8 @@ public class UISelectableObject : MonoBehaviour
             // Receivers are optional, so objects without inspect handlers do not log errors.
             selectedObject.SendMessage("InspectDeactivate", SendMessageOptions.DontRequireReceiver);
         }
-        dialog.GetComponentInChildren<UITab>(includeInactive: true).Reset();
+        if (dialog != null)
+            dialog.GetComponentInChildren<UITab>(includeInactive: true).Reset();
     }
 
     private void Inspect_Enter()
