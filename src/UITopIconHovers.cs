@@ -14,7 +14,8 @@ public class UITopIconHovers : MonoBehaviour {
 
     virtual protected void Awake () {
         // Reuses a HoverTooltip already placed on the object, otherwise adds one.
-        box = GetComponent<HoverTooltip>() ?? gameObject.AddComponent<HoverTooltip>();
+        box = GetComponent<HoverTooltip>();
+        if (box == null) box = gameObject.AddComponent<HoverTooltip>();
 		rect_transform = gameObject.GetComponent<RectTransform>();
 
 		SetPosition();
