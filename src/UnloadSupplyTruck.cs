@@ -97,6 +97,7 @@ public class UnloadSupplyTruck : ConstructionTask
         else
         {
             yield return OnOverflowCapacity();
+            yield break;
         }
 
         if (agent is Laborer)
