@@ -43,7 +43,7 @@ public class UseTicketingTask : PassengerTask
     protected override void _Start()
     {
         // Bag steps are added only if this object offers CheckBags and the passenger has bags.
-        // There is one drop per bag, then a single weigh step.
+        // Each bag gets its own drop step followed by its own weigh step.
         if (ticketingObj.Effects(agent).ContainsKey(typeof(Needs.CheckBags)) && agent.hasCheckedBags && agent.checkedBags.Count > 0)
         {
             for (int i = 0; i < agent.checkedBags.Count; i++)
@@ -53,9 +53,8 @@ public class UseTicketingTask : PassengerTask
                 int index = i;
 
                 actions.Add(() => Async(PutBagOnCounter(index)));
+                actions.Add(() => Async(WeighBag()));
             }
-
-            actions.Add(() => Async(WeighBag()));
         }
 
         actions.Add(() => Async(GetTickets()));
@@ -66,7 +65,10 @@ public class UseTicketingTask : PassengerTask
     IEnumerator PutBagOnCounter(int index)
     {
         if (agent.checkedBags[index].state != Luggage.State.AgentDeparture)
+        {
+            MoveNext();
             yield break;
+        }
 
         yield return Util.WaitForGameMinutes(1);
 
@@ -84,6 +86,13 @@ public class UseTicketingTask : PassengerTask
 
     IEnumerator WeighBag()
     {
+        if (bag == null)
+        {
+            agent.needs.Disable<Needs.CheckBags>();
+            MoveNext();
+            yield break;
+        }
+
         // Falls back to the desk's own position when there is no scale_location marker.
         Vector3 TheScaleLocation = ticketingObj.transform.position;
         Marker m = ticketingObj.placeableObject.GetMarker("scale_location");
