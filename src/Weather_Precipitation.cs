@@ -126,9 +126,8 @@ public class Weather_Precipitation : MonoBehaviour
 		float original_min = emit.rate.constantMin;
 		float original_max = emit.rate.constantMax;
 
-		// The loop stops as soon as either the min or the max reaches its target, not when both
-		// do.
-		while (emit.rate.constantMin != min && emit.rate.constantMax != max) {
+		// The loop stops only when both the min and the max have reached their targets.
+		while (emit.rate.constantMin != min || emit.rate.constantMax != max) {
 			SetPrecipStrength((int)Mathf.Lerp(original_min, (float)min, Mathf.Clamp01(precip_fade_timer / fade_time)), 
 							  (int)Mathf.Lerp(original_max, (float)max, Mathf.Clamp01(precip_fade_timer / fade_time)));
 			precip_fade_timer += GameTimer.secondsDelta;
