@@ -598,7 +598,7 @@ public class Zone
         int targetKey = (int)Mathf.Pow(2, this._requiredGameObjectNames.Count) - 1;
         foreach (var vector in tiles)
         {
-            if ((obj = Game.current.Map().FindObjectAt(vector)) != null)
+            if ((obj = Game.current.Map().FindObjectAt(vector)) != null && obj.constructionState == PlaceableObject.ConstructionState.Finished)
             {
                 // Reads the cached list straight from the field, so RequiredGameObjectNames must
                 // have been read before this runs; MeetsRequirements does that in its first check.
