@@ -33,16 +33,16 @@ public abstract class _TaskSkeleton
 		if (!isStarted)
 		{
 			// isStarted is set before _Start runs, so a task that throws is not started again; it
-			// is ended with OnDone.
+			// is ended with Fail.
 			try
 			{
 				isStarted = true;
 				_Start();
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
-				Debug.LogError("Failed starting task: " + ToString());
-				OnDone();
+				Debug.LogError("Failed starting task: " + ToString() + "\n" + e);
+				Fail();
 			}
 		}
 	}
