@@ -110,7 +110,7 @@ public class GameMoney : MonoBehaviour
             }
         }
         if (sum != 0) {
-            // The summed wages are passed as a positive amount, which adds to the balance;
+            // Hourly prices are negative, so the summed wages deduct from the balance;
             // DailyStaffCost presents the same sum as a cost.
             ChangeBalance(sum, "工作人员工资");
         }
