@@ -591,21 +591,19 @@ public class RoadNodeBitmask
 
         // add Left turn lanes - if front-left (4,1) is strip and front-far-left (5,2) matches in direction (strip not corner)
         RoadNode tmp;
-        // Despite the name, positions 0 and 1 are on the left side, and the node is accepted if it
-        // heads left.
-        RoadNode frontRight = SameNode(positions[0], positions[1]);
-        RoadNode frontRightSideRight = frontRight;
-        if (frontRight != null && frontRightSideRight.direction == left)
+        RoadNode frontLeft = SameNode(positions[0], positions[1]);
+        RoadNode frontLeftSideLeft = frontLeft;
+        if (frontLeft != null && frontLeftSideLeft.direction == left)
         {
-            node.forwardNeighbors.Add(frontRightSideRight);
+            node.forwardNeighbors.Add(frontLeftSideLeft);
         }
 
         // add Right turn lanes - if front-right (4,3) is strip and front-far-right (5,6) matches in direction (strip not corner)
-        RoadNode frontLeft = SameNode(positions[6], positions[7]);
-        RoadNode frontLeftSideLeft = frontLeft;
-        if (frontLeft != null && frontLeftSideLeft.direction == right)
+        RoadNode frontRight = SameNode(positions[6], positions[7]);
+        RoadNode frontRightSideRight = frontRight;
+        if (frontRight != null && frontRightSideRight.direction == right)
         {
-            node.forwardNeighbors.Add(frontLeftSideLeft);
+            node.forwardNeighbors.Add(frontRightSideRight);
         }
 
         // add Forward turn lane - if middle middle node (0,1) is a strip
