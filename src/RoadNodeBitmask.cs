@@ -592,27 +592,24 @@ public class RoadNodeBitmask
         // add Left turn lanes - if front-left (4,1) is strip and front-far-left (5,2) matches in direction (strip not corner)
         RoadNode tmp;
         RoadNode frontLeft = SameNode(positions[0], positions[1]);
-        RoadNode frontLeftSideLeft = frontLeft;
-        if (frontLeft != null && frontLeftSideLeft.direction == left)
+        if (frontLeft != null && frontLeft.direction == left)
         {
-            node.forwardNeighbors.Add(frontLeftSideLeft);
+            node.forwardNeighbors.Add(frontLeft);
         }
 
         // add Right turn lanes - if front-right (4,3) is strip and front-far-right (5,6) matches in direction (strip not corner)
         RoadNode frontRight = SameNode(positions[6], positions[7]);
-        RoadNode frontRightSideRight = frontRight;
-        if (frontRight != null && frontRightSideRight.direction == right)
+        if (frontRight != null && frontRight.direction == right)
         {
-            node.forwardNeighbors.Add(frontRightSideRight);
+            node.forwardNeighbors.Add(frontRight);
         }
 
         // add Forward turn lane - if middle middle node (0,1) is a strip
         RoadNode frontMiddle = SameNode(positions[3], positions[4]);
-        RoadNode frontMiddleFront = frontMiddle;
         // A node straight ahead is accepted in any direction except head-on toward this node.
-        if (frontMiddle != null && frontMiddleFront.direction != backwards)
+        if (frontMiddle != null && frontMiddle.direction != backwards)
         {
-            node.forwardNeighbors.Add(frontMiddleFront);
+            node.forwardNeighbors.Add(frontMiddle);
         }
 
         // add Right turn lanes - if front-left (1,2) is strip and front-far-left (2,2) matches direction (strip not corner)
