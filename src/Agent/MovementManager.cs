@@ -1096,11 +1096,11 @@ namespace Agent
                     
                     if (stillStraight)
                     {
-                        // isDiagonal is true when the two points share an x or a y. The extra
+                        // isAxisAligned is true when the two points share an x or a y. The extra
                         // check below therefore runs only for lines that change both x and y.
-                        bool isDiagonal = oldPath[anchor].x == oldPath[meandering + 1].x || oldPath[anchor].y == oldPath[meandering + 1].y;
+                        bool isAxisAligned = oldPath[anchor].x == oldPath[meandering + 1].x || oldPath[anchor].y == oldPath[meandering + 1].y;
                         // diagonal path
-                        if (!isDiagonal)
+                        if (!isAxisAligned)
                         {
                             // go through each
                             int witnesses = 0;
