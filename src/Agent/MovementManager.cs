@@ -1061,50 +1061,50 @@ namespace Agent
             leaveUnchangedCountStart = Mathf.Max(leaveUnchangedCountStart, 1);
             leaveUnchangedCountEnd = Mathf.Max(leaveUnchangedCountEnd, 1);
             // With Start = 4 and End = 5, a 12-point path keeps indices 0–3 and 7–11. Only indices
-            // 3 to 7 (lastOfIndex = 7) take part in the line-of-sight merging.
+            // 3 to 7 (lastIndex = 7) take part in the line-of-sight merging.
             if (oldPath.Count > leaveUnchangedCountStart + leaveUnchangedCountEnd)
             {
                 List<Vector2> smoothedPath = new List<Vector2>();
                 int len = oldPath.Count;
-                // anchor is the last point already emitted and meandering is the furthest point
-                // still reachable in a straight line from it. anchor ≤ meandering always holds,
+                // anchor is the last point already emitted and probe is the furthest point
+                // still reachable in a straight line from it. anchor ≤ probe always holds,
                 // which is why both counts are clamped to at least 1 above.
                 int anchor = leaveUnchangedCountStart - 1;
-                int meandering = anchor;
-                int lastOfIndex = len - leaveUnchangedCountEnd;
+                int probe = anchor;
+                int lastIndex = len - leaveUnchangedCountEnd;
                 bool stillStraight = false;
 
                 for (int i = 0; i < leaveUnchangedCountStart; i++)
                 {
                     smoothedPath.Add(oldPath[i]);
                 }
-                // meandering starts after anchor starting from leaveUnchangedCountStart (If Start = 4, meandering starts in our5th place as 4 is preserved)
-                // until lastOfIndex (100 of 105 elements in array with 5 preserved)
+                // probe starts after anchor starting from leaveUnchangedCountStart (If Start = 4, probe starts in our5th place as 4 is preserved)
+                // until lastIndex (100 of 105 elements in array with 5 preserved)
                 // 96 - 100 will be checked for straight line, and added if not possible.
-                while (meandering <= lastOfIndex)
+                while (probe <= lastIndex)
                 {
-                    // At lastOfIndex there is no next point to test, so the run ends here and the
-                    // current meandering point is emitted.
-                    if (meandering + 1 > lastOfIndex)
+                    // At lastIndex there is no next point to test, so the run ends here and the
+                    // current probe point is emitted.
+                    if (probe + 1 > lastIndex)
                     {
                         stillStraight = false;
                     }
                     else
                     {
-                        stillStraight = _game.bresenhamLine.IsPathClear(oldPath[anchor], oldPath[meandering + 1]);
+                        stillStraight = _game.bresenhamLine.IsPathClear(oldPath[anchor], oldPath[probe + 1]);
                     }
                     
                     if (stillStraight)
                     {
                         // isAxisAligned is true when the two points share an x or a y. The extra
                         // check below therefore runs only for lines that change both x and y.
-                        bool isAxisAligned = oldPath[anchor].x == oldPath[meandering + 1].x || oldPath[anchor].y == oldPath[meandering + 1].y;
+                        bool isAxisAligned = oldPath[anchor].x == oldPath[probe + 1].x || oldPath[anchor].y == oldPath[probe + 1].y;
                         // diagonal path
                         if (!isAxisAligned)
                         {
                             // go through each
                             int witnesses = 0;
-                            Vector2 next = Game.current.WorldToGameCoords(oldPath[meandering + 1]);
+                            Vector2 next = Game.current.WorldToGameCoords(oldPath[probe + 1]);
                             
                             if (next.x + 1 < Game.current.size_x && Game.current.Map().GetCell(next+ Vector2.right).GetPropertyRaw(Cell.Property.Walkable) > 0) witnesses++;
                             if (next.x > 0 && Game.current.Map().GetCell(next + Vector2.left).GetPropertyRaw(Cell.Property.Walkable) > 0) witnesses++;
@@ -1123,15 +1123,15 @@ namespace Agent
                     }
                     if (stillStraight)
                     {
-                        meandering++;
+                        probe++;
                     }
-                    else if (meandering > anchor)
+                    else if (probe > anchor)
                     {
                         // The blocked point becomes the new anchor. The next pass tests again from
-                        // there, so every pass either moves meandering forward or moves anchor up
+                        // there, so every pass either moves probe forward or moves anchor up
                         // to it, and the loop ends.
-                        smoothedPath.Add(oldPath[anchor = meandering]);
-                        if(meandering + 1 > lastOfIndex)
+                        smoothedPath.Add(oldPath[anchor = probe]);
+                        if(probe + 1 > lastIndex)
                         {
                             break;
                         }
@@ -1139,14 +1139,14 @@ namespace Agent
                     {
                         // Even the very next point is not in a straight line. It is emitted as it
                         // is and becomes the anchor, so progress is still one point per pass.
-                        if (meandering + 1 > lastOfIndex)
+                        if (probe + 1 > lastIndex)
                         {
                             break;
                         }
-                        smoothedPath.Add(oldPath[anchor = (++meandering)]);
+                        smoothedPath.Add(oldPath[anchor = (++probe)]);
                     }
                 }
-                // The tail starts at index len − End, which is lastOfIndex. That point can
+                // The tail starts at index len − End, which is lastIndex. That point can
                 // therefore also appear as the last emitted anchor.
                 for (int i = oldPath.Count - leaveUnchangedCountEnd; i < len; i++)
                 {
