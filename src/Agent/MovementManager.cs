@@ -916,12 +916,10 @@ namespace Agent
                     // Select a grid tile a "Radius" distance from the constituent.
                     // Looking Top to Bottom left to right.
 
-                    bool hasLeft = x - k < 0;
-                    // Each has-flag is true when that side of the ring lies outside the map, and
-                    // that side is then skipped.
-                    bool hasRight = x + k >= Game.current.size_x;
-                    bool hasTop = y + k >= Game.current.size_y;
-                    bool hasBottom = y - k < 0;
+                    bool leftOffMap = x - k < 0;
+                    bool rightOffMap = x + k >= Game.current.size_x;
+                    bool topOffMap = y + k >= Game.current.size_y;
+                    bool bottomOffMap = y - k < 0;
 
                     int left = Mathf.Max(0, x - k);
                     int bottom = Mathf.Max(0, y - k);
@@ -929,7 +927,7 @@ namespace Agent
                     int top = Mathf.Min(Game.current.size_y - 1, y + k);
 
                     // check if each side is available
-                    if (!hasLeft)
+                    if (!leftOffMap)
                     {
                         for (int l = 0; l < k * 2 + 1; l++)
                         {
@@ -942,7 +940,7 @@ namespace Agent
                             }
                         }
                     }
-                    if (!hasRight)
+                    if (!rightOffMap)
                     {
                         for (int l = 0; l < k * 2 + 1; l++)
                         {
@@ -955,7 +953,7 @@ namespace Agent
                             }
                         }
                     }
-                    if (!hasTop)
+                    if (!topOffMap)
                     {
                         for (int l = 0; l < k * 2 + 1; l++)
                         {
@@ -968,7 +966,7 @@ namespace Agent
                             }
                         }
                     }
-                    if (!hasBottom)
+                    if (!bottomOffMap)
                     {
                         for (int l = 0; l < k * 2 + 1; l++)
                         {
