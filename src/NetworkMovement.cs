@@ -134,11 +134,11 @@ public class NetworkMovement : MonoBehaviour
         {
             // A cell with value 0 counts as free to claim. The target endpoint is never reserved,
             // so items can always arrive there.
-            var isOccupied = Game.current.c2.data[(int)nextPathPosition.y][(int)nextPathPosition.x] == 0 && nextPathPosition != targetEndpoint.position;
+            var isFree = Game.current.c2.data[(int)nextPathPosition.y][(int)nextPathPosition.x] == 0 && nextPathPosition != targetEndpoint.position;
 
             // A new reservation replaces the old one, so each item holds at most one cell at a
             // time.
-            if (isOccupied && Game.current.c2.can_reserve(nextPathPosition))
+            if (isFree && Game.current.c2.can_reserve(nextPathPosition))
             {
                 reservations.ForEach(e => Game.current.c2.release(e));
                 reservations.Clear();
@@ -147,7 +147,7 @@ public class NetworkMovement : MonoBehaviour
                 reservations.Add(nextPathPosition);
                 hasReservation = true;
             }
-            else if (!isOccupied)
+            else if (!isFree)
             {
                 reservations.ForEach(e => Game.current.c2.release(e));
                 reservations.Clear();
