@@ -272,13 +272,13 @@ public class AdhocQueueGeometry
                     {
                         Vector2 tmp = newPosition;
                         float closest = float.PositiveInfinity;
-                        foreach (Vector2 dist in pseudoMarkers[tierID])
+                        foreach (Vector2 marker in pseudoMarkers[tierID])
                         {
-                            float holder = Vector2.Distance(dist, mePosition);
-                            if (holder < closest)
+                            float distance = Vector2.Distance(marker, mePosition);
+                            if (distance < closest)
                             {
-                                closest = holder;
-                                tmp = dist;
+                                closest = distance;
+                                tmp = marker;
                             }
                         }
                         newPosition = tmp;
