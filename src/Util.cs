@@ -439,37 +439,35 @@ public class Util {
 	/// </summary>
 	public static List<List<Vector2>> FindIslands(Cell.Property propName){
 		List<List<Vector2>> ret = new List<List<Vector2>>();
-		float up=0f, left=0f;
+		float label=0f, otherLabel=0f;
 		// Labels start at 1 so that 0 can mean unlabelled.
 		int graphs_created = 1;
 		float[][] found_graphs = CreateFloatArray (Game.current.size_x, Game.current.size_y);
 		for(int y=0; y< Game.current.size_y; y++){
 			for(int x=0; x< Game.current.size_x;x++){
 				if(Game.Instance().Map().IsProperty(propName, x, y)){
-					up = left = 0f;
-					// The variable named up actually takes the label of the left neighbour (x-1).
-					// The lower neighbour (y-1) fills "left" only when up is already set.
+					label = otherLabel = 0f;
 					if(x > 0 && found_graphs[y][x-1] > 0f){
-						up = found_graphs[y][x]=found_graphs[y][x-1];
+						label = found_graphs[y][x]=found_graphs[y][x-1];
 					}
 					if(y > 0 && found_graphs[y-1][x] > 0f){
-						if(up == 0f){
-							up = found_graphs[y][x] = found_graphs[y-1][x];
+						if(label == 0f){
+							label = found_graphs[y][x] = found_graphs[y-1][x];
 						}else{
-							left = found_graphs[y-1][x];
+							otherLabel = found_graphs[y-1][x];
 						}
 					}
 					// When two different labels meet, the whole grid is relabelled so both islands
 					// share one. This makes the pass O(cells²) in the worst case.
-					if(up > 0f && left > 0f && up != left){
+					if(label > 0f && otherLabel > 0f && label != otherLabel){
 						for(int j=0; j < Game.current.size_y; j++){
 							for(int i=0; i < Game.current.size_x; i++){
-								if(found_graphs[j][i]==left){
-									found_graphs[j][i]=up;
+								if(found_graphs[j][i]==otherLabel){
+									found_graphs[j][i]=label;
 								}
 							}
 						}
-					}else if(up == 0f){
+					}else if(label == 0f){
 						// A cell with no labelled neighbour starts a new island.
 						found_graphs[y][x] = graphs_created++;
 					}
