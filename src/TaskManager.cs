@@ -161,7 +161,7 @@ public class TaskManager
             // Construction tasks whose priority is less than 0.5 above the first valid one count
             // as one band; the nearest task in that band is chosen. For example, with a first
             // priority of 1000, tasks at 1000.3 are included and the scan stops at 1000.5.
-            const double planCancelPriority = 0.4999999999;
+            const double priorityBandWidth = 0.4999999999;
             // Number of construction tasks within the priority band.
             int nPasses = 0;
             PriorityValuePair<Task> bestTask = null;
@@ -196,7 +196,7 @@ public class TaskManager
                     }
                     else
                     {
-                        if (pv.Priority >= bestPriority + planCancelPriority)
+                        if (pv.Priority >= bestPriority + priorityBandWidth)
                         {
                             // Out of bound.
                             break;
