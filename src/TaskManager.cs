@@ -165,7 +165,7 @@ public class TaskManager
             // Number of construction tasks within the priority band.
             int nPasses = 0;
             PriorityValuePair<Task> bestTask = null;
-            List<PriorityValuePair<Task>> tedium = new List<PriorityValuePair<Task>>();
+            List<PriorityValuePair<Task>> expiredTasks = new List<PriorityValuePair<Task>>();
             // This assumes the queue iterates from lowest to highest priority value, so the first
             // valid non-construction task is taken right away.
             foreach(PriorityValuePair<Task> pv in myQueue)
@@ -175,7 +175,7 @@ public class TaskManager
                 if (pv.Value.isNotExpired() == false)
                 {
                     // Schedule this task to be removed.
-                    tedium.Add(pv);
+                    expiredTasks.Add(pv);
                     continue;
                 }
                 if (!pv.Value.ValidateAgent(agent))
@@ -220,7 +220,7 @@ public class TaskManager
             }
 
             // Dispose expired tasks.
-            foreach (PriorityValuePair<Task> pv in tedium)
+            foreach (PriorityValuePair<Task> pv in expiredTasks)
             {
                 Debug.Log("Removing expired " + pv.Value);
                 myQueue.Remove(pv);
