@@ -36,12 +36,12 @@ public class EdgeSoup {
 			// by a wall are null and not counted.
 			int outdoorsCount = potentialEdges.Count(e => (e != null && !e.indoors));
 			
-			foreach (Edge edgeSoup in potentialEdges) {
-				if (edgeSoup != null) {
+			foreach (Edge edge in potentialEdges) {
+				if (edge != null) {
 					if (outdoorsCount == 0) {
-						edgeSoup.isFullyIndoors = true;
+						edge.isFullyIndoors = true;
 					}
-					InsertEdge(edgeSoup);
+					InsertEdge(edge);
 				}
 			}
 			
