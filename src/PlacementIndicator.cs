@@ -281,31 +281,31 @@ public class PlacementIndicator : MonoBehaviour
                 // The length is rounded down to whole footprints: a width of 7 with a footprint
                 // width of 2 gives 6.
                 int length = (int)((int)overall.size.x / (int)size2d.x * size2d.x);
-                Vector2 tldummy;
+                Vector2 origin;
                 if (s.bottomLeft().x < e.bottomLeft().x) {
-                    tldummy = s.bottomLeft();
+                    origin = s.bottomLeft();
                 }
                 else {
                     // When dragging leftward, the line ends at the start footprint's right edge
                     // and extends left from there.
-                    tldummy = new Vector2(s.bottomRight().x - length, s.bottomLeft().y).ClampToMapSize();
+                    origin = new Vector2(s.bottomRight().x - length, s.bottomLeft().y).ClampToMapSize();
                     }
-                return new Rect(tldummy, new Vector2(length, size2d.y));
+                return new Rect(origin, new Vector2(length, size2d.y));
                     
             }
             else {
                 
                 int length = (int)((int)overall.size.y / (int)size2d.y * size2d.y);
-                Vector2 tldummy;
+                Vector2 origin;
                 if (s.bottomLeft().y < e.bottomLeft().y) {
-                    tldummy = s.bottomLeft();
+                    origin = s.bottomLeft();
                 }
                 else {
                     // When dragging downward, the line ends at the start footprint's top edge and
                     // extends down from there.
-                    tldummy = new Vector2(s.bottomLeft().x, s.topLeft().y - length).ClampToMapSize();
+                    origin = new Vector2(s.bottomLeft().x, s.topLeft().y - length).ClampToMapSize();
                 }
-                return new Rect(tldummy, new Vector2(size2d.x, length));
+                return new Rect(origin, new Vector2(size2d.x, length));
 
             }
             
