@@ -409,13 +409,13 @@ public class GoUseTask : PassengerTask {
         Vector2 effectEnd;
         // Each path node gives three fixed spots, so 4 nodes give 12. Spot numbers at or above
         // this are overflow around the pseudo marker.
-        int weirdLength = (util == null) ? 0 : util.path.Count*3;
+        int fixedSpotCount = (util == null) ? 0 : util.path.Count*3;
         if (mySpot == -1) {
             // 没有自己。
             posInLine = util == null ? 0 : util.queue.Count();
             // The line already runs past the fixed spots, or the queue has no geometry path, so
             // the agent joins without walking to its end.
-            if (util == null || posInLine > weirdLength) {
+            if (util == null || posInLine > fixedSpotCount) {
                 queue.Add(Enqueue());
                 queue.Add(FindSpot());
                 DebugQueue();
@@ -431,9 +431,9 @@ public class GoUseTask : PassengerTask {
             // 有自己。
             posInLine = util.queue.Count();
             effectEnd = util.bumpedEndpoint;
-            if (mySpot >= weirdLength) {
+            if (mySpot >= fixedSpotCount) {
                 // Overflow index made local, e.g. spot 15 with 12 fixed spots becomes 3.
-                mySpot -= weirdLength;
+                mySpot -= fixedSpotCount;
             } else {
                 // 是固定点
                 bool inFootprint = adhoc.footprint.Contains(mypos) || mypos == effectEnd;
@@ -463,12 +463,12 @@ public class GoUseTask : PassengerTask {
         Vector2 target;
         int zoneRadius;
         if (adhoc.GetPseudoMarker(agent, agent.isWandering, posInLine, mySpot, out target, out zoneRadius)) {
-            // Adds weirdLength back, so local 3 with 12 fixed spots notifies from 15.
-            queue.Add(NotifyNext(mySpot + weirdLength, Vector2.zero));
+            // Adds fixedSpotCount back, so local 3 with 12 fixed spots notifies from 15.
+            queue.Add(NotifyNext(mySpot + fixedSpotCount, Vector2.zero));
             queue.Add(Move(target));
             queue.Add(Wander(target, zoneRadius + 1));
         } else {
-            Debug.LogError("获得特殊标记失败：" + obj + " spot=" + (mySpot+weirdLength) + " at=" + agent.transform.position, agent.gameObject);
+            Debug.LogError("获得特殊标记失败：" + obj + " spot=" + (mySpot+fixedSpotCount) + " at=" + agent.transform.position, agent.gameObject);
         }
         queue.Add(WaitPatiently());
         DebugQueue();
