@@ -190,17 +190,17 @@ namespace CooperativeAstar {
         /// cycles, so it must be false on every node before a full pass. It is never cleared here.
         /// </summary>
         private int LongestCorridor(Node node) {
-            int improv = 0;
+            int length = 0;
             if (!node.visited) {
                 node.visited = true;
                 if (node.isTaxi && node.neighbors.Count == 2) {
-                    improv += 1;
+                    length += 1;
                     foreach (Node neighbor in node.neighbors) {
-                        improv += LongestCorridor(neighbor);
+                        length += LongestCorridor(neighbor);
                     }
                 }
             }
-            return improv;
+            return length;
         }
 
         /// <summary>
