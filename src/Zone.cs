@@ -681,9 +681,9 @@ public class Zone
     public Vector2 GetMidpoint()
     {
         var midpoint = new Vector2();
-        foreach(Vector2 stone in this.coordinates)
+        foreach(Vector2 coordinate in this.coordinates)
         {
-            midpoint += stone;
+            midpoint += coordinate;
         }
         // An empty zone divides by zero, which gives NaN components instead of an exception.
         return midpoint / coordinates.Count;
