@@ -199,8 +199,8 @@ public class FlightSpawnValidator
         foreach (var node in selectedRunway.AdjacentNodes3D())
         {
             // Collisions are looked for from the current time step across the next 1000 steps.
-            var siren = CooperativeAstar.ReservationTable.instance.AllFutureCollisions(node, GameTimer.CurrentTimeStep, 1000);
-            if (siren.Count == 0 || CooperativeAstar.ReservationTable.instance.IsNodeLocked(node, GameTimer.CurrentTimeStep, null))
+            var collisions = CooperativeAstar.ReservationTable.instance.AllFutureCollisions(node, GameTimer.CurrentTimeStep, 1000);
+            if (collisions.Count == 0 || CooperativeAstar.ReservationTable.instance.IsNodeLocked(node, GameTimer.CurrentTimeStep, null))
             {
                 return true;
             }
