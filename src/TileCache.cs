@@ -86,7 +86,7 @@ public class TileCache
 			visited.Add(spot);
 			tileArray[(int)spot.x][(int)spot.y] = 0;
 		}
-		// Reused for every tile; binaryTest marks which entries hold a neighbour inside the map (1
+		// Reused for every tile; inBoundsMask marks which entries hold a neighbour inside the map (1
 		// left, 2 down, 4 right, 8 up), so stale entries are skipped. At (0,0) it is 12: only
 		// right and up.
 		Vector2[] directions = new Vector2[] { Vector2.zero, Vector2.zero, Vector2.zero, Vector2.zero };
@@ -106,30 +106,30 @@ public class TileCache
 			debug_floodfillCycles++;
 
 			// 0 1 2 3
-			int binaryTest = 0;
+			int inBoundsMask = 0;
             if (currentTile.x > 0)
 			{
                 directions[0].x = currentTile.x - 1;
                 directions[0].y = currentTile.y;
-                binaryTest += 1;
+                inBoundsMask += 1;
 			}
             if (currentTile.y > 0)
 			{
                 directions[1].x = currentTile.x;
                 directions[1].y = currentTile.y - 1;
-                binaryTest += 2;
+                inBoundsMask += 2;
 			}
             if (currentTile.x < Game.current.size_x - 1)
 			{
                 directions[2].x = currentTile.x + 1;
                 directions[2].y = currentTile.y;
-                binaryTest += 4;
+                inBoundsMask += 4;
 			}
             if (currentTile.y < Game.current.size_y - 1)
 			{
                 directions[3].x = currentTile.x;
                 directions[3].y = currentTile.y + 1;
-                binaryTest += 8;
+                inBoundsMask += 8;
 			}
 
             // A tile reached through nextTiles opens a new sector only if still unlabelled;
@@ -143,7 +143,7 @@ public class TileCache
 
             for (int i = 0; i < 4; i++)
 			{
-				int bitmask = binaryTest;
+				int bitmask = inBoundsMask;
 				int power = (int)Math.Pow(2, i);
 				int power2 = power;
 	            if ((bitmask & power) != power2)
