@@ -143,10 +143,8 @@ public class TileCache
 
             for (int i = 0; i < 4; i++)
 			{
-				int bitmask = inBoundsMask;
 				int power = (int)Math.Pow(2, i);
-				int power2 = power;
-	            if ((bitmask & power) != power2)
+	            if ((inBoundsMask & power) != power)
 	                continue;
 
                 Vector2 looking = directions[i];
