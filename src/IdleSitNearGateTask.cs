@@ -18,11 +18,11 @@ public class IdleSitNearGateTask : PassengerTask {
 	}
 
 	protected override void _Start(){
-		this.actions.Add(() => { this.Async(this.thing()); });
+		this.actions.Add(() => { this.Async(this.SitNearGate()); });
 		this.actions[this.curActionIndex]();
 	}
 
-	private IEnumerator thing(){
+	private IEnumerator SitNearGate(){
 		var iffyTarget = this.agent.flight.gate.assignedDesks[0].transform.position;
 		this.agent.mm.MoveTo(iffyTarget);
 		while (!this.agent.mm.isOnLocation && Vector2.Distance(iffyTarget, this.agent.transform.position) > 5){
