@@ -23,9 +23,9 @@ public class IdleSitNearGateTask : PassengerTask {
 	}
 
 	private IEnumerator SitNearGate(){
-		var iffyTarget = this.agent.flight.gate.assignedDesks[0].transform.position;
-		this.agent.mm.MoveTo(iffyTarget);
-		while (!this.agent.mm.isOnLocation && Vector2.Distance(iffyTarget, this.agent.transform.position) > 5){
+		var deskPosition = this.agent.flight.gate.assignedDesks[0].transform.position;
+		this.agent.mm.MoveTo(deskPosition);
+		while (!this.agent.mm.isOnLocation && Vector2.Distance(deskPosition, this.agent.transform.position) > 5){
 			yield return null;
 		}
 
