@@ -739,14 +739,14 @@ namespace Agent
 			float minDist = Vector2.Distance(myself.GetMarker("中心").worldPosition(), myself.GetMarker("边侧").worldPosition());
 
 			Vector3 naturalPoint = Vector3.MoveTowards(flight.gate.placeable_obj.GetMarker("连接器").worldPosition(), flight.gate.placeable_obj.GetMarker("中心").worldPosition(), minDist);
-			Vector3 myPlaneOffsetFromers = naturalPoint - flight.gate.placeable_obj.GetMarker("中心").worldPosition();
+			Vector3 planeOffsetFromCenter = naturalPoint - flight.gate.placeable_obj.GetMarker("中心").worldPosition();
 
 			points[0] = this.transform.position;
 			points[1] = this.transform.position + (Vector3)am.Forward;
-			points[2] = flight.gate.preDockingPosition + (Vector2)myPlaneOffsetFromers;
+			points[2] = flight.gate.preDockingPosition + (Vector2)planeOffsetFromCenter;
 			// Also stores parkingPosition as a side effect. The offset shifts both docking points
 			// so the aircraft's side, not its centre, meets the connector.
-			points[3] = parkingPosition = flight.gate.ParkingPosition(this) + (Vector2)myPlaneOffsetFromers;
+			points[3] = parkingPosition = flight.gate.ParkingPosition(this) + (Vector2)planeOffsetFromCenter;
 			return points;
 		}
 		
