@@ -501,8 +501,8 @@ namespace Agent
 			float distance = Vector2.Distance(transform.position, runwayStartpoint);
 			// Altitude climbs from the takeoff start: up to 30 units from it the lerp stays at or
 			// below zero, then it reaches 2000 at 90 units. Example: 60 units gives 1000.
-			float positionOnFormula = Mathf.Lerp(-1000f, 2000f, Mathf.Clamp01(distance/90f));
-			return Mathf.Clamp(positionOnFormula, 0f, 2000f);
+			float altitude = Mathf.Lerp(-1000f, 2000f, Mathf.Clamp01(distance/90f));
+			return Mathf.Clamp(altitude, 0f, 2000f);
 		}
 
 		float landing_rollout_percentage;
@@ -512,8 +512,8 @@ namespace Agent
 			float distance = Vector2.Distance(transform.position, runwayEndpoint);
 			// Same curve over twice the distance measured to the far end: ground contact inside 60
 			// units, 2000 at 180 or more.
-			float positionOnFormula = Mathf.Lerp(-1000f, 2000f, Mathf.Clamp01(distance/180f));
-			return Mathf.Clamp(positionOnFormula, 0f, 2000f);
+			float altitude = Mathf.Lerp(-1000f, 2000f, Mathf.Clamp01(distance/180f));
+			return Mathf.Clamp(altitude, 0f, 2000f);
 		}
 		
 		public void increment(float amount) => m_FuelLevel += amount;
