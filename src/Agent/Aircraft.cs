@@ -369,9 +369,9 @@ namespace Agent
 			tween_i = 0f;
 			tween_points = null;
 
-			ResumableAstar patherino = GetComponent<ResumableAstar>();
-			if (patherino != null) {
-				patherino.Invalidated = true;
+			ResumableAstar resumableAstar = GetComponent<ResumableAstar>();
+			if (resumableAstar != null) {
+				resumableAstar.Invalidated = true;
 			}
 		}
 
