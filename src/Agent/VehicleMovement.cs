@@ -779,8 +779,8 @@ namespace Agent
 
             transform.position = Vector3.MoveTowards(transform.position, next_cell.node.position, GameTimer.tick * MyVehicleSpeed);
 
-            Vector2 sfasdf = next_cell.node.position - (Vector2)transform.position;
-            Vector2 ThrottleDir = sfasdf.normalized;
+            Vector2 toNextCell = next_cell.node.position - (Vector2)transform.position;
+            Vector2 ThrottleDir = toNextCell.normalized;
             float angle = Vector2.Angle(ThrottleDir, Forward);
             float other_angle = 180 - angle;
             // The target is almost straight behind. Turning toward an exactly opposite vector has
