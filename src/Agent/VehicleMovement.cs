@@ -492,7 +492,7 @@ namespace Agent
             }
             
             Game.current.Map().vehiclePathfinder.map.InitializeGraph();
-            List<RoadNode> derp = new List<RoadNode>();
+            List<RoadNode> cornerNodes = new List<RoadNode>();
             if (VehicleMovement.IsDiagonalNeighbor(rn1, rn2))
             {
                 Node n1 = Game.current.Map().vehiclePathfinder.map.GetNode(rn1);
@@ -514,20 +514,20 @@ namespace Agent
                     
                     if ((ee = Game.current.Map().vehiclePathfinder.map.GetNode(extra1)) != null)
                     {
-                        derp.Add(ee.roadNode);
+                        cornerNodes.Add(ee.roadNode);
                     }
                 }
                 if (extra2 != null)
                 {
                      if ((ee = Game.current.Map().vehiclePathfinder.map.GetNode(extra2)) != null)
                     {
-                        derp.Add(ee.roadNode);
+                        cornerNodes.Add(ee.roadNode);
                     }
                 }
             }
             // Non-diagonal pairs are cached too, with an empty list, so repeated checks skip the
             // graph lookups.
-            cached_DiagonAdjacents.Add (new AdjacentDiagonalsKey(rn1, rn2), derp);
+            cached_DiagonAdjacents.Add (new AdjacentDiagonalsKey(rn1, rn2), cornerNodes);
             return cached_DiagonAdjacents[k];
         }
         /// <summary>
