@@ -71,7 +71,7 @@ public class TilePropertyDisplay : MonoBehaviour {
 
 	int curFlowfieldIndex = -1;
 
-	List<GameObject> txtsss = new List<GameObject>();
+	List<GameObject> labelObjects = new List<GameObject>();
 	bool refresh;
 	float lastUpdate;
     float last_env_update;
@@ -132,10 +132,10 @@ public class TilePropertyDisplay : MonoBehaviour {
 		curProperty = string.Empty;
 		DEBUG_SOUND_EVENTS = false;
 
-		foreach(GameObject txt in txtsss) {
+		foreach(GameObject txt in labelObjects) {
 			Destroy(txt);
 		}
-		txtsss.Clear();
+		labelObjects.Clear();
 	}
 
 	public void DebugProperty(string propName) {
@@ -190,10 +190,10 @@ public class TilePropertyDisplay : MonoBehaviour {
 		} else if(propName == properties[CELL_COSTS]) {
             // Cost labels are recreated on each call, so old ones are destroyed first to avoid
             // stacking duplicates.
-            foreach(GameObject txt in txtsss) {
+            foreach(GameObject txt in labelObjects) {
                 Destroy(txt);
             }
-            txtsss.Clear();
+            labelObjects.Clear();
 
             for(int y = 0; y < _game.size_y; y++) {
                 for(int x = 0; x < _game.size_x; x++) {
@@ -204,7 +204,7 @@ public class TilePropertyDisplay : MonoBehaviour {
                     tp.GetComponent<TextMesh>().text = CostHelper.Cost(Game.current.Map().GetCell(x,y).GetPropertyRaw(Cell.Property.Walkable), 1.0f).ToString();
                     tp.GetComponent<Renderer>().sortingLayerName = "Atmosphere";
                     tp.transform.position = new Vector2(x + 0.5f, y + 0.5f);
-                    txtsss.Add(tp);
+                    labelObjects.Add(tp);
                 }
             }
         } else {
