@@ -50,16 +50,16 @@ public class ConstructionIndicator : MonoBehaviour {
     /// Underground-layer counterpart of activeIndicators; only DoFootprintCell with isUnderground
     /// writes to it.
     /// </summary>
-    private static Dictionary<Vector2, ConstructionIndicator> activeIndicators2 {
+    private static Dictionary<Vector2, ConstructionIndicator> undergroundIndicators {
         get {
-            return Game.current.ConstructionIndicators_activeIndicators2;
+            return Game.current.ConstructionIndicators_undergroundIndicators;
         }
     }
 
     public static ConstructionIndicator GetIndicatorAt (Vector2 position, bool underground = false) {
         Dictionary<Vector2, ConstructionIndicator> dict2;
         if (underground) {
-            dict2 = activeIndicators2;
+            dict2 = undergroundIndicators;
         } else {
             dict2 = activeIndicators;
         }
@@ -89,8 +89,8 @@ public class ConstructionIndicator : MonoBehaviour {
             if (activeIndicators.ContainsKey (pos) && activeIndicators [pos] == this) {
                 activeIndicators.Remove (pos);
             }
-            if (activeIndicators2.ContainsKey (pos) && activeIndicators2 [pos] == this) {
-                activeIndicators2.Remove (pos);
+            if (undergroundIndicators.ContainsKey (pos) && undergroundIndicators [pos] == this) {
+                undergroundIndicators.Remove (pos);
             }
         }
 
@@ -247,7 +247,7 @@ public class ConstructionIndicator : MonoBehaviour {
         if (isUnderground) {
             SetSorting ("AboveEntities", 200);
             _VisibleUnderground ();
-            activeIndicators2 [position] = this;
+            undergroundIndicators [position] = this;
         } else {
             _VisibleGround ();
             activeIndicators [position] = this;

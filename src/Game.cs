@@ -128,7 +128,7 @@ public class Game : MonoBehaviour
     public Dictionary<Vector2, AttachToWall> AttachToWall_index = new Dictionary<Vector2, AttachToWall>();
     public List<AttachToWall> AttachToWall_All = new List<AttachToWall>();
     public Dictionary<Vector2, ConstructionIndicator> ConstructionIndicators_activeIndicators = new Dictionary<Vector2, ConstructionIndicator>();
-    public Dictionary<Vector2, ConstructionIndicator> ConstructionIndicators_activeIndicators2 = new Dictionary<Vector2, ConstructionIndicator>();
+    public Dictionary<Vector2, ConstructionIndicator> ConstructionIndicators_undergroundIndicators = new Dictionary<Vector2, ConstructionIndicator>();
     [HideInInspector]
     public List<Airline> airlines = new List<Airline>();
     public AnimationCurve airlineConcernNegative;
