@@ -57,14 +57,14 @@ public class ConstructionIndicator : MonoBehaviour {
     }
 
     public static ConstructionIndicator GetIndicatorAt (Vector2 position, bool underground = false) {
-        Dictionary<Vector2, ConstructionIndicator> dict2;
+        Dictionary<Vector2, ConstructionIndicator> indicators;
         if (underground) {
-            dict2 = undergroundIndicators;
+            indicators = undergroundIndicators;
         } else {
-            dict2 = activeIndicators;
+            indicators = activeIndicators;
         }
-        if (dict2.ContainsKey (position)) {
-            return dict2 [position];
+        if (indicators.ContainsKey (position)) {
+            return indicators [position];
         }
         return null;
     }
