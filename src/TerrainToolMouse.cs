@@ -109,8 +109,8 @@ public class TerrainToolMouse : MonoBehaviour {
 						// Releasing the button validates again before committing, rather than
 						// trusting the colour shown during the drag.
 						if(indicator.dragging && Input.GetMouseButtonUp(0)){
-								PlacementValidator blah; //<-- unused
-								if(tool.ValidatePlacement(out blah)){
+								PlacementValidator unusedValidator;
+								if(tool.ValidatePlacement(out unusedValidator)){
 										tool.OnValidPlacement();
 										tool.Draw(false);
 								}else{
@@ -130,8 +130,8 @@ public class TerrainToolMouse : MonoBehaviour {
 								tool.SetPosition(tool.x, tool.y);
 								tool.x = (int)gamePos.x;
 								tool.y = (int)gamePos.y;
-								PlacementValidator blah; //<-- unused
-								if(tool.ValidatePlacement(out blah)){
+								PlacementValidator unusedValidator;
+								if(tool.ValidatePlacement(out unusedValidator)){
 										indicator.SetColor(validColor);
 								}else{
 										indicator.SetColor(invalidColor);
