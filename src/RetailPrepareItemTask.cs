@@ -2,21 +2,20 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using Agent;
-using Context = Newtonsoft.Json.JsonPropertyAttribute;
 using Newtonsoft.Json;
 
 [JsonObject(IsReference=true)]
 public class RetailPrepareItemTask : Task {
-	[Context]
+	[JsonProperty]
 	private FoodOrder order;
 	
-	[Context]
+	[JsonProperty]
 	private Food food;
 
-	[Context]
+	[JsonProperty]
 	private RetailWorker specificAgent; // if ever needed to be done by a specific agent type
 
-	[Context]
+	[JsonProperty]
 	private Prefab food_sprite;
 
 	[JsonConstructor]

@@ -3,11 +3,10 @@ using System.Collections;
 using System.Collections.Generic;
 using Agent;
 using Newtonsoft.Json;
-using Context = Newtonsoft.Json.JsonPropertyAttribute;
 
 [JsonObject(IsReference = true)]
 public class RetailPrepareOrderTask : Task {
-	[Context]
+	[JsonProperty]
 	private FoodOrder order;
 	
 	[JsonConstructor]

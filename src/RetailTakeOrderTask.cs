@@ -2,15 +2,14 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using Agent;
-using Context = Newtonsoft.Json.JsonPropertyAttribute;
 using Newtonsoft.Json;
 
 [JsonObject(IsReference=true)]
 public class RetailTakeOrderTask : Task {
-	[Context]
+	[JsonProperty]
 	private Passenger customer;
 
-	[Context]
+	[JsonProperty]
 	private RetailCashRegister register;
 
 	[JsonConstructor]

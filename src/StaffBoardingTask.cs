@@ -3,17 +3,16 @@ using System.Collections;
 using System.Collections.Generic;
 using Agent;
 using Newtonsoft.Json;
-using Context = Newtonsoft.Json.JsonPropertyAttribute;
 
 [JsonObject(IsReference = true)]
 public class StaffBoardingTask : Task {
-	[Context]
+	[JsonProperty]
 	private Aircraft aircraft;
 
-	[Context]
+	[JsonProperty]
 	private GateAgentDesk desk;
 
-	[Context]
+	[JsonProperty]
 	private int doneBoardingAt = 0;
 
 	[JsonConstructor]
