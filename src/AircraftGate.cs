@@ -684,27 +684,24 @@ public class AircraftGate : MonoBehaviour, IAssignable, IFunctionalObject, IJson
         Vector2 taxi2 = Game.current.WorldToGameCoords(placeable_obj.GetMarker("taxi2").worldPosition());
         List<RoadNode> nodes = new List<RoadNode>();
         RoadNode node1 = RoadNode.At(taxi1);
-        var node = node1;
-        if (node1 != null && node.isTaxi && !node.hidden)
+        if (node1 != null && node1.isTaxi && !node1.hidden)
         {
-            nodes.Add(node);
+            nodes.Add(node1);
         }
 
         RoadNode node2 = RoadNode.At(taxi2);
-        node = node2;
-        if (node2 != null && node.isTaxi && !node.hidden)
+        if (node2 != null && node2.isTaxi && !node2.hidden)
         {
-            nodes.Add(node);
+            nodes.Add(node2);
         }
 
         if (Size == GateSize.Large)
         {
             Vector2 taxi3 = Game.current.WorldToGameCoords(placeable_obj.GetMarker("taxi3").worldPosition());
             RoadNode node3 = RoadNode.At(taxi3);
-            node = node3;
-            if (node3 != null && node.isTaxi && !node.hidden)
+            if (node3 != null && node3.isTaxi && !node3.hidden)
             {
-                nodes.Add(node);
+                nodes.Add(node3);
             }
         }
         return nodes;

@@ -388,8 +388,7 @@ public class Airline : ScriptableObject
         {
             float satisfaction = this.FlightsVsSatisfaction.Evaluate(this.interest);
             // Truncated, so 0.55 satisfaction with PeakFlightsCount 10 allows 5 offers.
-            int count          = (int)(satisfaction * this.PeakFlightsCount);
-            return count;
+            return (int)(satisfaction * this.PeakFlightsCount);
         }
     }
 

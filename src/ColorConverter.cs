@@ -25,8 +25,7 @@ internal sealed class ColorConverter : JsonConverter
         ColorData colorData = serializer.Deserialize<ColorData>(reader);
         // Any channel missing from the JSON reads as 0, so a missing "a" loads as fully
         // transparent.
-        Color color = new Color(colorData.r, colorData.g, colorData.b, colorData.a);
-        return color;
+        return new Color(colorData.r, colorData.g, colorData.b, colorData.a);
     }
 
     // Only the raw channel values are serialized.

@@ -170,10 +170,9 @@ public class FuelTank : MonoBehaviour, IFuelContainer, IJsonSaveable, IFunctiona
         while (desiredAmount > 0 && source.FuelLevel > 0)
         {
 
-            var totalDesired = desiredAmount;
             // Taking the minimum keeps the source from going below zero.
             float delta = Mathf.Min(source.FuelLevel, GameTimer.secondsDelta * rate);
-            desiredAmount = (float)(totalDesired - delta);
+            desiredAmount = (float)(desiredAmount - delta);
             source.decrement(delta);
             target.increment(delta);
             Animate(p1, p2, lines, ref positions);

@@ -351,9 +351,8 @@ public abstract class SmartObject : MonoBehaviour, IFunctionalObject, IJsonSavea
         // Walks backwards because Unsubscribe removes from readyAgents during the loop.
         for (int idx=readyAgents.Count-1; idx>=0; idx--) {
             var readyAgent = readyAgents[idx]; // do not remove yet as FixedUpdate may request its removal
-            Agent.Passenger a = readyAgent;
-            if(readyAgent != null && Ready_FixedUpdate(a))
-                Unsubscribe(a);
+            if(readyAgent != null && Ready_FixedUpdate(readyAgent))
+                Unsubscribe(readyAgent);
         }
 	}
 

@@ -73,8 +73,7 @@ public class SupplyController
 
     public SupplyPile FindNearestReadySupplies(ConstructionProject project, string MaterialName, Vector3 agentPosition)
     {
-        SupplyPile supplyPile = null;
-        return supplyPile;
+        return null;
     }
 
     public SupplyPile Allocate(ConstructionProject project, PlaceableObject placeable)
@@ -84,14 +83,12 @@ public class SupplyController
             if (placeable.name == supplyPile.name && supplyPile.isAvailable)
             {
                 supplyPile.Reserve(project);
-                SupplyPile result = supplyPile;
                 supplyPile.AssignToJobLocation(Game.current.WorldToGameCoords(placeable.OriginalPosition));
                 supplyPile.OnDelivered();
-                return result;
+                return supplyPile;
             }
         }
-        SupplyPile pile = this.RequestDelivery(project, placeable);
-        return pile;
+        return this.RequestDelivery(project, placeable);
     }
 
     public List<SupplyPile> Allocate(ConstructionProject project)

@@ -609,8 +609,7 @@ namespace Agent
 			GameObject resourcePrefab = Resources.Load<GameObject>("Placeable/" + name);
 			if (resourcePrefab != null)
 			{
-				PlaceableObject placeableObject = resourcePrefab.GetComponent<PlaceableObject>();
-				return placeableObject;
+				return resourcePrefab.GetComponent<PlaceableObject>();
 			}
 			return null;
 		}

@@ -448,8 +448,7 @@ namespace CooperativeAstar
                 }
 
 
-                Cell3D Pnext = footCell.NextParentNonPause();
-                footCell = Pnext;
+                footCell = footCell.NextParentNonPause();
 
             }
 

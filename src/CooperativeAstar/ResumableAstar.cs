@@ -88,9 +88,7 @@ namespace CooperativeAstar
             if (closedCells.ContainsKey(node))
                 return closedCells[node].gCost;
 
-            float result = ResumeSearch(node);
-
-            return result;
+            return ResumeSearch(node);
         }
 
         /// <summary>

@@ -37,8 +37,7 @@ namespace TMPro
         {
             // Two decimals per coordinate, e.g. min (0, -1.5) and max (2, 3) print "Min (0.00,
             // -1.50)   Max (2.00, 3.00)".
-            string s = "Min (" + min.x.ToString("f2") + ", " + min.y.ToString("f2") + ")   Max (" + max.x.ToString("f2") + ", " + max.y.ToString("f2") + ")";
-            return s;
+            return "Min (" + min.x.ToString("f2") + ", " + min.y.ToString("f2") + ")   Max (" + max.x.ToString("f2") + ", " + max.y.ToString("f2") + ")";
         }
     }
     #endregion
