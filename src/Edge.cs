@@ -66,8 +66,7 @@ public class EdgeSoup {
 		GameTile indoorTile = Game.current.Map().layers[GameMapLayer.INDOORS].GetTileAt(position + direction);
 		bool indoors = (indoorTile != null && (indoorTile.constructionState == GameTile.State.Finished));
 		
-		Edge full = new Edge(start, end, indoors);
-		return full;
+		return new Edge(start, end, indoors);
 	}
 
 	private void InsertEdge(Edge edge) {
