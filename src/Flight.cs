@@ -92,7 +92,7 @@ public class Flight
     {
         get
         {
-            return (int)Mathf.Round((float)percentBags * nArriving);
+            return (int)Mathf.Round(percentBags * nArriving);
         }
     }
 	
@@ -101,7 +101,7 @@ public class Flight
     {
         get
         {
-            return (int)Mathf.Round((float)percentBags * nDeparting);
+            return (int)Mathf.Round(percentBags * nDeparting);
         }
     }
 

@@ -172,7 +172,7 @@ public class FuelTank : MonoBehaviour, IFuelContainer, IJsonSaveable, IFunctiona
 
             // Taking the minimum keeps the source from going below zero.
             float delta = Mathf.Min(source.FuelLevel, GameTimer.secondsDelta * rate);
-            desiredAmount = (float)(desiredAmount - delta);
+            desiredAmount = desiredAmount - delta;
             source.decrement(delta);
             target.increment(delta);
             Animate(p1, p2, lines, ref positions);

@@ -179,7 +179,7 @@ public class HangarMenu : MonoBehaviour
 
     void BuildButton(string name, string prefab, System.Type type, Sprite sprite)
     {
-        GameObject b = Instantiate(prefabButton).gameObject as GameObject;
+        GameObject b = Instantiate(prefabButton).gameObject;
         Button btn = b.GetComponent<Button>();
         btn.transform.SetParent(submenuButtons.transform, false);
         btn.GetComponentInChildren<Text>(true).text = name;

@@ -93,7 +93,7 @@ public class PathRenderer : MonoBehaviour{
 			go.transform.position = node.Value;
 			objects[index].Add(go);
 			
-			LineRenderer line = (LineRenderer)go.GetComponent<LineRenderer>();
+			LineRenderer line = go.GetComponent<LineRenderer>();
 			MeshRenderer[] quad = go.GetComponentsInChildren<MeshRenderer>();
 			line.sortingLayerName = "Atmosphere";
 			foreach (MeshRenderer o in quad) { o.sortingLayerName = "Atmosphere"; }

@@ -140,7 +140,7 @@ public class SmartQueueGeometry : MonoBehaviour, IAssignable, IJsonSaveable, IFu
 		data.path = path;
 		data.visible = visible;
 		data._queue = this._queue;
-		return (object)data;
+		return data;
 	}
 
 	/// <summary>

@@ -26,7 +26,7 @@ sealed class SpawnerConverter : JsonConverter
         // for backwards compat
         Spawner.instance.tech_nBuses = data.tech_nBuses;
         // assume if fewer than 100 bus capacity we're loading old data so use new defaults instead
-        Spawner.instance.tech_busCapacity = (int) Mathf.Max(data.tech_busCapacity, 100);
+        Spawner.instance.tech_busCapacity = Mathf.Max(data.tech_busCapacity, 100);
         Spawner.instance.tech_nSpawnNodes = data.tech_nSpawnNodes;
         Spawner.instance.tech_nDespawnNodes = data.tech_nDespawnNodes;
 

@@ -30,7 +30,7 @@ public class UIAirlinesView : MonoBehaviour {
 	}
 
     private void CreateEntry(Airline alc) {
-        var obj = (GameObject)Instantiate(EntryPrefab).gameObject;
+        var obj = Instantiate(EntryPrefab).gameObject;
 
         obj.transform.SetParent(EntryContainer.transform, false);
         obj.GetComponent<Button>().onClick.AddListener(() => DetailViewer.ShowDetails(alc));

@@ -81,7 +81,7 @@ public class UIMasterScheduleEditor : MonoBehaviour {
 
         foreach (AircraftGate gate in Game.current.AircraftGate_All)
         {
-            var rowObj = (GameObject)Instantiate(Row_Prefab).gameObject;
+            var rowObj = Instantiate(Row_Prefab).gameObject;
             rowObj.transform.SetParent(RowContainer.transform, false);
             var row = rowObj.GetComponent<UIMasterScheduleRow>();
             // The offset of 12 is added to the row's local y as created.

@@ -31,7 +31,7 @@ public class UIModal_Reports : UIModal
     
     public void BuildSecureAreaReportButton()
     {
-        var obj = (GameObject)Instantiate(prefabButton).gameObject;
+        var obj = Instantiate(prefabButton).gameObject;
         var button = obj.GetComponent<Button>();
         button.transform.SetParent(ContentContainer.transform, false);
         button.GetComponentInChildren<Text>().text = "安全区";
@@ -53,7 +53,7 @@ public class UIModal_Reports : UIModal
 
     public void BuildEnvironmentReportButton()
     {
-        var obj = (GameObject)Instantiate(prefabButton).gameObject;
+        var obj = Instantiate(prefabButton).gameObject;
         var button = obj.GetComponent<Button>();
         button.transform.SetParent(ContentContainer.transform, false);
         button.GetComponentInChildren<Text>().text = "Env.热图";
@@ -73,7 +73,7 @@ public class UIModal_Reports : UIModal
 
     public void BuildInfoReportButton()
     {
-        var obj = (GameObject)Instantiate(prefabButton).gameObject;
+        var obj = Instantiate(prefabButton).gameObject;
         var button = obj.GetComponent<Button>();
         button.transform.SetParent(ContentContainer.transform, false);
         button.GetComponentInChildren<Text>().text = "信息热图";

@@ -197,7 +197,7 @@ public class GarbageTruck : Vehicle  {
     public override void InspectActivate(GameObject tab)
     {
 	    base.InspectActivate(tab);
-	    (tab.GetComponent<UITab>() as UITab).AddButton("LEAVE!",
+	    tab.GetComponent<UITab>().AddButton("LEAVE!",
 		    delegate {
 			    if (agent != null) ObjectPool.current.Dispose(agent.gameObject);
 			    agent = null;

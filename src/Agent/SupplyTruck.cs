@@ -624,7 +624,7 @@ namespace Agent
 			{
 				// Selling passes a negative amount to ChangeBalance, which is the opposite sign to
 				// buying in RequestDelivery.
-				Game.current._money.ChangeBalance(-1.0 * (double)material.refund_amt * (double)quantity, "已出售" + material.name);
+				Game.current._money.ChangeBalance(-1.0 * material.refund_amt * (double)quantity, "已出售" + material.name);
 			}
 			else if (GetPlaceableResource() != null)
 			{

@@ -109,12 +109,12 @@ namespace CooperativeAstar {
 				desired = seek - (Vector2)am.transform.position;
 			}
 
-			float dotAng = Vector2.Angle((Vector2)((Vector3)desired).normalized, am.Forward);
+			float dotAng = Vector2.Angle((Vector2)desired.normalized, am.Forward);
 			// When the target is almost straight behind (within 0.5 degrees), the direction turns
 			// 90 degrees at random. Otherwise the slerp below has no stable turning direction.
 			if (180f - dotAng < 0.5f) {
 				float rnd = RandomInstance.rand.NextDouble () < 0.5 ? 90f : -90f;
-				desired = Util.RotatePointAroundPivot ((Vector3)((Vector3)desired).normalized, Vector3.zero, new Vector3 (0f, 0f, rnd)).normalized;
+				desired = Util.RotatePointAroundPivot (desired.normalized, Vector3.zero, new Vector3 (0f, 0f, rnd)).normalized;
 			}
 
 			float smoothing = 0.4f;

@@ -251,7 +251,7 @@ namespace Needs {
 				satisfied[neededActionType] = lifecycle.isNeedDone(neededActionType);
 
 				if (satisfied[neededActionType] == false) {
-					unsatisfiedNeeds[neededActionType] = (Need) lifecycle;
+					unsatisfiedNeeds[neededActionType] = lifecycle;
 				}
 			}
 

@@ -34,7 +34,7 @@ namespace TerrainTools
 			if (placeableObject != null && objects.Contains(placeableObject) == false)
 				objects.Add(placeableObject);
 
-			if (( existingTile = _game.Map().layers[(int)GameMapLayer.INDOORS].GetTileAt( tile.position() ) ) != null)
+			if (( existingTile = _game.Map().layers[GameMapLayer.INDOORS].GetTileAt( tile.position() ) ) != null)
 				return true;
 
 			return false;

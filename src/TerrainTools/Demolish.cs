@@ -32,11 +32,11 @@ namespace TerrainTools
 			List<GameTile> existingObjects = new List<GameTile>();
 			existingObjects.Clear();
 
-			if (( existingTile = this._game.Map().layers[(int)GameMapLayer.GRASS].GetTileAt( tile.position() ) ) != null)
+			if (( existingTile = this._game.Map().layers[GameMapLayer.GRASS].GetTileAt( tile.position() ) ) != null)
 				existingObjects.Add(existingTile);
-			if (( existingTile = this._game.Map().layers[(int)GameMapLayer.FLOORS].GetTileAt( tile.position() ) ) != null)
+			if (( existingTile = this._game.Map().layers[GameMapLayer.FLOORS].GetTileAt( tile.position() ) ) != null)
 				existingObjects.Add(existingTile);
-			if (( existingTile = this._game.Map().layers[(int)GameMapLayer.INDOORS].GetTileAt( tile.position() ) ) != null)
+			if (( existingTile = this._game.Map().layers[GameMapLayer.INDOORS].GetTileAt( tile.position() ) ) != null)
 				existingObjects.Add(existingTile);
 
 			if (existingObjects.Count == 0)
@@ -44,7 +44,7 @@ namespace TerrainTools
 
 			// A tile holding only plain Grass has nothing to demolish; grass together with a floor
 			// still counts.
-			if (existingObjects.Count == 1 && existingObjects[0].layerNumber == (int)GameMapLayer.GRASS && existingObjects[0].name == "Grass")
+			if (existingObjects.Count == 1 && existingObjects[0].layerNumber == GameMapLayer.GRASS && existingObjects[0].name == "Grass")
 				return false;
 
 			return true;

@@ -71,8 +71,8 @@ namespace TerrainTools
 		public bool calculate_tile_name(Vector2 position, bool isBorder, bool isCorner, out string name)
 		{
             // check this tile position for concrete already there...
-            GameTile existingWall = this.SuperFindTile(position, (int)GameMapLayer.FLOORS);
-            GameTile existingFloor = this.SuperFindTile(position, (int)GameMapLayer.INDOORS);
+            GameTile existingWall = this.SuperFindTile(position, GameMapLayer.FLOORS);
+            GameTile existingFloor = this.SuperFindTile(position, GameMapLayer.INDOORS);
             name = isBorder ? "Wall" : "Concrete";
             // Any FLOORS tile forces Concrete, and the check at the end then rejects it, so such
             // positions are always skipped.
@@ -131,10 +131,10 @@ namespace TerrainTools
                 Vector2 right1 = position + Vector2.right;
                 Vector2 down1 = position + Vector2.down;
                 Vector2 left1 = position + Vector2.left;
-                bool w_up1 = this.SuperFindTile(up1, (int)GameMapLayer.FLOORS) != null;
-                bool w_right1 = this.SuperFindTile(right1, (int)GameMapLayer.FLOORS) != null;
-                bool w_down1 = this.SuperFindTile(down1, (int)GameMapLayer.FLOORS) != null;
-                bool w_left1 = this.SuperFindTile(left1, (int)GameMapLayer.FLOORS) != null;
+                bool w_up1 = this.SuperFindTile(up1, GameMapLayer.FLOORS) != null;
+                bool w_right1 = this.SuperFindTile(right1, GameMapLayer.FLOORS) != null;
+                bool w_down1 = this.SuperFindTile(down1, GameMapLayer.FLOORS) != null;
+                bool w_left1 = this.SuperFindTile(left1, GameMapLayer.FLOORS) != null;
                 bool sh_up1 = w_up1 || insidePositions.Contains(up1) || (index.ContainsKey(up1) && index[up1] == "Concrete");
                 bool sh_right1 = w_right1 || insidePositions.Contains(right1) || (index.ContainsKey(right1) && index[right1] == "Concrete");
                 bool sh_down1 = w_down1 || insidePositions.Contains(down1) || (index.ContainsKey(down1) && index[down1] == "Concrete");
