@@ -150,12 +150,12 @@ public class ConstructionIndicator : MonoBehaviour {
 	public void Highlight (bool enabled) {
 		if (enabled) {
 			foreach (var plane in planes) {
-				SpriteRenderer renderer = (SpriteRenderer)plane.GetComponent<SpriteRenderer> ();
+				SpriteRenderer renderer = plane.GetComponent<SpriteRenderer> ();
 				renderer.color = Color.green;
 			}
 		} else {
 			foreach (var plane in planes) {
-				SpriteRenderer renderer = (SpriteRenderer)plane.GetComponent<SpriteRenderer> ();
+				SpriteRenderer renderer = plane.GetComponent<SpriteRenderer> ();
 				renderer.color = new Color (1f, 1f, 1f, 0.8f);
 			}
 		}
