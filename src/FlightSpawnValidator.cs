@@ -167,7 +167,7 @@ public class FlightSpawnValidator
     public bool OnSpawn(AircraftGate gate, Agent.Aircraft aircraft)
     {
         // The aircraft is queued on the runway with priority 2000 before the reservation is tried.
-        selectedRunway.Enqueue(aircraft, 2000d);
+        selectedRunway.Enqueue(aircraft, Runway.URGENT_PRIORITY);
         bool bReservedRunway = selectedRunway.Reserve(aircraft);
         // The gate is reserved before the runway result is checked, so a runway failure also
         // leaves the gate reserved.
