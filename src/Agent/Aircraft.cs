@@ -918,7 +918,7 @@ namespace Agent
 				yield return null;
 			
 			// Queued with priority 1000 before trying to reserve the runway.
-			flight.validator.selectedRunway.Enqueue(this, 1000);
+			flight.validator.selectedRunway.Enqueue(this, Runway.DEFAULT_PRIORITY);
 			fsm.ChangeState(State.ReserveRunway);
 			yield return null;
 		}
