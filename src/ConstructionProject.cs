@@ -51,7 +51,7 @@ public class ConstructionProject
 			{
 				Task t = new DismantleTask(this, po);
 				tasks.Add(t as ConstructionTask);
-				Game.current.tasks.Enqueue(Task.QueueType.Workman, t, 1000);
+				Game.current.tasks.Enqueue(Task.QueueType.Workman, t, TaskManager.DEFAULT_PRIORITY);
 				_AllPositions.AddRange(po.footprintV2);
 			}
 			
@@ -60,7 +60,7 @@ public class ConstructionProject
 			{
 				Task t = new DismantleTask(this, rn);
 				tasks.Add(t as ConstructionTask);
-				Game.current.tasks.Enqueue(Task.QueueType.Workman, t, 1000);
+				Game.current.tasks.Enqueue(Task.QueueType.Workman, t, TaskManager.DEFAULT_PRIORITY);
 				_AllPositions.AddRange(rn.CoveredGameTiles());
 			}
 				
@@ -68,7 +68,7 @@ public class ConstructionProject
 			{
 				Task t = new DismantleTask(this, gt.position(), tool.name);
 				tasks.Add(t as ConstructionTask);
-				Game.current.tasks.Enqueue(Task.QueueType.Workman, t, 1000);
+				Game.current.tasks.Enqueue(Task.QueueType.Workman, t, TaskManager.DEFAULT_PRIORITY);
 				_AllPositions.Add(gt.position());
 			}
 		}
@@ -93,7 +93,7 @@ public class ConstructionProject
 		{
 			Task t = new DismantleTask(this, pos, "拆除地铁");
 			tasks.Add(t as ConstructionTask);
-			Game.current.tasks.Enqueue(Task.QueueType.Workman, t, 1000);
+			Game.current.tasks.Enqueue(Task.QueueType.Workman, t, TaskManager.DEFAULT_PRIORITY);
 			_AllPositions.Add(pos);
 		}
 		
@@ -172,7 +172,7 @@ public class ConstructionProject
 		{
 			Task t = new DismantleTask(cp, po);
 			cp.tasks.Add(t as ConstructionTask);
-			Game.current.tasks.Enqueue(Task.QueueType.Workman, t, 1000);
+			Game.current.tasks.Enqueue(Task.QueueType.Workman, t, TaskManager.DEFAULT_PRIORITY);
 			cp._AllPositions.AddRange(po.footprintV2);
 		}
 		cp.Initialize();

@@ -10,7 +10,7 @@ public class DirtyFloor : MonoBehaviour {
         // A clean task at priority 1000 is queued on every spawn, including when the object is
         // reused from the pool.
         b_taskReference = new CleanFloorsTask(this);
-        Game.current.tasks.Enqueue(Task.QueueType.Janitor, b_taskReference, 1000);
+        Game.current.tasks.Enqueue(Task.QueueType.Janitor, b_taskReference, TaskManager.DEFAULT_PRIORITY);
     }
 
 	public void OnPool() {

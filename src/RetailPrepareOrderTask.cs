@@ -64,7 +64,7 @@ public class RetailPrepareOrderTask : Task {
 		for(int i = 0; i < order.food.Count; i++){
 			Game.current.tasks.Enqueue(QueueType.RetailWorker,
 			                           new RetailPrepareItemTask(order, order.food[i], order.RequiresAnyCooking ? null : agent as RetailWorker),
-			                           1000);
+			                           TaskManager.DEFAULT_PRIORITY);
 		}
 		this.MoveNext();
 		yield return null;

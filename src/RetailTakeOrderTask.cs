@@ -57,7 +57,7 @@ public class RetailTakeOrderTask : Task {
 			customer.tr.Add (new OrderFoodTask(customer, order));
 			register.HandleEvent(customer, "Ready_Exit");
 		
-			Game.current.tasks.Enqueue(QueueType.RetailWorker, new RetailPrepareOrderTask(order), 1000);
+			Game.current.tasks.Enqueue(QueueType.RetailWorker, new RetailPrepareOrderTask(order), TaskManager.DEFAULT_PRIORITY);
 		}
 
 		// this task is complete

@@ -59,13 +59,13 @@ public class TrashBag : MonoBehaviour, IJsonSaveable, IStorageMember {
         if (!isParked && !busy && b_taskReference == null)
         {
             b_taskReference = new EmptyTrashTask(this);
-			Game.current.tasks.Enqueue (Task.QueueType.Janitor, b_taskReference, 1000);
+			Game.current.tasks.Enqueue (Task.QueueType.Janitor, b_taskReference, TaskManager.DEFAULT_PRIORITY);
         }
 		else if (isParked && b_taskReference == null) { 
 			zone = Zone.FindAt(transform.position.Rounded());
 			if (zone == null || zone.type != Zone.ZoneType.Garbage) {
 				b_taskReference = new EmptyTrashTask(this);
-				Game.current.tasks.Enqueue (Task.QueueType.Janitor, b_taskReference, 500);			
+				Game.current.tasks.Enqueue (Task.QueueType.Janitor, b_taskReference, TaskManager.LOW_PRIORITY);			
 			}
 		}
     }

@@ -59,7 +59,7 @@ public class TrashContainer : MonoBehaviour, IJsonSaveable
 		// saved and restored with the quantity.
 		if (isFull && !bTaskDispatched) {
 			bTaskDispatched = true;
-			Game.current.tasks.Enqueue(Task.QueueType.Janitor, new EmptyTrashTask(this), 1000);
+			Game.current.tasks.Enqueue(Task.QueueType.Janitor, new EmptyTrashTask(this), TaskManager.DEFAULT_PRIORITY);
 		}
 	}
 

@@ -190,7 +190,7 @@ namespace Agent
 				{
 					UnloadSupplyTruck unloadSupplyTruck = new UnloadSupplyTruck(this);
 					movePileTasks.Add(unloadSupplyTruck);
-					Game.current.tasks.Enqueue(Task.QueueType.Workman, unloadSupplyTruck, 1000.0);
+					Game.current.tasks.Enqueue(Task.QueueType.Workman, unloadSupplyTruck, TaskManager.DEFAULT_PRIORITY);
 				}
 				fsm.ChangeState(State.MoveBoxToZone);
 				yield break;
@@ -471,7 +471,7 @@ namespace Agent
 				Task task = new MovePileTask(this, this.remainingJobPositions[UnityEngine.Random.Range(0, this.remainingJobPositions.Count)]);
 
 				this.tasks.Add(task);
-				Game.current.tasks.Enqueue(Task.QueueType.Workman, task, 1000.0);
+				Game.current.tasks.Enqueue(Task.QueueType.Workman, task, TaskManager.DEFAULT_PRIORITY);
 			}
 			else
 			{
@@ -500,7 +500,7 @@ namespace Agent
 					}
 
 					tasks.Add(newtask);
-					Game.current.tasks.Enqueue(Task.QueueType.Workman, newtask, 1000.0);
+					Game.current.tasks.Enqueue(Task.QueueType.Workman, newtask, TaskManager.DEFAULT_PRIORITY);
 				}
 			}
 
