@@ -183,7 +183,7 @@ public class ConstructionProject
 	/// When dismantle is true, the task is only queued. The constructor returns before Initialize,
 	/// so no cells are locked and no indicator is shown.
 	/// </summary>
-	public ConstructionProject(PlaceableObject placeableObject, bool dismantle = false, double dismantle_priority = 1000)
+	public ConstructionProject(PlaceableObject placeableObject, bool dismantle = false, double dismantle_priority = TaskManager.DEFAULT_PRIORITY)
 	{
 		this.placeableObject = placeableObject;
 		

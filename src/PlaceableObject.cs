@@ -851,7 +851,7 @@ public class PlaceableObject : MonoBehaviour, IJsonSaveable {
 		}
 	}
 	public void Btn_Inspect_Destroy() {
-		Game.current.ConstructionProjects.Add(new ConstructionProject(this, true, 1000));
+		Game.current.ConstructionProjects.Add(new ConstructionProject(this, true, TaskManager.DEFAULT_PRIORITY));
 
 	}
 	public static Vector2 FacingToV2(Orientation facing) {

@@ -93,7 +93,7 @@ public class TrashBag : MonoBehaviour, IJsonSaveable, IStorageMember {
     /// <summary>
     /// Does nothing while the bag is busy or already has a task, so a bag never gets two tasks.
     /// </summary>
-    public void SetAbandoned(double priority = 1000)
+    public void SetAbandoned(double priority = TaskManager.DEFAULT_PRIORITY)
     {
         if (!busy && b_taskReference == null)
         {

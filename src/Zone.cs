@@ -343,7 +343,7 @@ public class Zone
                     {
                         // Trash on a demolished tile is flagged abandoned using a fixed value of
                         // 1000.
-                        tb.SetAbandoned(1000d);
+                        tb.SetAbandoned(TaskManager.DEFAULT_PRIORITY);
                     }
                 }
             }

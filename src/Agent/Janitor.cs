@@ -223,7 +223,7 @@ namespace Agent {
 				yield return DropNearby (sourceBag, null, float.PositiveInfinity);
 
 				sourceBag.busy = false;
-				sourceBag.SetAbandoned (500);
+				sourceBag.SetAbandoned (TaskManager.LOW_PRIORITY);
 			}
 
 			sourceBag = null;
