@@ -409,7 +409,7 @@ public class GoUseTask : PassengerTask {
         Vector2 effectEnd;
         // Each path node gives three fixed spots, so 4 nodes give 12. Spot numbers at or above
         // this are overflow around the pseudo marker.
-        int fixedSpotCount = (util == null) ? 0 : util.path.Count*3;
+        int fixedSpotCount = (util == null) ? 0 : util.path.Count*SmartQueueGeometry.Node.SUBNODES;
         if (mySpot == -1) {
             // 没有自己。
             posInLine = util == null ? 0 : util.queue.Count();
