@@ -182,7 +182,7 @@ public class ConveyorNetwork2
 	public void DoTextureTiles(List<Vector2> positions, bool additive = true)
 	{
 		GameMapLayer undergroundLayer = Game.current.Map ().layers [GameMapLayer.UNDERGROUND];
-		GameMapLayer tarmacLayer = Game.current.Map ().layers [0];
+		GameMapLayer tarmacLayer = Game.current.Map ().layers [GameMapLayer.BASE];
 
 		// Commit mode is turned off while tiles are added and back on afterwards, so that changes
 		// to the mesh are batched together.
@@ -206,7 +206,7 @@ public class ConveyorNetwork2
           // The tarmac overlay is only added where layers 1 and 2 are both empty at that cell; the
           // random suffix picks variant 1 to 3, since the upper bound of the int Range is
           // exclusive.
-          if (Game.current.Map().layers[1].GetTileAt(pos) == null && Game.current.Map().layers[2].GetTileAt(pos) == null)            
+          if (Game.current.Map().layers[GameMapLayer.INDOORS].GetTileAt(pos) == null && Game.current.Map().layers[GameMapLayer.WALLS].GetTileAt(pos) == null)            
 				tarmacLayer.AddTile (GameTile.Create (pos, "TarmacOverlay_0" + UnityEngine.Random.Range (1, 4)), true);
 		}
 

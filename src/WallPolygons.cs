@@ -81,7 +81,7 @@ public class WallPolygons : MonoBehaviour
 				{
 					for(int j = 0; j < Game.current.size_x; j++)
 					{
-						GameTile _tile = Game.current.Map().layers[2].GetTileAt(j, i);
+						GameTile _tile = Game.current.Map().layers[GameMapLayer.WALLS].GetTileAt(j, i);
 						if(_tile != null)
 						{
 							AddWall(_tile);

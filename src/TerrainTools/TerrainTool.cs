@@ -388,12 +388,12 @@ namespace TerrainTools {
             if (name != "Demolish" && name != "Clear") {
                 // Ground-layer and outdoor-only tools need layers 1 and 2 empty above them first.
                 if (layerNumber == 0 || requiresOutdoors) {
-                    if (_game.Map().layers.Count >= 2 && _game.Map ().layers [1].GetTileAt (position) != null) {
+                    if (_game.Map().layers.Count >= 2 && _game.Map ().layers [GameMapLayer.INDOORS].GetTileAt (position) != null) {
                         if (verbose) Debug.Log ("316");
                         AddError (position, "Requires demolish");
                         valid = false;
                     }
-                    if (_game.Map().layers.Count >= 3 && _game.Map ().layers [2].GetTileAt (position) != null) {
+                    if (_game.Map().layers.Count >= 3 && _game.Map ().layers [GameMapLayer.WALLS].GetTileAt (position) != null) {
                         if (verbose) Debug.Log ("320");
                         AddError (position, "Requires demolish/clear");
                         valid = false;
