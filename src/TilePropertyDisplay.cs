@@ -94,9 +94,9 @@ public class TilePropertyDisplay : MonoBehaviour {
 			instance.enabled = true;
 
             // The debug layer mesh is built lazily on first use, borrowing the atlas of layer 4.
-            if(!Game.current.Map().layers[5].TileMesh().initialized) {
-                Game.current.Map().layers[5].TileMesh().atlas = _game.Map().layers[4].TileMesh().atlas;
-                Game.current.Map().layers[5].TileMesh().BuildMeshForest(Color.clear, Game.current.Map().UnlitDefaultMaterial, false);
+            if(!Game.current.Map().layers[GameMapLayer.DEBUG].TileMesh().initialized) {
+                Game.current.Map().layers[GameMapLayer.DEBUG].TileMesh().atlas = _game.Map().layers[GameMapLayer.UNDERGROUND].TileMesh().atlas;
+                Game.current.Map().layers[GameMapLayer.DEBUG].TileMesh().BuildMeshForest(Color.clear, Game.current.Map().UnlitDefaultMaterial, false);
             }
 
 			Debug.Log("debug " + val + " name=" + properties[val]);
