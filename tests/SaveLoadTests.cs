@@ -66,22 +66,29 @@ public class SaveLoadTests
         Assert.Equal(path, loaded.autosavePath);
     }
 
-    [Fact]
-    public void AutosaveKeepsThreeRotatingCopiesBesideTheSave()
+    // Saves a new game under the name, then runs the given number of autosaves, one every ten
+    // seconds; gives the names of the files left in the save folder.
+    static string[] SaveAndAutosave(string name, int autosaves, out string dir)
     {
         var game = Start.NewGame();
-        string dir = SavesDir();
+        dir = SavesDir();
         game.globalGameSettings.AutosaveInterval.value = 0;
         game.globalGameSettings.Autosave.isOn = true;
         Game.autosave_minutes_to_seconds = 1;
         try {
-            game.Save(Path.Combine(dir, "Home.airport"));
-            EngineLoop.RunFrames(4 * 10 * 30 + 30);
+            game.Save(Path.Combine(dir, name));
+            EngineLoop.RunFrames(autosaves * 10 * 30 + 30);
         } finally {
             Game.autosave_minutes_to_seconds = 60;
         }
+        return Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f).ToArray();
+    }
 
-        var files = Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f).ToArray();
+    [Fact]
+    public void AutosaveKeepsThreeRotatingCopiesBesideTheSave()
+    {
+        string dir;
+        var files = SaveAndAutosave("Home.airport", 4, out dir);
         Assert.Equal(new[] { "Home.airport", "Home.as0.airport", "Home.as1.airport", "Home.as2.airport" }, files);
         Assert.True(Load(Path.Combine(dir, "Home.as0.airport")).Map().ZonesByType(Zone.ZoneType.Deliveries).Count > 0);
     }
@@ -89,19 +96,8 @@ public class SaveLoadTests
     [Fact]
     public void AutosaveBesideASaveWithAnUppercaseExtensionKeepsTheSave()
     {
-        var game = Start.NewGame();
-        string dir = SavesDir();
-        game.globalGameSettings.AutosaveInterval.value = 0;
-        game.globalGameSettings.Autosave.isOn = true;
-        Game.autosave_minutes_to_seconds = 1;
-        try {
-            game.Save(Path.Combine(dir, "Home.AIRPORT"));
-            EngineLoop.RunFrames(10 * 30 + 30);
-        } finally {
-            Game.autosave_minutes_to_seconds = 60;
-        }
-
-        var files = Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f).ToArray();
+        string dir;
+        var files = SaveAndAutosave("Home.AIRPORT", 1, out dir);
         Assert.Equal(new[] { "Home.AIRPORT", "Home.as0.airport" }, files);
     }
 
