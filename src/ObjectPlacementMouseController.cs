@@ -179,12 +179,9 @@ public class ObjectPlacementMouseController : MonoBehaviour
 
                         else
                         {
-                            CreateObject();
                             // The new preview starts at the last snapped cell, so the player can
                             // place again without moving the mouse.
-                            obj.transform.position = lastSetPosition;
-
-                            requiresValidation = true;
+                            CreateObject();
                             placement_timer = 0.35f;
                         }
                     }
