@@ -201,7 +201,7 @@ public class FlowFieldMovement: MonoBehaviour {
 		for( int i = -1; i < 2; ++i ) {
 			for( int j = -1; j < 2; ++j ) {
 				Vector2 pos = (Vector2)_agent.transform.position + new Vector2(i, j);
-				if( pos.x < 0 || pos.y < 0 || pos.y >= Game.current.size_y || pos.x >= Game.current.size_x )
+				if( !pos.IsValidMapPosition() )
 					continue;
 				// Rows are indexed by y first. Objects whose name contains the given character are
 				// left out.
