@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using MonsterLove.StateMachine;
 using UnityEngine;
 using UnityEngine.Events;
@@ -164,7 +163,7 @@ namespace Agent
                     // Uses the first marker only; a counter that offers the laborer no marker is
                     // skipped.
                     var markers = go.GetComponent<PlaceableObject>().GetPossibleMarkers(dude);
-                    if(!markers.Any())
+                    if(markers.Count == 0)
                     {
                         continue;
                     }
