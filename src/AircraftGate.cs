@@ -278,7 +278,7 @@ public class AircraftGate : MonoBehaviour, IAssignable, IFunctionalObject, IJson
     /// looks one unit further along local y and approaches from local y = -2. For example, marker
     /// (1.5, 3) gives look-at (1.5, 4) and pre-dock (1.5, -2) before the transform is applied.
     /// </summary>
-    public void OnPlacement()
+    private void SetDockingPositions()
     {
         Vector2 dockPos = placeable_obj.Markers()[0].position;
         Vector2 dockLookAtPos = new Vector2(placeable_obj.Markers()[0].position.x,
@@ -288,6 +288,11 @@ public class AircraftGate : MonoBehaviour, IAssignable, IFunctionalObject, IJson
         lookAtPosition = transform.position + transform.localRotation * dockLookAtPos;
         preDockingPosition = transform.position + transform.localRotation * preDockPos;
         paxEntryPosition = placeable_obj.GetMarker("pax_spawn").worldPosition();
+    }
+
+    public void OnPlacement()
+    {
+        SetDockingPositions();
 
         // Undocked poses are read from the current transform, so this must run while the bridge is
         // retracted. Docked poses add 110° to the bridge and 120° to the connector, wrapped below
@@ -373,11 +378,7 @@ public class AircraftGate : MonoBehaviour, IAssignable, IFunctionalObject, IJson
     private void OnDrawGizmos()
     {
         // Show docking position
-        Vector2 dockPos = placeable_obj.Markers()[0].position;
-        dockingPosition = transform.position + transform.localRotation * dockPos;
-        lookAtPosition = transform.position + transform.localRotation * new Vector2(dockPos.x, dockPos.y + 1);
-        preDockingPosition = transform.position + transform.localRotation * new Vector2(dockPos.x, -2.0f);
-        paxEntryPosition = placeable_obj.GetMarker("pax_spawn").worldPosition();
+        SetDockingPositions();
         Gizmos.color = Color.blue;
         Gizmos.DrawSphere((Vector3)dockingPosition + Vector3.forward, 1.00f);
         Gizmos.DrawSphere((Vector3)lookAtPosition + Vector3.forward, 1.00f);
