@@ -20,6 +20,11 @@ public class ConstructionProject
 	/// </summary>
 	[JsonProperty] private float Duration, Elapsed;
 	public bool isCanceled, isFinished, isUnderground;
+	/// <summary>
+	/// Set by the dismantle constructor, whose project never locks cells, so it unlocks none either:
+	/// the cells may belong to the project that queued it.
+	/// </summary>
+	public bool isDismantle;
 	[JsonIgnore] public Dictionary<Vector2, ConstructionIndicator> TerrainIndicators;
 	[JsonIgnore] public ConstructionIndicator indicator;
 	[JsonIgnore] GameObject percentIndicator;
@@ -189,6 +194,7 @@ public class ConstructionProject
 		
 		if (dismantle)
 		{
+			isDismantle = true;
 			tasks.Add(new DismantleTask(this, placeableObject));
 			Game.current.tasks.Enqueue(Task.QueueType.Workman, tasks[0], dismantle_priority);
 			return;
@@ -255,7 +261,7 @@ public class ConstructionProject
 	
 	private void Reinitialize()
 	{
-		if (!isCanceled)
+		if (!isCanceled && !isDismantle)
 		{
 			SetupIndicatorUI();
 			// Lock building cells
@@ -294,13 +300,15 @@ public class ConstructionProject
 		
 		SupplyPiles.ToList().ForEach(e => e.OnProjectCanceled());
 		
-		Game.current.Map().Unlock(AllPositions(), isUnderground);
+		if (!isDismantle)
+			Game.current.Map().Unlock(AllPositions(), isUnderground);
 		
 		if (Game.current.Map().activeTool != null)
 			foreach(Vector2 v in AllPositions())
 				Game.current.Map().activeTool.CacheStaticValidatePosition(v);
 		
-		if (placeableObject != null)
+		// A canceled dismantle keeps its object; OnFinished marks it finished again.
+		if (placeableObject != null && !isDismantle)
 		{
 			GameObject.Destroy(placeableObject.gameObject);
 			placeableObject = null;
@@ -360,7 +368,8 @@ public class ConstructionProject
 			indicator = null;
 		}
 		
-		Game.current.Map().Unlock(AllPositions(), isUnderground);
+		if (!isDismantle)
+			Game.current.Map().Unlock(AllPositions(), isUnderground);
 		
 		if (placeableObject != null) 
 		{

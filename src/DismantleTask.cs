@@ -30,6 +30,10 @@ public class DismantleTask : ConstructionTask
     [JsonProperty]
     List<SupplyPile> piles = new List<SupplyPile>();
 
+    // Kept for OnDone, as dismantling clears the placeable or road node reference.
+    [JsonProperty]
+    Rect footprint;
+
     /// <summary>
     /// Which target applies is worked out from which reference is set: a placeable first, then a
     /// road node, otherwise a plain cell.
@@ -68,6 +72,7 @@ public class DismantleTask : ConstructionTask
         this.project = project;
         position = obj.transform.position;
         placeableObject = obj;
+        footprint = rect;
         // Marking the object as pending delete when the task is created means it is flagged even
         // before any worker takes the task.
         placeableObject.constructionState = PlaceableObject.ConstructionState.PendingDelete;
@@ -79,6 +84,7 @@ public class DismantleTask : ConstructionTask
         this.project = project;
         position = rn.bottomLeft;
         roadNode = rn;
+        footprint = rect;
     }
 
     public override bool isNotExpired() => true;
@@ -177,15 +183,17 @@ public class DismantleTask : ConstructionTask
     {
         base.OnDone();
         Game.current.Map().SetModified();
-        if (isPlaceable || isRoadNode)
+        if (footprint.width > 0)
         {
             // Placeables and road nodes unlock every cell of their footprint; plain cells unlock
             // only the one position. The active tool recaches validation for those cells because
-            // they may now be free to build on.
-            Game.current.Map().Unlock(Util.RectToVector2(rect));
+            // they may now be free to build on. A dismantle project locked nothing, so its task
+            // unlocks nothing.
+            if (!project.isDismantle)
+                Game.current.Map().Unlock(Util.RectToVector2(footprint));
             if(Game.current.Map().activeTool != null)
             {
-                foreach (Vector2 path in Util.RectToVector2(rect))
+                foreach (Vector2 path in Util.RectToVector2(footprint))
                 {
                     Game.current.Map().activeTool.CacheStaticValidatePosition(path);
                 }

@@ -77,6 +77,8 @@ public class SatisfactionRating {
 				if(p.flight != null) {
 					airline = p.flight.airline;
 				}
+				// The passenger's 0..1 score, taken to the -1..1 range that Statistic reads.
+				value = p.satisfaction.score * 2f - 1f;
 			}
 		}
 	}

@@ -164,9 +164,9 @@ public class UISaveGameMenu : MonoBehaviour
 		{
 			byte[] fileData = File.ReadAllBytes(filePath);
 			// The 2x2 size is a placeholder; LoadImage replaces it with the image's real size.
+			// Resizing afterwards would leave the pixels undefined, so the preview keeps its size.
 			tex = new Texture2D(2, 2);
 			tex.LoadImage(fileData);
-            tex.Resize(600, 600);
 		}
 		return tex;
 	}

@@ -80,6 +80,8 @@ public class ConstructionTests
         Assert.True(RunUntil(() => bench == null));
         Assert.Null(map.FindObjectAt(new Vector2(20, 20)));
         Assert.True(RunUntil(() => clear.project.isFinished, 300));
+        // The tool still in hand sees every cell of the bench free again, not just its first.
+        Assert.Empty(clear.getUniqueErrors(new[] { new Vector2(20, 20), new Vector2(21, 20), new Vector2(22, 20) }.ToList()));
         var pile = UnityEngine.Object.FindObjectsOfType<SupplyPile>().Single();
         Assert.Equal("Bench", pile.name);
         Assert.True(pile.isAvailable);

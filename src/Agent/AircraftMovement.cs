@@ -221,9 +221,10 @@ namespace Agent
             // Pick a random one
             var nearest = Util.NearestDriveablePositions(transform.position, zone);
 
-            // Only the first ten positions returned are kept, and one is picked at random; an
-            // empty list makes the index fail.
+            // Only the first ten positions returned are kept, and one is picked at random; with
+            // none, the drive fails.
             int size = nearest.Count;
+            if (size == 0) return false;
             while(size > 10)
             {
                 nearest.RemoveAt(--size);

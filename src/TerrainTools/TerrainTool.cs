@@ -509,7 +509,7 @@ namespace TerrainTools {
             }
         }
         public Bounds Bounds () {
-            return new Bounds (new Vector3 (this.width * 0.5f + this.x, this.height * 0.5f + this.y, 0), new Vector3 (this.width * 0.5f, this.height * 0.5f, 0));
+            return new Bounds (new Vector3 (this.width * 0.5f + this.x, this.height * 0.5f + this.y, 0), new Vector3 (this.width, this.height, 0));
         }
 
         public List<Vector2> GetSelectionVectors () {
